@@ -1,0 +1,67 @@
+using Norbemex.Smv.Crosscutting.Attributes;
+using Norbemex.Smv.Crosscutting.Models;
+
+using Microsoft.EntityFrameworkCore;
+
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UI.ViewModels
+{
+    /// <summary>
+    /// Lists the notices the university has sent. Rows marked for deletion are hidden.
+    /// </summary>
+    public class ViewModelMeldungenHS : ViewModelBase
+    {
+        private EF.MeldungHochschule auswahl;
+
+        public ViewModelMeldungenHS()
+        {
+            // The first entry has an empty label and stands for no reason chosen.
+            AuswahlMeldegrund = new List<KeyValuePair<eMeldegrund, string>>
+            {
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.nicht_mitteilen,""),
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.studium_beginn,"20 - Beginn des Studiums"),
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.studium_ende,"30 - Ende des Studiums"),
+            };
+            AuswahlStatus = new List<eStatus>()
+            {
+            eStatus.nicht_immatrikuliert,
+            eStatus.immatrikuliert,
+            eStatus.exmatrikuliert,
+            eStatus.ungueltig,
+            eStatus.korrigiert
+            };
+        }
+
+        public List<eStatus> AuswahlStatus { get; set; }
+
+        public List<KeyValuePair<eMeldegrund, string>> AuswahlMeldegrund { get; set; }
+
+        public EF.MeldungHochschule Auswahl
+        {
+            get { return auswahl; }
+            set
+            {
+                auswahl = value;
+                OnPropertyChanged(nameof(Auswahl));
+            }
+        }
+
+        protected override void Reload()
+        {
+            using (EF.eSMVContext ctx = new EF.eSMVContext())
+            {
+                var filter = Business.StudentenRepository.GetFilterMeldungHS(Filter);
+                // AsNoTracking applies because the loaded rows are only displayed and never saved
+                // from here.
+                var query = ctx.MeldungenHochschule.Where(x => x.Status != eStatus.Loeschen).Where(filter).Include(x => x.Kasse).Include(x => x.Student).AsNoTracking();
+                Meldungen = query.Take(Settings.ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
+                // This counts the whole filtered query rather than the capped list, so it can be
+                // larger than MaxDatensaetze.
+                AnzahlGefiltert = query.Count();
+                SetFilterText();
+            }
+        }
+    }
+}

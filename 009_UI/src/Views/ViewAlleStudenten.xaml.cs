@@ -1,0 +1,49 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using UI.ViewModels;
+
+namespace UI.Views
+{
+    /// <summary>
+    /// Interaktionslogik für ViewAlleStudenten.xaml
+    /// </summary>
+    public partial class ViewAlleStudenten : UserControl
+    {
+        public ViewAlleStudenten()
+        {
+            InitializeComponent();
+        }
+
+        private void TextBox_KeyUp(object sender, KeyEventArgs e)
+        {
+            // Only Enter starts filtering, so typing does not requery on every keystroke.
+            if (e.Key == Key.Enter)
+            {
+                ((ViewModelBase)this.DataContext).CommandFilter.Execute(null);
+            }
+        }
+
+        /// <summary>
+        /// The cast requires the DataContext to be a ViewModelBase. Any other type throws
+        /// InvalidCastException.
+        /// </summary>
+        private void CheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            ((ViewModelBase)this.DataContext).CommandFilter.Execute(null);
+        }
+
+        /// <summary>
+        /// Date and status changes refilter immediately, without Enter.
+        /// </summary>
+        private void DatePicker_SelectedDateChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((ViewModelBase)this.DataContext).CommandFilter.Execute(null);
+        }
+
+        private void comboStatusFilter_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            ((ViewModelBase)this.DataContext).CommandFilter.Execute(null);
+        }
+    }
+}

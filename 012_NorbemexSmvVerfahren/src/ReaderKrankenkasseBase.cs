@@ -1,0 +1,67 @@
+using System;
+using System.Xml;
+using Norbemex.Smv.Crosscutting.Models;
+using UI.EF;
+
+namespace Norbemex.Smv.Verfahren
+{
+    /// <summary>
+    /// Base for version-specific readers of insurer files. It holds the reason mapping shared by
+    /// those versions.
+    /// </summary>
+    internal abstract class ReaderKrankenkasseBase : XmlReaderBase
+    {
+        protected ReaderKrankenkasseBase() : base() { }
+        public abstract SendungKrankenkasse Read(string datei);
+
+        /// <summary>
+        /// Expects the reason element to be the next element. An unknown element leaves Meldegrund,
+        /// MeldegrundWert and Status unchanged.
+        /// </summary>
+        protected void SetMeldegrund(XmlReader reader, Student student, MeldungKrankenkasse meldung)
+        {
+            MoveToNextElement(reader);
+            switch (reader.LocalName)
+            {
+                case Xml_KV_Meldegrund10:                        
+                    meldung.Meldegrund = eMeldegrund.eMeldung_03_Versicherungsstatus;
+                    meldung.MeldegrundWert = reader.ReadElementContentAsString();
+                    // Exact ordinal match: "1" means insured, and any other text, including "0" or
+                    // " 1", means uninsured.
+                    meldung.Status = meldung.MeldegrundWert.Equals("1") ? eStatus.eStatus_07_versichert : eStatus.eStatus_08_unversichert;
+                    student.IstVersichert = meldung.MeldegrundWert.Equals("1");
+                    break;
+                case Xml_KV_Meldegrund11:
+                    meldung.Meldegrund = eMeldegrund.eMeldung_04_Krankenkasse_Wechsel;
+                    meldung.Status = eStatus.eStatus_09_Wechselmeldung_KV_zu_KV;
+
+                    var datum = reader.ReadElementContentAsString();                    
+                    // TryParse uses the current culture. A date it accepts is stored as
+                    // dd.MM.yyyy, so yyyy-MM-dd input becomes, for example, 01.10.yyyy-style text.
+                    // Unparsable text is kept unchanged.
+                    if (DateTime.TryParse(datum, out DateTime sdatum))
+                    {
+                        meldung.MeldegrundWert = sdatum.ToString("dd.MM.yyyy");
+                    }
+                    else
+                    {
+                        meldung.MeldegrundWert = datum;
+                    }
+                    
+                    break;
+                case Xml_KV_Meldegrund12:                     
+                    meldung.Meldegrund = eMeldegrund.eMeldung_05_Zahlungsverzug_liegt_vor;
+                    meldung.MeldegrundWert = reader.ReadElementContentAsString();
+                    meldung.Status = eStatus.eStatus_10_Zahlungsverzug_beginnt;
+                    break;
+                case Xml_KV_Meldegrund13:                        
+                    meldung.Meldegrund = eMeldegrund.eMeldung_06_Zahlungsverzug_liegt_nicht_vor;
+                    meldung.MeldegrundWert = reader.ReadElementContentAsString();
+                    meldung.Status = eStatus.eStatus_11_Zahlungsverzug_endet;
+                    break;
+                default:
+                    break;
+            }
+        }
+    }
+}
