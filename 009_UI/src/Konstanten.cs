@@ -37,7 +37,7 @@ namespace UI
         /// </summary>
         internal static string SICHERUNGSVERZEICHNIS = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "eSMV");
 
-        internal static readonly HashSet<eStatus> STATUS_NEUEMELDUNG = [eStatus.Registriert_bei_Krankenkasse, eStatus.Exmatrikuliert, eStatus.Vorversicherung_besteht, eStatus.Vorversicherung_besteht_nicht,
-            eStatus.Überprüfung_Vorversicherung, eStatus.Unterbrechungsmeldung];
+        internal static readonly HashSet<eStatus> STATUS_NEUEMELDUNG = [eStatus.NeueMeldung, eStatus.MeldungVersichert, eStatus.MeldungNichtVersichert, eStatus.MeldungWechsel,
+            eStatus.MeldungVerzug, eStatus.MeldungBegleichung];
     }
 }

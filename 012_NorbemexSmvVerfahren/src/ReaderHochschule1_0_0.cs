@@ -134,13 +134,13 @@ namespace Norbemex.Smv.Verfahren
             switch (reader.LocalName)
             {
                 case "Meldegrund_20_Beginn_des_Studiums":
-                    meldung.Meldegrund = eMeldegrund.BEGR_STUDIUM;
+                    meldung.Meldegrund = eMeldegrund.BeginnStudium;
                     meldung.DatumSemester = ReadNodeAsDate(reader, "Beginn_des_Semesters", NS_HS);
                     meldung.DatumTag = ReadNodeAsDate(reader, "Tag_der_Einschreibung", NS_HS);
                     break;
 
                 case "Meldegrund_30_Ende_des_Studiums":
-                    meldung.Meldegrund = eMeldegrund.ENDE_STUDIUM;
+                    meldung.Meldegrund = eMeldegrund.EndeStudium;
                     meldung.DatumSemester = ReadNodeAsDate(reader, "Ende_des_Semesters", NS_HS);
                     meldung.DatumTag = ReadNodeAsDate(reader, "Tag_der_Exmatrikulation", NS_HS);
                     break;

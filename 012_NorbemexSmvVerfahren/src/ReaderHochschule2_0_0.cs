@@ -128,14 +128,14 @@ namespace Norbemex.Smv.Verfahren
             {
                 case Xml_HS_Meldegrund20:
                     {
-                        meldung.Meldegrund = eMeldegrund.eMeldung_07_Beginn_des_Studiums;
+                        meldung.Meldegrund = eMeldegrund.BeginnStudium;
                         meldung.DatumSemester = this.ReadNodeAsDate(reader, Xml_HS_DatumBeginnSemester, NS_HS);
                         meldung.DatumTag = this.ReadNodeAsDate(reader, Xml_HS_DatumTagDerEinschreibung, NS_HS);
                         break;
                     }
                 case Xml_HS_Meldegrund30:
                     {
-                        meldung.Meldegrund = eMeldegrund.eMeldung_08_Ende_des_Studiums;
+                        meldung.Meldegrund = eMeldegrund.EndeStudium;
                         meldung.DatumSemester = this.ReadNodeAsDate(reader, Xml_HS_DatumEndeSemester, NS_HS);
 
                         // The exmatriculation day is optional. The writer leaves it out when it

@@ -24,16 +24,16 @@ namespace Norbemex.Smv.Verfahren
             switch (reader.LocalName)
             {
                 case Xml_KV_Meldegrund10:                        
-                    meldung.Meldegrund = eMeldegrund.eMeldung_03_Versicherungsstatus;
+                    meldung.Meldegrund = eMeldegrund.Versicherungsstatus;
                     meldung.MeldegrundWert = reader.ReadElementContentAsString();
                     // Exact ordinal match: "1" means insured, and any other text, including "0" or
                     // " 1", means uninsured.
-                    meldung.Status = meldung.MeldegrundWert.Equals("1") ? eStatus.eStatus_07_versichert : eStatus.eStatus_08_unversichert;
+                    meldung.Status = meldung.MeldegrundWert.Equals("1") ? eStatus.MeldungVersichert : eStatus.MeldungNichtVersichert;
                     student.IstVersichert = meldung.MeldegrundWert.Equals("1");
                     break;
                 case Xml_KV_Meldegrund11:
-                    meldung.Meldegrund = eMeldegrund.eMeldung_04_Krankenkasse_Wechsel;
-                    meldung.Status = eStatus.eStatus_09_Wechselmeldung_KV_zu_KV;
+                    meldung.Meldegrund = eMeldegrund.Krankenkassenwechsel;
+                    meldung.Status = eStatus.MeldungWechsel;
 
                     var datum = reader.ReadElementContentAsString();                    
                     // TryParse uses the current culture. A date it accepts is stored as
@@ -50,14 +50,14 @@ namespace Norbemex.Smv.Verfahren
                     
                     break;
                 case Xml_KV_Meldegrund12:                     
-                    meldung.Meldegrund = eMeldegrund.eMeldung_05_Zahlungsverzug_liegt_vor;
+                    meldung.Meldegrund = eMeldegrund.ZahlungsverzugLiegtVor;
                     meldung.MeldegrundWert = reader.ReadElementContentAsString();
-                    meldung.Status = eStatus.eStatus_10_Zahlungsverzug_beginnt;
+                    meldung.Status = eStatus.MeldungVerzug;
                     break;
                 case Xml_KV_Meldegrund13:                        
-                    meldung.Meldegrund = eMeldegrund.eMeldung_06_Zahlungsverzug_liegt_nicht_vor;
+                    meldung.Meldegrund = eMeldegrund.ZahlungsverzugLiegtNichtVor;
                     meldung.MeldegrundWert = reader.ReadElementContentAsString();
-                    meldung.Status = eStatus.eStatus_11_Zahlungsverzug_endet;
+                    meldung.Status = eStatus.MeldungBegleichung;
                     break;
                 default:
                     break;

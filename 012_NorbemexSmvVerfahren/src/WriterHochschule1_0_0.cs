@@ -157,7 +157,7 @@ namespace Norbemex.Smv.Verfahren
         {
             // Every Meldegrund other than BEGR_STUDIUM, including an unset one, is written as
             // Meldegrund 30, end of study.
-            if (meldung.Meldegrund == eMeldegrund.BEGR_STUDIUM)
+            if (meldung.Meldegrund == eMeldegrund.BeginnStudium)
             {
                 writer.WriteStartElement("Meldegrund_20_Beginn_des_Studiums", NS_HS);
                 WriteElementIfNotNull(writer, "Beginn_des_Semesters", NS_HS, meldung.DatumSemester);

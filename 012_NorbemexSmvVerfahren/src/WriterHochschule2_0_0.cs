@@ -166,7 +166,7 @@ namespace Norbemex.Smv.Verfahren
         /// </summary>
         private void WriteMeldegrund(XmlWriter writer, MeldungHochschule meldung)
         {
-            if (meldung.Meldegrund == eMeldegrund.eMeldung_07_Beginn_des_Studiums)
+            if (meldung.Meldegrund == eMeldegrund.BeginnStudium)
             {
                 writer.WriteStartElement(Xml_HS_Meldegrund20, NS_HS);
                 WriteElementIfNotNull(writer, Xml_HS_DatumBeginnSemester, NS_HS, meldung.DatumSemester);

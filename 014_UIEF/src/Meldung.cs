@@ -81,12 +81,12 @@ namespace UI.EF
     public class MeldungHochschule : Meldung
     {
         /// <summary>
-        /// A new report gets a fresh GUID string as DatensatzId and starts as Offen.
+        /// A new report gets a fresh GUID string as DatensatzId and starts as Erstellt.
         /// </summary>
         public MeldungHochschule()
         {
             DatensatzId = Guid.NewGuid().ToString();
-            Status = eStatus.Offen;
+            Status = eStatus.Erstellt;
         }
 
         public override bool IstHochschulmeldung => true;
@@ -107,16 +107,16 @@ namespace UI.EF
         {
             var meldung = IstStorno ? "STORNO " : "";
 
-            if (Meldegrund == eMeldegrund.Einschreibung)
+            if (Meldegrund == eMeldegrund.BeginnStudium)
             {
-                meldung += $"{(int)eMeldegrund.Einschreibung} " +
+                meldung += $"{(int)eMeldegrund.BeginnStudium} " +
                            $"- Einschreibung" +
                            $" zum {DatumSemester:dd.MM.yyyy}" +
                            $" am {DatumTag:dd.MM.yyyy}";
             }
-            else if (Meldegrund == eMeldegrund.Exmatrikulation)
+            else if (Meldegrund == eMeldegrund.EndeStudium)
             {
-                meldung += $"{(int)eMeldegrund.Exmatrikulation} " +
+                meldung += $"{(int)eMeldegrund.EndeStudium} " +
                            $"- Exmatrikulation" +
                            $" zum {DatumSemester:dd.MM.yyyy}" +
                            $" am {DatumTag:dd.MM.yyyy}";
@@ -281,34 +281,34 @@ namespace UI.EF
         {
             var meldung = IstStorno ? "STORNO " : "";
 
-            if (Meldegrund == eMeldegrund.Pflichtversichert)
+            if (Meldegrund == eMeldegrund.Versicherungsstatus)
             {
                 // Only the exact string "1" means insurance is present. Null or any other value
                 // gives "liegt nicht vor".
                 if (MeldegrundWert is not null and "1")
                 {
-                    meldung += $"{(int)eMeldegrund.Pflichtversichert} - Versicherung liegt vor";
+                    meldung += $"{(int)eMeldegrund.Versicherungsstatus} - Versicherung liegt vor";
                 }
                 else
                 {
-                    meldung += $"{(int)eMeldegrund.Pflichtversichert} - Versicherung liegt nicht vor";
+                    meldung += $"{(int)eMeldegrund.Versicherungsstatus} - Versicherung liegt nicht vor";
                 }
             }
-            else if (Meldegrund == eMeldegrund.KrankenkassenWechsel)
+            else if (Meldegrund == eMeldegrund.Krankenkassenwechsel)
             {
                 // MeldegrundWert is inserted exactly as received; it is not parsed as a date.
-                meldung += $"{(int)eMeldegrund.KrankenkassenWechsel} " +
+                meldung += $"{(int)eMeldegrund.Krankenkassenwechsel} " +
                            $"- Krankenkassenwechsel" +
                            $" zum {MeldegrundWert}";
             }
-            else if (Meldegrund == eMeldegrund.Zahlungsverzug)
+            else if (Meldegrund == eMeldegrund.ZahlungsverzugLiegtVor)
             {
-                meldung += $"{(int)eMeldegrund.Zahlungsverzug}" +
+                meldung += $"{(int)eMeldegrund.ZahlungsverzugLiegtVor}" +
                            " - Zahlungsverzug";
             }
-            else if (Meldegrund == eMeldegrund.Begleichung)
+            else if (Meldegrund == eMeldegrund.ZahlungsverzugLiegtNichtVor)
             {
-                meldung += $"{(int)eMeldegrund.Begleichung}" +
+                meldung += $"{(int)eMeldegrund.ZahlungsverzugLiegtNichtVor}" +
                            " - Begleichung";
             }
             else

@@ -465,9 +465,9 @@ namespace UI.EF
         {
             Trace.Info("Setze Importstatus");
             string[] sql = new string[] {
-                $"update MeldungHochschule set Status = {(int)eStatus.NichtVerarbeitet}",
-                $"update MeldungKrankenkasse set Status = {(int)eStatus.NichtVerarbeitet}",
-                $"update Student set Status = {(int)eStatus.NichtVerarbeitet}"
+                $"update MeldungHochschule set Status = {(int)eStatus.Import}",
+                $"update MeldungKrankenkasse set Status = {(int)eStatus.Import}",
+                $"update Student set Status = {(int)eStatus.Import}"
             };
             using (SQLiteConnection conn = new SQLiteConnection(connectionstring))
             {

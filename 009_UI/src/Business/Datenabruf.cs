@@ -330,17 +330,17 @@ namespace UI.Business
                 {
                     // One confirmation sets the same status on every message of the submission, so
                     // a single error marks all of them as Fehler_in_Krankenkasse.
-                    sendungsmeldung.Status = sendung.Verarbeitungsergebnis.IstFehler ? eStatus.Fehler_in_Krankenkasse : eStatus.Uebermittlung_Krankenkasse_OK;
+                    sendungsmeldung.Status = sendung.Verarbeitungsergebnis.IstFehler ? eStatus.VerarbeitungFehler : eStatus.VerarbeitungErfolg;
 
                     // Student holen
                     var student = StudentenRepository.FindStudent(sendungsmeldung, context);
 
                     // Only a confirmed cancellation marks its original. On an error the original
                     // keeps its status.
-                    if ((sendungsmeldung.Status == eStatus.Uebermittlung_Krankenkasse_OK && sendungsmeldung.IstStorno) && sendungsmeldung.StornierteMeldung != null)
+                    if ((sendungsmeldung.Status == eStatus.VerarbeitungErfolg && sendungsmeldung.IstStorno) && sendungsmeldung.StornierteMeldung != null)
                     {
                         // Wird diesem Meldung storniert, wird die ursprüngliche Meldung auch als storniert markiert
-                        sendungsmeldung.StornierteMeldung.Status = eStatus.Storno_in_Krankenkasse_ok;
+                        sendungsmeldung.StornierteMeldung.Status = eStatus.Storniert;
                         if (sendungsmeldung.StornierteMeldung.MeldungKrankenkasse != null) // Wird nur von der Krankenkasse ausgefüllt
                             sendungsmeldung.StornierteMeldung.MeldungKrankenkasse.DatumBearbeitung = null;
                         ids.Add(sendungsmeldung.DatensatzId);
@@ -413,8 +413,8 @@ namespace UI.Business
                 student.Kvnr = meldung.Kvnr;
 
                 // IstVersichert: wird nur mit dem Wert der letzen Meldung gefüllt
-                if (meldung.Meldegrund == eMeldegrund.RueckmeldungBeitragsstatus)
-                    student.IstVersichert = meldung.Status == eStatus.Versicherung_nachgewiesen && !meldung.IstStorno;
+                if (meldung.Meldegrund == eMeldegrund.Versicherungsstatus)
+                    student.IstVersichert = meldung.Status == eStatus.MeldungVersichert && !meldung.IstStorno;
                 student.IstGeloescht = false;
                 student.LetzteMeldungId = meldung.Id;
                 student.Status = meldung.Status;
@@ -454,7 +454,7 @@ namespace UI.Business
                 if (ursprungsmeldung != null)
                 {
                     // Ursprüngliche
-                    ursprungsmeldung.Status = eStatus.Storno_in_Krankenkasse_ok;
+                    ursprungsmeldung.Status = eStatus.Storniert;
                     ursprungsmeldung.IstStorniert = true;
                     meldung.StornierteMeldung = ursprungsmeldung;
 
@@ -486,7 +486,7 @@ namespace UI.Business
                     }
 
                     // Status der Meldung mit der neusten Meldung füllen              
-                    var studentMeldungIstVersichert = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false && x.Meldegrund == eMeldegrund.RueckmeldungBeitragsstatus)
+                    var studentMeldungIstVersichert = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false && x.Meldegrund == eMeldegrund.Versicherungsstatus)
                         .OrderByDescending(x => x.Zeitpunkt)
                         .FirstOrDefault();
 

@@ -267,12 +267,12 @@ public class DatenbankImport
         // A cancellation clears the dates it set; other reasons leave the student unchanged.
         switch (meldung.Meldegrund)
         {
-            case eMeldegrund.Immatrikulation:
+            case eMeldegrund.BeginnStudium:
                 meldung.Student.DatumBeginnSemester = meldung.IstStorno ? null : meldung.DatumSemester;
                 meldung.Student.DatumEinschreibung = meldung.IstStorno ? null : meldung.DatumTag;
                 break;
 
-            case eMeldegrund.Exmatrikulation:
+            case eMeldegrund.EndeStudium:
                 meldung.Student.DatumEndeSemester = meldung.IstStorno ? null : meldung.DatumSemester;
                 meldung.Student.DatumExmatrikulation = meldung.IstStorno ? null : meldung.DatumTag;
                 break;
@@ -297,7 +297,7 @@ public class DatenbankImport
                 meldung.StornierteMeldung = ursprungsmeldung;
                 // 20230310: Die KrankenkassenId aus der ursprünglichen Meldung ins Studenten-Objekt kopieren
                 //           Dies ist für den Export der letzten Immatrikulation beim Stornieren der Exmatrikulation notwendig.
-                if (meldung.Meldegrund == eMeldegrund.Abmeldung)
+                if (meldung.Meldegrund == eMeldegrund.EndeStudium)
                 {
                     // Newest insurer notification of the student that is neither cancelled nor
                     // rejected; if none exists the insurer stays as it is.
@@ -305,7 +305,7 @@ public class DatenbankImport
                                                .Where(x => x.StudentId == meldung.Student.Id
                                                         && x.Id != ursprungsmeldung.DatensatzId
                                                         && x.IstStorno == false
-                                                        && x.Status != eStatus.Abgelehnt)
+                                                        && x.Status != eStatus.Storniert)
                                                .OrderByDescending(x => x.Zeitpunkt)
                                                .FirstOrDefault();
                     if (letzteMeldung != null)

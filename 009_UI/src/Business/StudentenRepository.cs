@@ -28,10 +28,10 @@ namespace UI.Business
             // One second earlier, so that in any ordering by Zeitpunkt descending the new report
             // comes before its cancellation and its status counts as the latest.
             DateTime zeitpunktStorno = zeitpunkt.AddSeconds(-1);//wegen sortierreihenfolge in Meldungsliste
-            string caption = (meldeAuswahl.Grund == eMeldegrund.Immatrikulation ? "Studenten immatrikulieren" : "Studenten exmatrikulieren");
+            string caption = (meldeAuswahl.Grund == eMeldegrund.BeginnStudium ? "Studenten immatrikulieren" : "Studenten exmatrikulieren");
 
             //Vorbedingungen prüfen
-            Student? studIstBearbeit = studenten.FirstOrDefault(x => x.Status == eStatus.istBearbeitung);
+            Student? studIstBearbeit = studenten.FirstOrDefault(x => x.Status == eStatus.Erstellt);
             // A student may have only one unsent report at a time, so one such student blocks the
             // whole batch.
             if (studIstBearbeit != null)
@@ -42,7 +42,7 @@ namespace UI.Business
 
             studIstBearbeit = studenten.FirstOrDefault(x => x.DatumEinschreibung == null);
             // Exmatriculating a student with no enrolment date is allowed after confirmation.
-            if (meldeAuswahl.Grund == eMeldegrund.Exmatrikulation && studIstBearbeit != null)
+            if (meldeAuswahl.Grund == eMeldegrund.EndeStudium && studIstBearbeit != null)
             {
                 if (MessageBox.Show($"Mindestens ein Student ({studIstBearbeit.VorUndNachname}) ist nicht immatrikuliert.{Environment.NewLine}Möchten Sie wirklich alle ausgewählten Studenten exmatrikulieren?", caption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 {
@@ -66,7 +66,7 @@ namespace UI.Business
                 foreach (Student student in studenten)
                 {
                     context.Students.Attach(student);
-                    student.Status = eStatus.istBearbeitung;
+                    student.Status = eStatus.Erstellt;
 
                     MeldungHochschule neueMeldung = new(zeitpunkt, meldeAuswahl, student);
                     neueMeldung.Hochschulnummer = Settings.ProgrammSettings.Hochschulnummer;
@@ -205,12 +205,12 @@ namespace UI.Business
         private static MeldungHochschule? ErstelleStornoMeldung(eMeldegrund meldegrund, Student student)
         {
             // prüfe, ob eine Meldung ändert
-            if ((meldegrund == eMeldegrund.Immatrikulation && IstImmatrikuliert(student)) ||
-                (meldegrund == eMeldegrund.Exmatrikulation && IstExmatrikuliert(student)))
+            if ((meldegrund == eMeldegrund.BeginnStudium && IstImmatrikuliert(student)) ||
+                (meldegrund == eMeldegrund.EndeStudium && IstExmatrikuliert(student)))
             {
                 using (eSMVContext context = new eSMVContext())
                 {
-                    var queryStornoMeldung = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == meldegrund && x.Status != eStatus.istDatei && x.Status != eStatus.istDruck && !x.IstStorno);
+                    var queryStornoMeldung = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == meldegrund && x.Status != eStatus.VerarbeitungFehler && x.Status != eStatus.Storniert && !x.IstStorno);
                     var stornoMeldung = queryStornoMeldung.OrderByDescending(x => x.Zeitpunkt).FirstOrDefault();
 
                     if (stornoMeldung != null)
@@ -234,9 +234,9 @@ namespace UI.Business
             using (eSMVContext context = new eSMVContext())
             {
                 context.Students.Attach(student);
-                student.Status = eStatus.istBearbeitung;
+                student.Status = eStatus.Erstellt;
 
-                var query = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == eMeldegrund.Exmatrikulation);
+                var query = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == eMeldegrund.EndeStudium);
                 // First throws if the student has no exmatriculation report; callers must ensure
                 // one exists.
                 MeldungHochschule zuStornierendeMeldung = query.OrderByDescending(x => x.Zeitpunkt).First();
@@ -320,7 +320,7 @@ namespace UI.Business
                 meldung.Student = context.Students.Find(meldung.StudentId);
                 // Setting istBearbeitung marks the student as having an unsent report, which
                 // blocks new reports in ErstelleMeldung until it is sent or deleted.
-                meldung.Student.Status = eStatus.istBearbeitung;
+                meldung.Student.Status = eStatus.Erstellt;
 
                 context.MeldungenHochschule.Add(meldungStorno);
 
@@ -345,10 +345,10 @@ namespace UI.Business
                 {
                     MeldungHochschule neueMeldung = meldung.Copy();
                     neueMeldung.Zeitpunkt = zeitpunkt;
-                    neueMeldung.Status = eStatus.istBearbeitung;
+                    neueMeldung.Status = eStatus.Erstellt;
                     Student student = context.Students.Find(meldung.StudentId);
                     context.Students.Attach(student);
-                    student.Status = eStatus.istBearbeitung;
+                    student.Status = eStatus.Erstellt;
 
                     context.MeldungenHochschule.Add(neueMeldung);
                 }
@@ -390,19 +390,19 @@ namespace UI.Business
         {
             // Suche im umgekehrter Reihenfolge nach einem Eintrag, der den Student betrifft
             var queryMeldungenKrankenkassen = context.MeldungenKrankenkassen.Where(x =>
-                x.StudentId == student.Id && x.Status != eStatus.istDruck && !idStornierterOderGeloeschterMeldung.Contains(x.Id))
+                x.StudentId == student.Id && x.Status != eStatus.Storniert && !idStornierterOderGeloeschterMeldung.Contains(x.Id))
                 .Where(x => !x.IstStorno || (x.StornierteMeldung != null && x.StornierteMeldung.DatumBearbeitung != null));
             // Together the two branches keep every report not in the set except cancellations
             // whose status is istRueckmeldung. Print reports are always left out.
             var queryMeldungenHochschulen = context.MeldungenHochschule.Where(x =>
-                x.StudentId == student.Id && x.Status != eStatus.istDruck).Where(x =>
+                x.StudentId == student.Id && x.Status != eStatus.Storniert).Where(x =>
                     (!x.IstStorno && !idStornierterOderGeloeschterMeldung.Contains(x.DatensatzId)) || // noch nicht versendete, nicht stornierte Meldungen
-                    (x.Status != eStatus.istRueckmeldung && !idStornierterOderGeloeschterMeldung.Contains(x.DatensatzId))); // Rückmeldungen und versendete Meldungen
+                    (x.Status != eStatus.Erstellt && !idStornierterOderGeloeschterMeldung.Contains(x.DatensatzId))); // Rückmeldungen und versendete Meldungen
 
             // Both queries run separately and are merged in memory. OrderByDescending is stable,
             // so on an equal Zeitpunkt the insurer report, concatenated first, wins. With no
             // matching report the status falls back to starter.
-            return queryMeldungenKrankenkassen.AsEnumerable<Meldung>().Concat(queryMeldungenHochschulen).OrderByDescending(x => x.Zeitpunkt).FirstOrDefault()?.Status ?? eStatus.starter;
+            return queryMeldungenKrankenkassen.AsEnumerable<Meldung>().Concat(queryMeldungenHochschulen).OrderByDescending(x => x.Zeitpunkt).FirstOrDefault()?.Status ?? eStatus.None;
         }
 
         /// <summary>
@@ -501,7 +501,7 @@ namespace UI.Business
             }
 
             // starter means no filter on the reason.
-            if (filter.Meldegrund != null && filter.Meldegrund != eMeldegrund.starter)
+            if (filter.Meldegrund != null && filter.Meldegrund != eMeldegrund.None)
             {
                 pred = pred.And(m => m.Meldegrund == filter.Meldegrund);
                 filter.IstGefiltert = true;
@@ -514,11 +514,11 @@ namespace UI.Business
                 filter.IstGefiltert = true;
             }
 
-            if (filter.Status != eStatus.starter)
+            if (filter.Status != eStatus.None)
             {
                 // alleOffene matches any status in STATUS_NEUEMELDUNG; starter means no status
                 // filter.
-                if (filter.Status == eStatus.alleOffene)
+                if (filter.Status == eStatus.NeueMeldung)
                 {
                     pred = pred.And(m => Konstanten.STATUS_NEUEMELDUNG.Contains(m.Status));
                 }
@@ -564,7 +564,7 @@ namespace UI.Business
                 filter.IstGefiltert = true;
             }
 
-            if (filter.Meldegrund != null && filter.Meldegrund != eMeldegrund.starter)
+            if (filter.Meldegrund != null && filter.Meldegrund != eMeldegrund.None)
             {
                 pred = pred.And(m => m.Meldegrund == filter.Meldegrund);
                 filter.IstGefiltert = true;
@@ -582,9 +582,9 @@ namespace UI.Business
                 filter.IstGefiltert = true;
             }
 
-            if (filter.Status != eStatus.starter)
+            if (filter.Status != eStatus.None)
             {
-                if (filter.Status == eStatus.alleOffene)
+                if (filter.Status == eStatus.NeueMeldung)
                 {
                     pred = pred.And(m => Konstanten.STATUS_NEUEMELDUNG.Contains(m.Status));
                 }
@@ -666,15 +666,15 @@ namespace UI.Business
             }
 
             // Undefiniert means no category filter.
-            if (filter.Kategorie != eKategorie.Undefiniert)
+            if (filter.Kategorie != eKategorie.None)
             {
                 pred = pred.And(m => m.Kategorie == filter.Kategorie);
                 filter.IstGefiltert = true;
             }
 
-            if (filter.Status != eStatus.starter)
+            if (filter.Status != eStatus.None)
             {
-                if (filter.Status == eStatus.alleOffene)
+                if (filter.Status == eStatus.NeueMeldung)
                 {
                     pred = pred.And(m => Konstanten.STATUS_NEUEMELDUNG.Contains(m.Status));
                 }

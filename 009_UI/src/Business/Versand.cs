@@ -124,7 +124,7 @@ namespace UI.Business
                             {
                                 if (meldung.StornierteMeldung != null)
                                 {
-                                    meldung.StornierteMeldung.Status = eStatus.Verarbeitet;
+                                    meldung.StornierteMeldung.Status = eStatus.Storniert;
                                     meldung.StornierteMeldung.IstStorniert = true;
                                     if (meldung.StornierteMeldung.MeldungKrankenkasse != null)
                                     {
@@ -138,7 +138,7 @@ namespace UI.Business
                             }
                             meldung.Krankenkasse = savedKrankenkasse;
                             meldung.SendungId = sendung.Id;
-                            meldung.Status = eStatus.Auftrag;
+                            meldung.Status = eStatus.Versendet;
                         }
 
                         // The check runs only after the entities have been modified. A parse error
@@ -255,17 +255,17 @@ namespace UI.Business
                 return;
             }
 
-            if (meldung.Meldegrund == eMeldegrund.Beginn)
+            if (meldung.Meldegrund == eMeldegrund.BeginnStudium)
             {
                 student.DatumBeginnSemester = meldung.IstStorno ? null : meldung.DatumSemester;
                 student.DatumEinschreibung = meldung.IstStorno ? null : meldung.DatumTag;
             }
-            else if (meldung.Meldegrund == eMeldegrund.Ende)
+            else if (meldung.Meldegrund == eMeldegrund.EndeStudium)
             {
                 student.DatumEndeSemester = meldung.IstStorno ? null : meldung.DatumSemester;
                 student.DatumExmatrikulation = meldung.IstStorno ? null : meldung.DatumTag;
             }
-            student.Status = eStatus.Auftrag;
+            student.Status = eStatus.Versendet;
         }
 
         private static void ErsetzeInDatei(string datei, string alt, string neu)

@@ -77,14 +77,14 @@ public class ViewModelAlleStudenten : ViewModelBase
 	private void ZeigeFehler()
 	{
 		Filter.Reset();
-		Filter.Status = eStatus.Fehler;
+		Filter.Status = eStatus.VerarbeitungFehler;
 		OnPropertyChanged(nameof(Filter));
 	}
 
 	private void ZeigeOffeneMeldungen()
 	{
 		Filter.Reset();
-		Filter.Status = eStatus.OffeneMeldung;
+		Filter.Status = eStatus.NeueMeldung;
 		OnPropertyChanged(nameof(Filter));
 	}
 
@@ -152,7 +152,7 @@ public class ViewModelAlleStudenten : ViewModelBase
 
 			// Both counters ignore the filter and cover only insured, non-deleted students, so
 			// they are 0 while deleted ones are shown.
-			AnzahlFehler = IstGeloeschtAnzeigen ? 0 : context.Students.Count(x => x.IstVersichert && !x.IstGeloescht && x.Status == eStatus.Fehler);
+			AnzahlFehler = IstGeloeschtAnzeigen ? 0 : context.Students.Count(x => x.IstVersichert && !x.IstGeloescht && x.Status == eStatus.VerarbeitungFehler);
 			AnzahlOffeneMeldungen = IstGeloeschtAnzeigen ? 0 : context.Students.Count(x => x.IstVersichert && !x.IstGeloescht && Konstanten.STATUS_NEUEMELDUNG.Contains(x.Status));
 
 			SetFilterText();

@@ -816,7 +816,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         {
             // Only notices with status OK or Unzustellbar can be cancelled. Any other status
             // returns without a message.
-            if (meldung.Status == eStatus.OK || meldung.Status == eStatus.Unzustellbar)
+            if (meldung.Status == eStatus.VerarbeitungErfolg || meldung.Status == eStatus.Import)
             {
                 if (MessageBox.Show("Diese Meldung wurde bereits versendet." + Environment.NewLine + "Jetzt stornieren?", "Meldung stornieren", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
@@ -905,7 +905,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         using eSMVContext context = new();
 
         // Only rows with status Offen count; rows without a StudentId are ignored.
-        return context.MeldungenHochschule.Any(x => x.StudentId != null && x.StudentId == student.Id && x.Status == eStatus.Offen);
+        return context.MeldungenHochschule.Any(x => x.StudentId != null && x.StudentId == student.Id && x.Status == eStatus.Erstellt);
     }
     #endregion // public Methoden
 

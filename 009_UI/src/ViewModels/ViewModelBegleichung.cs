@@ -34,8 +34,8 @@ namespace UI.ViewModels
             var filter = StudentenRepository.GetFilter(Filter);
             // Count ignores the user filter, so it is the total of all matching students;
             // AnzahlGefiltert below is the filtered figure.
-            Count = context.Students.Count(x => !x.IstGeloescht && x.IstVersichert && x.DatumExmatrikulation != null && x.Status == eStatus.MommKeineKv && x.LetzteMeldung.DatumBearbeitung == null);
-            var result = context.Students.Where(filter).Where(x => !x.IstGeloescht && x.IstVersichert && x.DatumExmatrikulation != null && x.Status == eStatus.MommKeineKv && x.LetzteMeldung.DatumBearbeitung == null).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
+            Count = context.Students.Count(x => !x.IstGeloescht && x.IstVersichert && x.DatumExmatrikulation != null && x.Status == eStatus.MeldungBegleichung && x.LetzteMeldung.DatumBearbeitung == null);
+            var result = context.Students.Where(filter).Where(x => !x.IstGeloescht && x.IstVersichert && x.DatumExmatrikulation != null && x.Status == eStatus.MeldungBegleichung && x.LetzteMeldung.DatumBearbeitung == null).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
             AnzahlGefiltert = result.Count();
             // Only the first MaxDatensaetze rows are loaded, while AnzahlGefiltert still reports
             // the full filtered count.

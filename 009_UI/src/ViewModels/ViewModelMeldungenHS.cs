@@ -20,17 +20,17 @@ namespace UI.ViewModels
             // The first entry has an empty label and stands for no reason chosen.
             AuswahlMeldegrund = new List<KeyValuePair<eMeldegrund, string>>
             {
-            new KeyValuePair<eMeldegrund, string>(eMeldegrund.nicht_mitteilen,""),
-            new KeyValuePair<eMeldegrund, string>(eMeldegrund.studium_beginn,"20 - Beginn des Studiums"),
-            new KeyValuePair<eMeldegrund, string>(eMeldegrund.studium_ende,"30 - Ende des Studiums"),
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.None,""),
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.BeginnStudium,"20 - Beginn des Studiums"),
+            new KeyValuePair<eMeldegrund, string>(eMeldegrund.EndeStudium,"30 - Ende des Studiums"),
             };
             AuswahlStatus = new List<eStatus>()
             {
-            eStatus.nicht_immatrikuliert,
-            eStatus.immatrikuliert,
-            eStatus.exmatrikuliert,
-            eStatus.ungueltig,
-            eStatus.korrigiert
+            eStatus.Erstellt,
+            eStatus.Versendet,
+            eStatus.VerarbeitungErfolg,
+            eStatus.VerarbeitungFehler,
+            eStatus.Storniert
             };
         }
 
@@ -55,7 +55,7 @@ namespace UI.ViewModels
                 var filter = Business.StudentenRepository.GetFilterMeldungHS(Filter);
                 // AsNoTracking applies because the loaded rows are only displayed and never saved
                 // from here.
-                var query = ctx.MeldungenHochschule.Where(x => x.Status != eStatus.Loeschen).Where(filter).Include(x => x.Kasse).Include(x => x.Student).AsNoTracking();
+                var query = ctx.MeldungenHochschule.Where(x => x.Status != eStatus.None).Where(filter).Include(x => x.Kasse).Include(x => x.Student).AsNoTracking();
                 Meldungen = query.Take(Settings.ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
                 // This counts the whole filtered query rather than the capped list, so it can be
                 // larger than MaxDatensaetze.

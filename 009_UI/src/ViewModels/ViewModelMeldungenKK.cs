@@ -56,12 +56,12 @@ namespace UI.ViewModels
         {
             AuswahlMeldegrund = new List<KeyValuePair<eMeldegrund, string>>
                                             {
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.nicht_mitteilen,""),
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.versicherung_liegt_vor,"10 - Versicherung liegt vor"),
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.versicherung_liegt_nicht_vor,"99 - Versicherung liegt nicht vor"),
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.krankenkassenwechsel,"11 - Krankenkassenwechsel"),
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.zahlungsverzug,"12 - Zahlungsverzug"),
-                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.begleichung,"13 - Begleichung"),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.None,""),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.Versicherungsstatus,"10 - Versicherung liegt vor"),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.VersicherungsstatusNichtVersichert,"99 - Versicherung liegt nicht vor"),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.Krankenkassenwechsel,"11 - Krankenkassenwechsel"),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.ZahlungsverzugLiegtVor,"12 - Zahlungsverzug"),
+                                            new KeyValuePair<eMeldegrund, string>(eMeldegrund.ZahlungsverzugLiegtNichtVor,"13 - Begleichung"),
                                             };
         }
 

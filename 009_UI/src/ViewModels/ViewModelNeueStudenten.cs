@@ -30,8 +30,8 @@ namespace UI.ViewModels
                 var filter = StudentenRepository.GetFilter(Filter);
                 // Count ignores the user filter. AnzahlGefiltert below applies it, so the two
                 // totals can differ.
-                Count = ctx.Students.Where(x => !x.IstGeloescht && x.IstVersichert && x.Status == eStatus.versichert_gegenueber_gkv).Where(x => x.LetzteMeldung.DatumBearbeitung == null).Count();
-                var query = ctx.Students.Where(filter).Where(x => !x.IstGeloescht && x.IstVersichert && x.Status == eStatus.versichert_gegenueber_gkv && x.LetzteMeldung.DatumBearbeitung == null).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
+                Count = ctx.Students.Where(x => !x.IstGeloescht && x.IstVersichert && x.Status == eStatus.MeldungVersichert).Where(x => x.LetzteMeldung.DatumBearbeitung == null).Count();
+                var query = ctx.Students.Where(filter).Where(x => !x.IstGeloescht && x.IstVersichert && x.Status == eStatus.MeldungVersichert && x.LetzteMeldung.DatumBearbeitung == null).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
                 AnzahlGefiltert = query.Count();
                 // At most MaxDatensaetze rows are loaded. The count above still covers every
                 // match.

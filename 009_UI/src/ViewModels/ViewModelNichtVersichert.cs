@@ -25,8 +25,8 @@ namespace UI.ViewModels
             {
                 var filter = StudentenRepository.GetFilter(Filter);
                 // This total leaves out the user filter, so AnzahlGefiltert can be smaller.
-                Count = ctx.Students.Where(x => !x.IstGeloescht && !x.IstVersichert && x.Status == eStatus.nicht_versichert).Where(x => x.LetzteMeldung.DatumBearbeitung == null).Count();
-                var query = ctx.Students.Where(x => !x.IstGeloescht && !x.IstVersichert && x.Status == eStatus.nicht_versichert && x.LetzteMeldung.DatumBearbeitung == null).Where(filter).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
+                Count = ctx.Students.Where(x => !x.IstGeloescht && !x.IstVersichert && x.Status == eStatus.MeldungNichtVersichert).Where(x => x.LetzteMeldung.DatumBearbeitung == null).Count();
+                var query = ctx.Students.Where(x => !x.IstGeloescht && !x.IstVersichert && x.Status == eStatus.MeldungNichtVersichert && x.LetzteMeldung.DatumBearbeitung == null).Where(filter).Include(x => x.Kasse).Include(x => x.LetzteMeldung);
                 AnzahlGefiltert = query.Count();
                 // The list is capped at MaxDatensaetze rows, while AnzahlGefiltert counts every
                 // match.

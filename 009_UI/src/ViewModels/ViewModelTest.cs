@@ -266,7 +266,7 @@ public class ViewModelTest : ViewModelBase
         Wohnort = student.Wohnort
     };
 
-    private eMeldegrund RandomGrundKK() => new eMeldegrund[] { eMeldegrund.krankenkasse11, eMeldegrund.krankenkasse12, eMeldegrund.krankenkasse10, eMeldegrund.krankenkasse13 }[random.Next(0, 3)];
+    private eMeldegrund RandomGrundKK() => new eMeldegrund[] { eMeldegrund.Krankenkassenwechsel, eMeldegrund.ZahlungsverzugLiegtVor, eMeldegrund.Versicherungsstatus, eMeldegrund.ZahlungsverzugLiegtNichtVor }[random.Next(0, 3)];
 
     private MeldungHochschule NewMeldungHochschule(Student student)
     {
@@ -281,7 +281,7 @@ public class ViewModelTest : ViewModelBase
         return m;
     }
 
-    private eStatus RandomStatusHS() => new eStatus[] { eStatus.versichert, eStatus.portokosten, eStatus.keinebeitraege, eStatus.versicherungsfrei, eStatus.beendet }[random.Next(0, 4)];
+    private eStatus RandomStatusHS() => new eStatus[] { eStatus.Erstellt, eStatus.Versendet, eStatus.VerarbeitungErfolg, eStatus.VerarbeitungFehler, eStatus.Storniert }[random.Next(0, 4)];
 
     /// <summary>
     /// Picks a uniformly random row by skipping 0..count-1 rows. First throws when the insurer

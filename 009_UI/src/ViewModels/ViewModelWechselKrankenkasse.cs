@@ -33,12 +33,12 @@ public class ViewModelWechselKrankenkasse : ViewModelBase
         // stay identical.
         Count = context.Students.Count(x => !x.IstGeloescht 
                 && x.IstVersichert
-                && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.immatrikuliert
+                && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.MeldungWechsel
                 && x.LetzteMeldung.DatumBearbeitung == null);
         var students = context.Students.Where(filter)
             .Where(x => !x.IstGeloescht 
                 && x.IstVersichert
-                && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.immatrikuliert
+                && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.MeldungWechsel
                 && x.LetzteMeldung.DatumBearbeitung == null)
             .Include(x => x.Kasse)
             .Include(x => x.LetzteMeldung);

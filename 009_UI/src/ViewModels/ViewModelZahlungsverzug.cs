@@ -25,11 +25,11 @@ namespace UI.ViewModels
 				// Count is the total of students in arrears before the user filter is applied, so
 				// it does not change when the filter changes.
 				Count= context.Students
-					.Where(x => x.IstGeloescht == false && x.IstVersichert == true && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.StatuswechselErwartet && x.LetzteMeldung.DatumBearbeitung == null)
+					.Where(x => x.IstGeloescht == false && x.IstVersichert == true && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.MeldungVerzug && x.LetzteMeldung.DatumBearbeitung == null)
 					.Count();
 				IQueryable<Student> studenten = context.Students
 					.Where(filter)
-					.Where(x => x.IstGeloescht == false && x.IstVersichert == true && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.StatuswechselErwartet && x.LetzteMeldung.DatumBearbeitung == null)
+					.Where(x => x.IstGeloescht == false && x.IstVersichert == true && x.Status == Norbemex.Smv.Crosscutting.Models.eStatus.MeldungVerzug && x.LetzteMeldung.DatumBearbeitung == null)
 					.Include(x => x.Kasse)
 					.Include(x => x.LetzteMeldung);
 					

@@ -89,7 +89,7 @@ public partial class DialogBeginn : Window
             this.MeldeAuswahl.IstUebernehmenAusgewaehlt = this.checkboxUebernehmen.IsChecked.GetValueOrDefault();
             this.MeldeAuswahl.DatumSemester = this.dateBeginnSemester.SelectedDate.Value;
             this.MeldeAuswahl.DatumTag = this.dateTagEinschreibung.SelectedDate.Value;
-            this.MeldeAuswahl.Grund = Norbemex.Smv.Crosscutting.Models.eMeldegrund.Matrikel;
+            this.MeldeAuswahl.Grund = Norbemex.Smv.Crosscutting.Models.eMeldegrund.BeginnStudium;
             DialogResult = true;
         }
     }

@@ -83,7 +83,7 @@ public partial class DialogEnde : Window, INotifyPropertyChanged
         this.MeldeAuswahl.DatumSemester = this.dateEndeSemester.SelectedDate.Value;
         this.MeldeAuswahl.DatumTag = this.dateTagExmatrikulation.SelectedDate.Value;
         // IstUebernehmenAusgewaehlt is not set here and keeps its default.
-        this.MeldeAuswahl.Grund = Norbemex.Smv.Crosscutting.Models.eMeldegrund.Exmatrikel;
+        this.MeldeAuswahl.Grund = Norbemex.Smv.Crosscutting.Models.eMeldegrund.EndeStudium;
         DialogResult = true;
     }
 

@@ -152,46 +152,46 @@ namespace GUI.Business
             base.AusgangsdatenArchivieren();
             switch (ViewModelTest.DebugButton)
             {
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_VersicherungLiegtVorOhneKvNr:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.VersicherungLiegtVorOhneKvnr:
                     CopyFiles("Testdaten\\VersicherungLiegtVorOhneKvNr", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_VersicherungLiegtVor:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.VersicherungLiegtVor:
                     CopyFiles("Testdaten\\VersicherungLiegtVor", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_VersicherungLiegtVorStorno:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.VersicherungLiegtVorStorno:
                     CopyFiles("Testdaten\\VersicherungLiegtVorStorno", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_VersicherungLiegtNichtVor:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.VersicherungLiegtNichtVor:
                     CopyFiles("Testdaten\\VersicherungLiegtNichtVor", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_VersicherungLiegtNichtVorStorno:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.VersicherungLiegtNichtVorStorno:
                     CopyFiles("Testdaten\\VersicherungLiegtNichtVorStorno", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_Krankenkassenwechsel:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Krankenkassenwechsel:
                     CopyFiles("Testdaten\\Krankenkassenwechsel", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_KrankenkassenwechselStorno:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.KrankenkassenwechselStorno:
                     CopyFiles("Testdaten\\KrankenkassenwechselStorno", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_Zahlungsverzug:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Zahlungsverzug:
                     CopyFiles("Testdaten\\Zahlungsverzug", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_ZahlungsverzugStorno:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.ZahlungsverzugStorno:
                     CopyFiles("Testdaten\\ZahlungsverzugStorno", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_Begleichung:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Begleichung:
                     CopyFiles("Testdaten\\Begleichung", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Statusanfrage_BegleichungStorno:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.BegleichungStorno:
                     CopyFiles("Testdaten\\BegleichungStorno", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Ergebnis_VerarbeitungsergebnisOk:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.ErgebnisWeiterleitung:
                     CopyErgebnis("Testdaten\\VerarbeitungsergebnisOk", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Ergebnis_VerarbeitungsergebnisParserfehler:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.ErgebnisParserfehler:
                     CopyErgebnis("Testdaten\\VerarbeitungsergebnisParserfehler", dirAktuell);
                     break;
-                case Norbemex.Smv.Crosscutting.Models.eDebugButton.Ergebnis_VerarbeitungsergebnisFehler:
+                case Norbemex.Smv.Crosscutting.Models.eDebugButton.ErgebnisFehler:
                     CopyErgebnis("Testdaten\\VerarbeitungsergebnisFehler", dirAktuell);
                     break;
             }
