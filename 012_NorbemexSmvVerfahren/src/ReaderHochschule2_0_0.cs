@@ -139,8 +139,9 @@ namespace Norbemex.Smv.Verfahren
                         meldung.DatumSemester = this.ReadNodeAsDate(reader, Xml_HS_DatumEndeSemester, NS_HS);
 
                         // The exmatriculation day is optional. The writer leaves it out when it
-                        // equals the semester end. If it is absent, DatumTag keeps its default.
-                        MoveToNextElement(reader);
+                        // equals the semester end. If it is absent, DatumTag keeps its default, and
+                        // the reader stops on the end tag, short of the next report.
+                        reader.MoveToContent();
                         if (reader.LocalName.Equals(Xml_HS_DatumTagDerExmatrikulation))
                         {
                             meldung.DatumTag = this.ReadNodeAsDate(reader, Xml_HS_DatumTagDerExmatrikulation, NS_HS);

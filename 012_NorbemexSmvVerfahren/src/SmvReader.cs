@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Norbemex.Smv.Crosscutting.Models;
-using Norbemex.Smv.UI.EF;
+using UI.EF;
 
 namespace Norbemex.Smv.Verfahren
 {

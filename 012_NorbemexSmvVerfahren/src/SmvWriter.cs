@@ -1,4 +1,4 @@
-using Norbemex.Smv.UI.EF;
+using UI.EF;
 
 namespace Norbemex.Smv.Verfahren
 {

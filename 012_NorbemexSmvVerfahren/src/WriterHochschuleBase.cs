@@ -1,5 +1,5 @@
 using System.Xml;
-using Norbemex.Smv.UI.EF;
+using UI.EF;
 
 namespace Norbemex.Smv.Verfahren
 {

@@ -5,7 +5,7 @@ using Norbemex.Smv.Crosscutting.Models;
 
 namespace Norbemex.Smv.Verfahren
 {
-    public abstract class XmlReaderBase
+    public abstract class XmlReaderBase : XmlBase
     {
         /// <summary>
         /// ValidiereDatei clears and returns this same list, so a later call empties the list an

@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace Norbemex.Smv.Verfahren
 {
-    public abstract class XmlWriterBase
+    public abstract class XmlWriterBase : XmlBase
     {
         /// <summary>
         /// Null, empty or whitespace-only values write no element at all.

@@ -1,0 +1,20 @@
+using System.Runtime.CompilerServices;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Norbemex.Smv.Tests;
+
+internal static class Umgebung
+{
+    /// <summary>
+    /// The readers load their schemas from "Ressourcen\X.xsd", relative to the working directory.
+    /// On Linux the backslash is part of the file name, so the schemas are laid out under that name.
+    /// </summary>
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        foreach (var xsd in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Ressourcen"), "*.xsd"))
+            File.Copy(xsd, Path.Combine(Directory.GetCurrentDirectory(), @"Ressourcen\" + Path.GetFileName(xsd)), true);
+    }
+}
