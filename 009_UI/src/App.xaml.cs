@@ -130,6 +130,7 @@ namespace UI
         private static bool Migration()
         {
             Trace.Info("Prüfe Datenbankversion");
+            MigrationSqlite.ErstelleDatenbank(eSMVContext.GetConnectionstring());
             var result = MigrationSqlite.IstMigrationNoetig(eSMVContext.GetConnectionstring());
             Trace.Info($"Version: {result.Item2}, neueste Version: {result.Item3}");
             if (result.Item1)

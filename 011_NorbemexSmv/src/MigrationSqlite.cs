@@ -22,6 +22,25 @@ namespace Norbemex.Smv
             }
         }
 
+        /// <summary>
+        /// Legt in einer Datenbank ohne Tabellen das Schema vor Migration 1 an (eSMV.sql neben dem
+        /// Programm), so dass Migrieren sie auf die aktuelle Version bringt.
+        /// </summary>
+        public static void ErstelleDatenbank(string connectionstring)
+        {
+            using (var connection = new SQLiteConnection(connectionstring))
+            {
+                using (var cmd = connection.CreateCommand())
+                {
+                    connection.Open();
+                    cmd.CommandText = "select count(*) from sqlite_master";
+                    if ((long)cmd.ExecuteScalar() > 0) return;
+
+                    Execute(cmd, System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "eSMV.sql")));
+                }
+            }
+        }
+
         public static void Migrieren(string connectionstring)
         {
             using (var connection = new SQLiteConnection(connectionstring))
