@@ -113,7 +113,9 @@ public class StammdatenImport
             // The decryption point (Davbn) decides the routing. Astbn is not used.
             var replacements = GetDavReplacement(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, item.DavEntschluesslung?.Betriebsnummer);
 
-            // A direct, open-ended routing is added only when no successor chain exists.
+            // The successor chain is taken as it is; a direct, open-ended routing is added only
+            // when no successor chain exists.
+            result.AddRange(replacements);
             if (replacements.Count < 1)
             {
                 result.Add(AddRouting(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, GetDate(item.GueltigAb, Constant.DatabaseDateTimeMinValue), DateTime.MaxValue, item.DavEntschluesslung?.Betriebsnummer));
