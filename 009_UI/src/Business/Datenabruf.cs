@@ -1,7 +1,5 @@
 using Norbemex.Smv;
-using Norbemex.Smv.Crosscutting;
 using Norbemex.Smv.Crosscutting.Models;
-using Norbemex.Smv.Datentypen;
 using Norbemex.Smv.dakota;
 using Norbemex.Smv.Verfahren;
 using LinqKit;

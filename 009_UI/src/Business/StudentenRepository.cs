@@ -11,6 +11,9 @@ using UI.Models;
 
 namespace UI.Business
 {
+    // Inside UI, EF names the namespace UI.EF; EF.Functions is EF Core's.
+    using EF = Microsoft.EntityFrameworkCore.EF;
+
     /// <summary>
     /// Each method opens its own short-lived context. Entities passed in are attached so their
     /// changes are written by that context.
@@ -665,7 +668,7 @@ namespace UI.Business
                 filter.IstGefiltert = true;
             }
 
-            // Undefiniert means no category filter.
+            // None means no category filter.
             if (filter.Kategorie != eKategorie.None)
             {
                 pred = pred.And(m => m.Kategorie == filter.Kategorie);

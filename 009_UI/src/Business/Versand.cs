@@ -292,7 +292,7 @@ namespace UI.Business
                 .Where(x => krankenkassen.Contains(x.Kasse) && DateTime.Today >= x.GueltigAb)
                 .OrderByDescending(x => x.GueltigAb);
 
-            List<RoutingKasseDav> result = [];
+            List<UI.EF.RoutingKasseDav> result = [];
             HashSet<string> kassen = [];
 
             // fuer jede Krankenkasse soll nur der aktuell gültige eintrag uebernommen werden.

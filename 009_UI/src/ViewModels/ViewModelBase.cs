@@ -1,8 +1,5 @@
 using Norbemex.Smv.Crosscutting.Models;
-using Norbemex.Smv.Datenversand;
 using Trace = Norbemex.Smv.Trace;
-using Internal;
-using Lizenz;
 using Microsoft.EntityFrameworkCore;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -15,8 +12,6 @@ using UI.EF;
 using UI.Models;
 using UI.Services;
 using UI.Views;
-using Verarbeitung;
-using static UI.EF.Datenbank_KonfigurationDaten;
 
 namespace UI.ViewModels;
 
@@ -687,10 +682,10 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         // The cap compares against the filtered count when a filter is active, otherwise against
         // the total. For example, filtered with AnzahlGefiltert 20 and MaxDatensaetze 10, the text
         // is " (gefiltert 20, max. 10 angezeigt)". Unfiltered with Count 5, it is empty.
-        if ((Filter.IstGefiltert && AnzahlGefiltert > ProgrammSettings.MaxDatensaetze) ||
-            (!Filter.IstGefiltert && Count > ProgrammSettings.MaxDatensaetze))
+        if ((Filter.IstGefiltert && AnzahlGefiltert > Settings.ProgrammSettings.MaxDatensaetze) ||
+            (!Filter.IstGefiltert && Count > Settings.ProgrammSettings.MaxDatensaetze))
         {
-            texte.Add($"max. {ProgrammSettings.MaxDatensaetze} angezeigt");
+            texte.Add($"max. {Settings.ProgrammSettings.MaxDatensaetze} angezeigt");
         }
 
 
@@ -937,32 +932,32 @@ public abstract class ViewModelBase : INotifyPropertyChanged
 
             // All three exchange directories must be empty before a fetch starts. The first
             // non-empty one stops the fetch, and only that directory is reported.
-            if (!IstDakotaVerzeichnisLeer(ProgrammSettings.Dakota.DirDaten))
+            if (!IstDakotaVerzeichnisLeer(Settings.Dakota.DirDaten))
             {
                 return;
             }
 
-            if (!IstDakotaVerzeichnisLeer(ProgrammSettings.Dakota.DirExtra))
+            if (!IstDakotaVerzeichnisLeer(Settings.Dakota.DirExtra))
             {
                 return;
             }
 
-            if (!IstDakotaVerzeichnisLeer(ProgrammSettings.Dakota.DirRückmeldungen))
+            if (!IstDakotaVerzeichnisLeer(Settings.Dakota.DirRückmeldungen))
             {
                 return;
             }
 
             bool istNeueDaten = false;
 
-            DialogFortschritt dialogView = new("Daten abrufen", abbrechen: true);
+            DialogFortschritt dialogView = new("Daten abrufen", istAbbrechenErlaubt: true);
             // The worker's result is kept only if the dialog ran to completion. A cancelled or
             // failed run leaves it false.
             dialogView.SetDoWorkMethod((worker, _) => istNeueDaten = Datenabruf.Statusanfrage(worker as BackgroundWorker));
             dialogView.ShowDialog();
             // The time of the last run is saved after the dialog closes, even when the fetch was
             // cancelled or failed.
-            ProgrammSettings.EditSettings.Datenabruf.LetzteAusfuehrung = DateTime.Now;
-            ProgrammSettings.Save();
+            Settings.EditSettings.Datenabruf.LetzteAusfuehrung = DateTime.Now;
+            Settings.Save();
             // The error is only logged here; the dialog holds it after closing.
             if (dialogView.Fehler != null)
             {

@@ -1,4 +1,3 @@
-using Norbemex.Smv.Crosscutting.Attributes;
 using Norbemex.Smv.Crosscutting.Models;
 
 using Microsoft.EntityFrameworkCore;

@@ -1,4 +1,3 @@
-using Norbemex.Smv.Crosscutting.Attributes;
 using Norbemex.Smv.Crosscutting.Models;
 using LinqKit;
 
@@ -13,7 +12,6 @@ using System.Windows.Input;
 using UI.Business;
 using UI.Commands;
 using UI.EF;
-using UI.Settings;
 using UI.Views;
 
 namespace UI.ViewModels
@@ -212,7 +210,7 @@ namespace UI.ViewModels
                 // The unread filter is added before Take and Count, so both the list and
                 // AnzahlGefiltert respect it.
                 if (IstUngelesen) { query = query.Where(x => x.DatumGelesen == null); }
-                MeldungenKrankenkasse = query.Take(ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
+                MeldungenKrankenkasse = query.Take(Settings.ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
                 AnzahlGefiltert = query.Count();
                 SetFilterText();
             }

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using UI.Business;
 using UI.Commands;
 using UI.EF;
-using UI.Settings;
 
 namespace UI.ViewModels
 {
@@ -35,7 +34,7 @@ namespace UI.ViewModels
                 AnzahlGefiltert = query.Count();
                 // At most MaxDatensaetze rows are loaded. The count above still covers every
                 // match.
-                Studenten = query.Take(ProgrammSettings.MaxDatensaetze).ToList();
+                Studenten = query.Take(Settings.ProgrammSettings.MaxDatensaetze).ToList();
                 SetFilterText();
             }
         }

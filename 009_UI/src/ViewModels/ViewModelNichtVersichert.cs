@@ -6,7 +6,6 @@ using System.Linq;
 
 using UI.Business;
 using UI.EF;
-using UI.Settings;
 
 namespace UI.ViewModels
 {
@@ -30,7 +29,7 @@ namespace UI.ViewModels
                 AnzahlGefiltert = query.Count();
                 // The list is capped at MaxDatensaetze rows, while AnzahlGefiltert counts every
                 // match.
-                Studenten = query.Take(ProgrammSettings.MaxDatensaetze).ToList();
+                Studenten = query.Take(Settings.ProgrammSettings.MaxDatensaetze).ToList();
                 SetFilterText();
             }
         }

@@ -79,7 +79,7 @@ public class ViewModelTest : ViewModelBase
         DebugButton = (eDebugButton)x;
 
         bool istNeueDaten = false;
-        var worker = new DialogFortschritt("Daten abrufen", isProgressBar: true);
+        var worker = new DialogFortschritt("Daten abrufen", istAbbrechenErlaubt: true);
         worker.IstAutomatischSchliessen = false;
         worker.SetDoWorkMethod((worker, o) =>
         {

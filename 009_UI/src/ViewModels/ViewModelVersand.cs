@@ -1,6 +1,5 @@
 using Norbemex.Smv;
 using Norbemex.Smv.Crosscutting.Models;
-using Norbemex.Smv.Datentypen;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using System;

@@ -64,7 +64,7 @@ public class ViewModelWechselKrankenkasse : ViewModelBase
                 AuswahlStudent = Studenten.First();
             }
 
-            DialogBeginn dialog = new(AuswahlStudent, AnzahlGefiltert, istKK: true);
+            DialogBeginn dialog = new(AuswahlStudent, AnzahlGefiltert, datumUebernehmen: true);
             var result = dialog.ShowDialog();
             if (result == true)
             {
@@ -73,7 +73,7 @@ public class ViewModelWechselKrankenkasse : ViewModelBase
                 List<Student> students = dialog.MeldeAuswahl.IstAlleAusgewaehlt
                     ? Studenten
                     : [AuswahlStudent];
-                bool geaendert = StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, students, istKorrektur: false);
+                bool geaendert = StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, students, stornoErstellen: false);
                 if (geaendert)
                 {
                     OnDataChanged();

@@ -2,10 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using UI.ViewModels;
-using Verarbeitung;
-using Datensicherung;
-using KonfigReader;
-using UI.Helpers;
 using System.Windows.Input;
 
 namespace UI.Views
