@@ -27,9 +27,6 @@ internal static class KvDatei
             </KV:Meldung_Krankenkassen>
         """;
 
-    public static string Weiterleitung(string responseId, string original) =>
-        $"<Verarbeitungsergebnis Versionsnummer=\"2.0.0\">\n<Response_ID>{responseId}</Response_ID>\n<Weiterleitungsbestaetigung>\n<Dateifolgenummer_Original>{original}</Dateifolgenummer_Original>\n</Weiterleitungsbestaetigung>\n</Verarbeitungsergebnis>";
-
     public static string Datei(string pfad, string body, bool v1 = false)
     {
         var (ns, version, merkmal) = v1

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -7,6 +8,12 @@ namespace Norbemex.Smv.Tests;
 
 internal static class Umgebung
 {
+    /// <summary>
+    /// A folder the test project names at build time (the dakota stand-in's output, the Testdaten).
+    /// </summary>
+    internal static string Ordner(string name) =>
+        typeof(Umgebung).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == name).Value!;
+
     /// <summary>
     /// The readers load their schemas from "Ressourcen\X.xsd", relative to the working directory.
     /// On Linux the backslash is part of the file name, so the schemas are laid out under that name.

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Reflection;
 using Norbemex.Smv.Crosscutting.Models;
 using Norbemex.Smv.dakota;
 using Norbemex.Smv.Verfahren;
@@ -18,7 +17,7 @@ public class VerarbeitungTests
     /// </summary>
     public VerarbeitungTests()
     {
-        var quelle = typeof(VerarbeitungTests).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "Dakota").Value!;
+        var quelle = Umgebung.Ordner("Dakota");
         var programm = Path.Combine(wurzel, "dakota");
         Directory.CreateDirectory(programm);
         foreach (var datei in Directory.GetFiles(quelle))
@@ -47,7 +46,7 @@ public class VerarbeitungTests
         var erg = SmvReader.ReadErgebnisXml(versand.ErgebnisXml!);
         Assert.Equal("TSMV0001", erg.Filename);
 
-        KvDatei.Datei(Path.Combine(dakotaDaten, "Warteschlange", "TSMV0555"), "<Verfahren>\n" + KvDatei.Meldung("Meldegrund_10_Versicherungsstatus", "1", "D1") + "\n</Verfahren>");
+        File.Copy(Path.Combine(Umgebung.Ordner("Testdaten"), "VersicherungLiegtVor", "TSMV0102"), Path.Combine(dakotaDaten, "Warteschlange", "TSMV0555"));
         var aktuell = Path.Combine(wurzel, "Aktuell");
         Neu().Statusanfrage(aktuell);
 

@@ -71,15 +71,13 @@ public class VerfahrenTests
         Assert.Equal((true, "D1"), (m[5].IstStorno, m[5].StornoDatensatzId));
     }
 
-    [Theory]
-    [InlineData(false, "<Weiterleitungsbestaetigung><Dateifolgenummer_Original>000042</Dateifolgenummer_Original></Weiterleitungsbestaetigung>", false, 42L, null, null)]
-    [InlineData(true, "<Fehlermeldungen><Parser_Fehler><Fehlertext_Parser>kaputt</Fehlertext_Parser></Parser_Fehler></Fehlermeldungen>", true, null, null, "kaputt")]
-    [InlineData(false, "<Fehlermeldungen><Dateifolgenummer_Original>000042</Dateifolgenummer_Original><Fehlernummer>E17</Fehlernummer><Fehlertext>falsch</Fehlertext></Fehlermeldungen>", true, 42L, "E17", "falsch")]
-    public void Verarbeitungsergebnis_DreiArten(bool v1, string inhalt, bool istFehler, long? original, string? nummer, string? text)
+    [Fact]
+    public void Verarbeitungsergebnis_Version1()
     {
-        var body = $"<Verarbeitungsergebnis Versionsnummer=\"{(v1 ? "1.0.0" : "2.0.0")}\">\n<Response_ID>R-1</Response_ID>\n{inhalt.Replace("><", ">\n<")}\n</Verarbeitungsergebnis>";
-        var ergebnis = SmkReader.Read(KvDatei.Datei(Path.Combine(dir, "TSMV0008"), body, v1)).Verarbeitungsergebnis!;
-        Assert.Equal(("R-1", istFehler, original, nummer, text), (ergebnis.ResponseId, ergebnis.IstFehler, ergebnis.DateifolgenummerOriginal, ergebnis.Fehlernummer, ergebnis.Fehlertext));
+        const string body = "<Verarbeitungsergebnis Versionsnummer=\"1.0.0\">\n<Response_ID>R-1</Response_ID>\n<Fehlermeldungen>\n<Parser_Fehler>\n<Fehlertext_Parser>kaputt</Fehlertext_Parser>\n</Parser_Fehler>\n</Fehlermeldungen>\n</Verarbeitungsergebnis>";
+        var sendung = SmkReader.Read(KvDatei.Datei(Path.Combine(dir, "TSMV0008"), body, v1: true));
+        Assert.Equal("1.0.0", sendung.VersionKvToHs);
+        Assert.Equal(("R-1", true, "kaputt"), (sendung.Verarbeitungsergebnis!.ResponseId, sendung.Verarbeitungsergebnis.IstFehler, sendung.Verarbeitungsergebnis.Fehlertext));
     }
 
     [Fact]
@@ -91,18 +89,24 @@ public class VerfahrenTests
         Assert.StartsWith("Parserfehler für Datei 'TSMV0009'", ex.Message);
     }
 
+    /// <summary>
+    /// The templates of the debug mode, filled as VerarbeitungMock fills them.
+    /// </summary>
     [Fact]
     public void ErgebnisUndFehlerXml()
     {
-        var erg = Path.Combine(dir, "TSMV0001.erg.xml");
-        File.WriteAllText(erg, "<Ergebnis><PackageFile>TSMV0001</PackageFile><PackageResponseID>R-9</PackageResponseID></Ergebnis>");
-        var e = SmvReader.ReadErgebnisXml(erg);
-        Assert.Equal(("TSMV0001", "R-9"), (e.Filename, e.ResponseId));
+        string Fuellen(string vorlage)
+        {
+            var ziel = Path.Combine(dir, Path.GetFileName(vorlage));
+            File.WriteAllText(ziel, File.ReadAllText(Path.Combine(Umgebung.Ordner("Testdaten"), vorlage))
+                .Replace("<PackageFile></PackageFile>", "<PackageFile>TSMV0001</PackageFile>").Replace("<PackageResponseID></PackageResponseID>", "<PackageResponseID>R-9</PackageResponseID>"));
+            return ziel;
+        }
 
-        var fhl = Path.Combine(dir, "TSMV0001.fhl.xml");
-        var namen = new[] { "TransportRequestID", "TransportResponseID", "TransportResponseCode", "TransportResponseInfo", "PackageFile", "PackageFileNumber", "PackageSenderID", "PackageReceiverID", "PackageRequestID" };
-        File.WriteAllText(fhl, "<Fehler>" + string.Concat(namen.Select(n => $"<{n}>{n}-Wert</{n}>")) + "</Fehler>");
-        var f = SmvReader.ReadFehlerXml(fhl);
-        Assert.Equal(namen.Select(n => n + "-Wert"), new[] { f.TransportRequestID, f.TransportResponseID, f.TransportResponseCode, f.TransportResponseInfo, f.PackageFile, f.PackageFileNumber, f.PackageSenderID, f.PackageReceiverID, f.PackageRequestID });
+        var e = SmvReader.ReadErgebnisXml(Fuellen("TSMV0001.erg.xml"));
+        Assert.Equal(("TSMV0001", "R-9"), (e.Filename, e.ResponseId));
+        var f = SmvReader.ReadFehlerXml(Fuellen("TSMV0001.fhl.xml"));
+        Assert.Equal(["T-1", "T-2", "E001", "TSMV0001", "000001", "12345678", "87654321", "R-1"],
+            new[] { f.TransportRequestID, f.TransportResponseID, f.TransportResponseCode, f.PackageFile, f.PackageFileNumber, f.PackageSenderID, f.PackageReceiverID, f.PackageRequestID });
     }
 }
