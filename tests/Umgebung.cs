@@ -21,6 +21,8 @@ internal static class Umgebung
     [ModuleInitializer]
     internal static void Init()
     {
+        if (OperatingSystem.IsWindows())
+            return;
         foreach (var xsd in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Ressourcen"), "*.xsd"))
             File.Copy(xsd, Path.Combine(Directory.GetCurrentDirectory(), @"Ressourcen\" + Path.GetFileName(xsd)), true);
     }

@@ -23,8 +23,9 @@ public class VerarbeitungTests
         foreach (var datei in Directory.GetFiles(quelle))
             File.Copy(datei, Path.Combine(programm, Path.GetFileName(datei)));
         dakotaDaten = Path.Combine(wurzel, "ProgramData");
-        Process.Start(Path.Combine(programm, "dakota"), ["-setup", dakotaDaten, "12345678"])!.WaitForExit();
-        config = KonfigReader.ReadConfig(Path.Combine(wurzel, "eSMV"), Path.Combine(programm, "dakota"), Path.Combine(dakotaDaten, "System"));
+        var exe = Path.Combine(programm, OperatingSystem.IsWindows() ? "dakota.exe" : "dakota");
+        Process.Start(exe, ["-setup", dakotaDaten, "12345678"])!.WaitForExit();
+        config = KonfigReader.ReadConfig(Path.Combine(wurzel, "eSMV"), exe, Path.Combine(dakotaDaten, "System"));
         config.HochschulNummer = "12345678";
         Directory.CreateDirectory(config.DirEingang);
     }
