@@ -33,7 +33,7 @@ var code = programm switch
 {
     "Assistent" when aufruf == "-backupx" => Sichern(),
     "SupportAssistent" => Analyse(),
-    "Assistent" or "SupportAssistent" => 14,
+    "Assistent" => 14,
     _ => args switch
     {
         ["-s"] => 0,
@@ -119,9 +119,9 @@ bool Senden(string datei)
         return false;
 
     var responseId = Guid.NewGuid().ToString();
-    var nummer = Directory.Exists(Path.Combine(system!, "Gesendet")) ? Directory.GetFiles(Path.Combine(system!, "Gesendet")).Length + 1 : 1;
-    Directory.CreateDirectory(Path.Combine(system!, "Gesendet"));
-    File.Copy(datei, Path.Combine(system!, "Gesendet", $"{nummer:000000}_{name}"));
+    var gesendet = Directory.CreateDirectory(Path.Combine(system!, "Gesendet")).FullName;
+    var nummer = Directory.GetFiles(gesendet).Length + 1;
+    File.Copy(datei, Path.Combine(gesendet, $"{nummer:000000}_{name}"));
     File.WriteAllText(Path.Combine(extra, name + ".erg.xml"),
         new XElement("Ergebnisprotokoll", new XElement("PackageFile", name), new XElement("PackageResponseID", responseId)).ToString());
 
