@@ -18,16 +18,14 @@ public class DatenbankTests
         return cs;
     }
 
-    private static object? Wert(string cs, string sql)
+    private static void Ausfuehren(string cs, string sql)
     {
         using var conn = new SQLiteConnection(cs);
         conn.Open();
         using var cmd = conn.CreateCommand();
         cmd.CommandText = sql;
-        return cmd.ExecuteScalar();
+        cmd.ExecuteNonQuery();
     }
-
-    private static void Ausfuehren(string cs, string sql) => Wert(cs, sql);
 
     [Fact]
     public void NeueDatenbank_WirdAngelegtUndMigriert()

@@ -7,7 +7,7 @@ internal static class KvDatei
 {
     private const string Basis = "http://www.gkv-datenaustausch.de/Grundsaetze_Technik/XML/Basistypen";
 
-    public static string Meldung(string grund, string wert, string id, string? stornoId = null, string kvnr = "A123456789") =>
+    public static string Meldung(string grund, string wert, string id, string? stornoId = null) =>
         $"""
             <KV:Meldung_Krankenkassen Versionsnummer="2.0.0">
               <KV:Kommunikationsdaten>
@@ -21,7 +21,7 @@ internal static class KvDatei
                 <tns:Familienname>Muster</tns:Familienname>
                 <tns:Vorname>Eva</tns:Vorname>
                 <tns:Geburtsdatum>2001-02-03</tns:Geburtsdatum>
-                <tns:Angaben_Identifikation><tns:KVNR>{kvnr}</tns:KVNR></tns:Angaben_Identifikation>
+                <tns:Angaben_Identifikation><tns:KVNR>A123456789</tns:KVNR></tns:Angaben_Identifikation>
               </KV:Angaben_Student>
               <KV:{grund}>{wert}</KV:{grund}>
             </KV:Meldung_Krankenkassen>

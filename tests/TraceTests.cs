@@ -5,13 +5,13 @@ namespace Norbemex.Smv.Tests;
 
 public class TraceTests
 {
-    internal static string Lies(string datei)
+    private static string Lies(string datei)
     {
         using var stream = new FileStream(datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         return new StreamReader(stream).ReadToEnd();
     }
 
-    internal static string Warte(string datei, string text)
+    private static string Warte(string datei, string text)
     {
         for (var i = 0; i < 100; i++)
         {
