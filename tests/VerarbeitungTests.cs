@@ -17,17 +17,25 @@ public class VerarbeitungTests
     /// </summary>
     public VerarbeitungTests()
     {
-        var quelle = Umgebung.Ordner("Dakota");
-        var programm = Path.Combine(wurzel, "dakota");
-        Directory.CreateDirectory(programm);
-        foreach (var datei in Directory.GetFiles(quelle))
-            File.Copy(datei, Path.Combine(programm, Path.GetFileName(datei)));
+        var exe = Dakota(wurzel);
         dakotaDaten = Path.Combine(wurzel, "ProgramData");
-        var exe = Path.Combine(programm, OperatingSystem.IsWindows() ? "dakota.exe" : "dakota");
-        Process.Start(exe, ["-setup", dakotaDaten, "12345678"])!.WaitForExit();
         config = KonfigReader.ReadConfig(Path.Combine(wurzel, "eSMV"), exe, Path.Combine(dakotaDaten, "System"));
         config.HochschulNummer = "12345678";
         Directory.CreateDirectory(config.DirEingang);
+    }
+
+    /// <summary>
+    /// Copies the stand-in into wurzel/dakota and lays out its data folder in wurzel/ProgramData; returns the program.
+    /// </summary>
+    internal static string Dakota(string wurzel)
+    {
+        var programm = Path.Combine(wurzel, "dakota");
+        Directory.CreateDirectory(programm);
+        foreach (var datei in Directory.GetFiles(Umgebung.Ordner("Dakota")))
+            File.Copy(datei, Path.Combine(programm, Path.GetFileName(datei)));
+        var exe = Path.Combine(programm, OperatingSystem.IsWindows() ? "dakota.exe" : "dakota");
+        Process.Start(exe, ["-setup", Path.Combine(wurzel, "ProgramData"), "12345678"])!.WaitForExit();
+        return exe;
     }
 
     private Verarbeitung Neu() => new(config, new DakotaApi(config.DakotaExe, config.AssistentExe));
