@@ -40,10 +40,12 @@ public class ProgrammTests
         }));
     }
 
+    private readonly string datenbank;
+
     public ProgrammTests()
     {
         Settings.Load();
-        DatenbankTests.NeueDatenbank();
+        datenbank = DatenbankTests.NeueDatenbank();
         SingletonVerarbeitung.Init(Settings.Dakota);
     }
 
@@ -108,4 +110,128 @@ public class ProgrammTests
             Assert.Equal(eStatus.Erstellt, context.Students.Find(a.Id)!.Status);
         }
     }
+
+    [Fact]
+    public void Senden_JeAnnahmestelleEineDatei_UndWeiterMitDenNaechstenNummern()
+    {
+        Routing("10000001", "87654321");
+        Routing("10000002", "87654322");
+        var (a, b) = (Student("Muster", "A123456789", "10000001"), Student("Beispiel", null, "10000002"));
+        StudentenRepository.ErstelleMeldung(Beginn, [a, b]);
+
+        Versand.SendeMeldungen(Geladen(new ViewModelVersand()).MeldungenHochschule, null!);
+
+        using (var context = new eSMVContext())
+        {
+            var sendungen = context.SendungenHochschule.OrderBy(x => x.Dav).ToList();
+            Assert.Equal([("87654321", "001", 1), ("87654322", "002", 1)], sendungen.Select(x => (x.Dav!, x.Transfernummer!, x.Dateifolgenummer!.Value)));
+            Assert.All(sendungen, x => Assert.NotNull(x.ResponseId));
+            Assert.All(context.MeldungenHochschule, m => Assert.Equal(eStatus.Versendet, m.Status));
+            Assert.All(context.Students, x => Assert.Equal((eStatus.Versendet, Beginn.DatumTag), (x.Status, x.DatumEinschreibung)));
+        }
+
+        StudentenRepository.ErstelleMeldung(new MeldeAuswahl { Grund = eMeldegrund.EndeStudium, DatumSemester = new DateTime(2027, 3, 31), DatumTag = new DateTime(2027, 3, 1) }, [Neu(a)]);
+        Versand.SendeMeldungen(Geladen(new ViewModelVersand()).MeldungenHochschule, null!);
+
+        using (var context = new eSMVContext())
+        {
+            var zweite = context.SendungenHochschule.Single(x => x.Transfernummer == "003");
+            Assert.Equal(("87654321", 2), (zweite.Dav, zweite.Dateifolgenummer));
+            Assert.Equal(new DateTime(2027, 3, 1), context.Students.Find(a.Id)!.DatumExmatrikulation);
+        }
+    }
+
+    [Fact]
+    public void Statusanfrage_SpeichertMeldungenUndStatus()
+    {
+        var eva = Student("Muster", "A123456789", "10000001");
+        foreach (var (ordner, datei) in new[] { ("VersicherungLiegtVor", "TSMV0102"), ("Zahlungsverzug", "TSMV0108") })
+            File.Copy(Path.Combine(Umgebung.Ordner("Testdaten"), ordner, datei), Path.Combine(wurzel, "ProgramData", "Warteschlange", datei), true);
+
+        Assert.True(Datenabruf.Statusanfrage(null!));
+
+        using var context = new eSMVContext();
+        var meldungen = context.MeldungenKrankenkassen.Where(m => m.StudentId == eva.Id).OrderBy(m => m.Meldegrund).ToList();
+        Assert.Equal([(eMeldegrund.Versicherungsstatus, eStatus.MeldungVersichert), (eMeldegrund.ZahlungsverzugLiegtVor, eStatus.MeldungVerzug)], meldungen.Select(m => (m.Meldegrund, m.Status)));
+        var student = Assert.Single(context.Students);
+        Assert.Equal((eStatus.MeldungVerzug, true, meldungen[1].Id), (student.Status, student.IstVersichert, student.LetzteMeldungId));
+    }
+
+    [Fact]
+    public void Listen_FilternNachIhrenFeldern()
+    {
+        var muster = new Student { Nachname = "Muster", Kvnr = "A123456789", Kategorie = eKategorie.Rot, DatumEinschreibung = new DateTime(2026, 9, 15), Status = eStatus.MeldungVersichert };
+        var beispiel = new Student { Nachname = "Beispiel", Status = eStatus.Erstellt };
+        muster.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Muster", Meldegrund = eMeldegrund.BeginnStudium, Status = eStatus.Versendet });
+        beispiel.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Beispiel", Meldegrund = eMeldegrund.EndeStudium });
+        muster.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Muster", Kvnr = "A123456789", Meldegrund = eMeldegrund.Versicherungsstatus, Status = eStatus.MeldungVersichert });
+        beispiel.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Beispiel", Meldegrund = eMeldegrund.ZahlungsverzugLiegtVor, Status = eStatus.Storniert, IstStorniert = true });
+        using var context = new eSMVContext();
+        context.Students.AddRange(muster, beispiel);
+        context.SaveChanges();
+
+        var leer = new Filter();
+        Assert.Equal(2, context.Students.Count(StudentenRepository.GetFilter(leer)));
+        Assert.False(leer.IstGefiltert);
+        Assert.Equal(["Muster"], context.Students.Where(StudentenRepository.GetFilter(new Filter { Nachname = "ust", Kategorie = eKategorie.Rot, Status = eStatus.NeueMeldung })).Select(x => x.Nachname));
+        Assert.Equal(["Beispiel"], context.Students.Where(StudentenRepository.GetFilter(new Filter { IstImmatrikuliert = false })).Select(x => x.Nachname));
+        Assert.Equal(["Beispiel"], context.MeldungenHochschule.Where(StudentenRepository.GetFilterMeldungHS(new Filter { Meldegrund = eMeldegrund.EndeStudium, Status = eStatus.Erstellt })).Select(x => x.Nachname));
+        var filterKk = new Filter { Kvnr = "A12", IstStorniert = false, Status = eStatus.NeueMeldung };
+        Assert.Equal(["Muster"], context.MeldungenKrankenkassen.Where(StudentenRepository.GetFilterMeldungKK(filterKk)).Select(x => x.Nachname));
+        Assert.True(filterKk.IstGefiltert);
+    }
+
+    [Fact]
+    public void ImportAlterDateien_LiestMeldungen_UndLegtFehlerdateiAb()
+    {
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        var unter = Directory.CreateDirectory(Path.Combine(ordner, "Empfangen")).FullName;
+        SmvWriter.Write(Path.Combine(unter, "TSMV0001"), VerfahrenTests.Sendung(VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, "A123456789", new DateTime(2026, 10, 1), new DateTime(2026, 9, 15))));
+        KvDatei.Datei(Path.Combine(unter, "TSMV0007"), "<Verfahren>" + KvDatei.Meldung("Meldegrund_10_Versicherungsstatus", "1", "D1") + "</Verfahren>");
+        File.WriteAllText(Path.Combine(unter, "TSMV0009"), "kaputt");
+
+        Assert.Throws<SmvException>(() => DatenbankImport.Import(null!, ordner));
+
+        Assert.Equal(["TSMV0009"], Directory.GetFiles(Settings.Dakota.DirImportFehler).Select(Path.GetFileName));
+        using var context = new eSMVContext();
+        var student = context.Students.Include(x => x.MeldungenHochschule).Include(x => x.MeldungenKrankenkasse).Single();
+        Assert.Equal((new DateTime(2026, 9, 15), eStatus.Import, true), (student.DatumEinschreibung, student.Status, student.IstVersichert));
+        Assert.Equal(eMeldegrund.BeginnStudium, Assert.Single(student.MeldungenHochschule!).Meldegrund);
+        Assert.Equal(eStatus.Import, Assert.Single(student.MeldungenKrankenkasse!).Status);
+        Assert.Equal(1, context.Transfers.Single().Nummer);
+    }
+
+    [Fact]
+    public void Debugmodus_MeldungsknopfSpeichertSeineMeldung()
+    {
+        // The mock reads "Testdaten\\<button>" relative to the working directory; on Linux that is one folder name.
+        var (testdaten, knopf) = (Path.Combine(AppContext.BaseDirectory, "Testdaten"), OperatingSystem.IsWindows() ? null : @"Testdaten\VersicherungLiegtVor");
+        Funktionen.KopiereVerzeichnis(Umgebung.Ordner("Testdaten"), testdaten);
+        if (knopf != null)
+            Funktionen.KopiereVerzeichnis(Path.Combine(testdaten, "VersicherungLiegtVor"), knopf);
+        try
+        {
+            Settings.Load();
+            SingletonVerarbeitung.Init(Settings.Dakota);
+            var mock = Assert.IsType<VerarbeitungMock>(SingletonVerarbeitung.Get());
+            ViewModelTest.DebugButton = eDebugButton.VersicherungLiegtVor;
+            mock.Statusanfrage(Settings.ProgrammSettings.VerzeichnisAktuell);
+        }
+        finally
+        {
+            Directory.Delete(testdaten, true);
+            if (knopf != null)
+                Directory.Delete(knopf, true);
+            Settings.Load();
+            SingletonVerarbeitung.Init(Settings.Dakota);
+            eSMVContext.SetConnectionstring(datenbank);
+        }
+
+        Datenabruf.RueckmeldungenVerarbeiten(null!);
+
+        using var context = new eSMVContext();
+        var meldung = Assert.Single(context.MeldungenKrankenkassen.Include(m => m.Student));
+        Assert.Equal((eMeldegrund.Versicherungsstatus, eStatus.MeldungVersichert, "A123456789"), (meldung.Meldegrund, meldung.Status, meldung.Student!.Kvnr));
+    }
 }
+
