@@ -16,6 +16,7 @@ public class StammdatenTests
             <Adressdaten>
               <Kurzbezeichnung>Kasse Eins</Kurzbezeichnung>
               <DFUE gueltig_ab="2021-01-01" letzte_aenderung="2021-01-01"><Davbn bbnr="20000001"/><Astbn bbnr="20000001"/></DFUE>
+              <DFUE gueltig_ab="2021-01-01" letzte_aenderung="2021-01-01"><Astbn bbnr="20000001"/></DFUE>
             </Adressdaten>
           </Einzugsstelle>
           <Einzugsstelle bbnr="10000002" nachfolge_bn="10000001">
@@ -28,8 +29,8 @@ public class StammdatenTests
           <Einzugsstelle bbnr="10000001"><Adressdaten><Kurzbezeichnung>Doppelt</Kurzbezeichnung></Adressdaten></Einzugsstelle>
           <Datenannahmestelle bbnr="20000001"><Davbz>DAV Eins</Davbz></Datenannahmestelle>
           <Datenannahmestelle bbnr="20000002" nachfolge_bn="20000003"><Davbz>DAV alt</Davbz><Dav_Gueltig_Ab>2019-01-01</Dav_Gueltig_Ab><Dav_Gueltig_Bis>2022-12-31</Dav_Gueltig_Bis></Datenannahmestelle>
-          <Datenannahmestelle bbnr="20000003" nachfolge_bn="20000004"><Davbz>DAV mittel</Davbz><Dav_Gueltig_Ab>2023-01-01</Dav_Gueltig_Ab></Datenannahmestelle>
-          <Datenannahmestelle bbnr="20000004"><Davbz>DAV neu</Davbz></Datenannahmestelle>
+          <Datenannahmestelle bbnr="20000003" nachfolge_bn="20000004"><Davbz>DAV mittel</Davbz><Dav_Gueltig_Ab>2023-01-01</Dav_Gueltig_Ab><Dav_Gueltig_Bis>2023-12-31</Dav_Gueltig_Bis></Datenannahmestelle>
+          <Datenannahmestelle bbnr="20000004"><Davbz>DAV neu</Davbz><Dav_Gueltig_Ab>2024-01-01</Dav_Gueltig_Ab></Datenannahmestelle>
         </Stammdatendatei>
         """;
 
@@ -78,7 +79,7 @@ public class StammdatenTests
         File.WriteAllBytes(zip, Zip());
         var lokal = new StammdatenImport().GetStammdatenLokal(zip);
 
-        const string erwartet = "10000001>>20000001 2021-01-01-9999-12-31; 10000002>10000001>20000002 2019-01-01-2022-12-31; 10000002>10000001>20000003 2023-01-01-9999-12-31";
+        const string erwartet = "10000001>>20000001 2021-01-01-9999-12-31; >> 0001-01-01-; 10000002>10000001>20000002 2019-01-01-2022-12-31; 10000002>10000001>20000003 2023-01-01-2023-12-31; 10000002>10000001>20000004 2024-01-01-9999-12-31";
         Assert.Equal(erwartet, Routings(vonAdresse));
         Assert.Equal(erwartet, Routings(lokal));
         Assert.Equal("Stammdaten_2026.xml", vonAdresse.Stammdatendatei.Dateiname);
@@ -108,8 +109,10 @@ public class StammdatenTests
         Assert.Equal([new DateTime(2020, 1, 1), null, null], kassen.Select(k => k.GueltigAb));
         Assert.Equal("10000001", kassen[1].NachfolgeBetriebsnummer);
         Assert.Equal(["20000001", "20000002", "20000003", "20000004"], kontext.Annahmestellen.OrderBy(a => a.Betriebsnummer).Select(a => a.Betriebsnummer));
-        var routings = kontext.RoutingKasseDavs.OrderBy(r => r.GueltigAb).ToList();
-        Assert.Equal([("10000002", "20000002"), ("10000001", "20000001"), ("10000002", "20000003")], routings.Select(r => (r.Kasse!, r.Dav!)));
+        Assert.Equal(5, kontext.RoutingKasseDavs.Count());
+        // The empty routing of the entry without Davbn is stored; a condition on its key leaves it out, as in Versand.
+        var routings = kontext.RoutingKasseDavs.Where(r => r.Dav != "").OrderBy(r => r.GueltigAb).ToList();
+        Assert.Equal([("10000002", "20000002"), ("10000001", "20000001"), ("10000002", "20000003"), ("10000002", "20000004")], routings.Select(r => (r.Kasse!, r.Dav!)));
         Assert.Equal(new DateTime(2022, 12, 31), routings[0].GueltigBis);
     }
 }

@@ -68,7 +68,8 @@ public class StammdatenImport
 
     /// <summary>
     /// Recursive. Only points whose number matches dav, ignoring case, and that have a successor
-    /// produce entries. Example: X→Y, Y→Z, Z without successor gives entries for X and Y only.
+    /// produce entries, and the chain's last point gets one from its own start, open-ended.
+    /// Example: X→Y, Y→Z, Z without successor gives entries for X, Y and Z.
     /// </summary>
     private List<RoutingKasseDav> GetDavReplacement(string kasse, string nachfolger, string dav)
     {
@@ -91,6 +92,11 @@ public class StammdatenImport
                 // Depth first, so entries follow the chain order.
                 var neueReplacement = GetDavReplacement(kasse, nachfolger, datenannahmestelle.NachfolgeBetriebsNummer);
                 replacements.AddRange(neueReplacement);
+                if (neueReplacement.Count < 1)
+                {
+                    var letzte = stammdatendatei.Datenannahmestellen.FirstOrDefault(x => String.Compare(datenannahmestelle.NachfolgeBetriebsNummer, x.Betriebsnummer, StringComparison.InvariantCultureIgnoreCase) == 0);
+                    replacements.Add(AddRouting(kasse, nachfolger, GetDate(letzte?.GueltigAb, Constant.DatabaseDateTimeMinValue), DateTime.MaxValue, datenannahmestelle.NachfolgeBetriebsNummer));
+                }
             }
         }
 

@@ -1,6 +1,6 @@
 -- Schema der Datenbank vor Migration 1 (MigrationSqlite bringt sie auf die aktuelle Version).
 CREATE TABLE "Krankenkasse" ("Betriebsnummer" TEXT NOT NULL PRIMARY KEY, "Bezeichnung" TEXT);
-CREATE TABLE "RoutingKasseDav" ("Kasse" TEXT NOT NULL, "Dav" TEXT NOT NULL, "GueltigAb" TEXT NOT NULL, "GueltigBis" TEXT, PRIMARY KEY ("Kasse", "Dav", "GueltigAb"));
+CREATE TABLE "RoutingKasseDav" ("Kasse" TEXT, "Dav" TEXT, "GueltigAb" TEXT NOT NULL, "GueltigBis" TEXT, PRIMARY KEY ("Kasse", "Dav", "GueltigAb"));
 CREATE TABLE "Routing" ("Verfahren" TEXT NOT NULL, "Dav" TEXT NOT NULL, "Dateifolgenummer" INTEGER, PRIMARY KEY ("Verfahren", "Dav"));
 CREATE TABLE "Transfer" ("Verfahren" TEXT NOT NULL PRIMARY KEY, "Nummer" INTEGER);
 CREATE TABLE "Verarbeitungsergebnis" ("Id" TEXT NOT NULL PRIMARY KEY, "ResponseId" TEXT, "IstFehler" INTEGER NOT NULL, "DateifolgenummerOriginal" INTEGER,
