@@ -69,7 +69,7 @@ public class VerarbeitungTests
     }
 
     [Fact]
-    public void KaputteDatei_BleibtLiegen_UndGibtFehler4()
+    public void KaputteDatei_BleibtLiegen_UndGibtFehler4_DerNaechsteLaufNicht()
     {
         var datei = Path.Combine(config.DirEingang, "TSMV0002");
         File.WriteAllText(datei, "kaputt");
@@ -79,6 +79,11 @@ public class VerarbeitungTests
         Assert.Equal(4, Assert.Single(ex.Fehler).ExitCode);
         Assert.True(File.Exists(datei));
         Assert.Equal("TSMV0002", SmvReader.ReadFehlerXml(verarbeitung.FehlerXml!).PackageFile);
+
+        File.Delete(datei);
+        SmvWriter.Write(Path.Combine(config.DirEingang, "TSMV0003"), VerfahrenTests.Sendung(VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, null, new DateTime(2026, 10, 1), new DateTime(2026, 9, 15))));
+        verarbeitung.Datenverarbeiten();
+        Assert.Equal((null, "TSMV0003"), (verarbeitung.FehlerXml, SmvReader.ReadErgebnisXml(verarbeitung.ErgebnisXml!).Filename));
     }
 
     [Fact]

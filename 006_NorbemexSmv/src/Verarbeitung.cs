@@ -116,6 +116,11 @@ public class Verarbeitung
     /// </summary>
     public virtual void Initialisieren()
     {
+        // Each run starts without the errors and protocols of the one before.
+        fehler.Clear();
+        ErgebnisXml = null;
+        FehlerXml = null;
+
         // Verzeichnisstruktur prüfen / anlegen
         Directory.CreateDirectory(config.DirEingang);
         Directory.CreateDirectory(config.DirEingangArchiv);
