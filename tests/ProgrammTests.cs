@@ -112,7 +112,7 @@ public class ProgrammTests
     }
 
     [Fact]
-    public void Senden_JeAnnahmestelleEineDatei_UndWeiterMitDenNaechstenNummern()
+    public void Senden_JeAnnahmestelleEineDatei_DannStornoMitDenNaechstenNummern()
     {
         Routing("10000001", "87654321");
         Routing("10000002", "87654322");
@@ -130,14 +130,19 @@ public class ProgrammTests
             Assert.All(context.Students, x => Assert.Equal((eStatus.Versendet, Beginn.DatumTag), (x.Status, x.DatumEinschreibung)));
         }
 
-        StudentenRepository.ErstelleMeldung(new MeldeAuswahl { Grund = eMeldegrund.EndeStudium, DatumSemester = new DateTime(2027, 3, 31), DatumTag = new DateTime(2027, 3, 1) }, [Neu(a)]);
+        MeldungHochschule original;
+        using (var context = new eSMVContext())
+            original = context.MeldungenHochschule.Single(m => m.StudentId == a.Id);
+        StudentenRepository.StorniereMeldung(original);
         Versand.SendeMeldungen(Geladen(new ViewModelVersand()).MeldungenHochschule, null!);
 
         using (var context = new eSMVContext())
         {
             var zweite = context.SendungenHochschule.Single(x => x.Transfernummer == "003");
             Assert.Equal(("87654321", 2), (zweite.Dav, zweite.Dateifolgenummer));
-            Assert.Equal(new DateTime(2027, 3, 1), context.Students.Find(a.Id)!.DatumExmatrikulation);
+            Assert.Null(context.Students.Find(a.Id)!.DatumEinschreibung);
+            original = context.MeldungenHochschule.Find(original.DatensatzId)!;
+            Assert.Equal((true, eStatus.Storniert), (original.IstStorniert, original.Status));
         }
     }
 

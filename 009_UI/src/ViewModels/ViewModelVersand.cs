@@ -58,6 +58,7 @@ public class ViewModelVersand : ViewModelBase
                 .Include(x => x.Kasse)
                 .Include(x => x.MeldungKrankenkasse)
                 .Include(x => x.KorrigierteMeldung)
+                .Include(x => x.StornierteMeldung).ThenInclude(x => x!.MeldungKrankenkasse)
                 .OrderBy(x => x.Nachname)
                     .ThenBy(x => x.Vorname);
             // At most 5000 rows are loaded while Count holds the full number, so "send all" sends
