@@ -187,22 +187,25 @@ public class ProgrammTests
     }
 
     [Fact]
-    public void ImportAlterDateien_LiestMeldungen_UndLegtFehlerdateiAb()
+    public void ImportAlterDateien_LiestMeldungen_UndLegtFehlerdateienAb()
     {
         var ordner = Directory.CreateTempSubdirectory().FullName;
-        var unter = Directory.CreateDirectory(Path.Combine(ordner, "Empfangen")).FullName;
-        SmvWriter.Write(Path.Combine(unter, "TSMV0001"), VerfahrenTests.Sendung(VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, "A123456789", new DateTime(2026, 10, 1), new DateTime(2026, 9, 15))));
+        var unter = Directory.CreateDirectory(Path.Combine(ordner, "Empfangen", "Archiv")).FullName;
+        var (gamma, delta) = (VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, null, new DateTime(2026, 10, 1), new DateTime(2026, 9, 15)), VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, null, new DateTime(2026, 10, 1), new DateTime(2026, 9, 20)));
+        (gamma.Nachname, delta.Nachname) = ("Gamma", "Delta");
+        SmvWriter.Write(Path.Combine(unter, "TSMV0001"), VerfahrenTests.Sendung(VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, "A123456789", new DateTime(2026, 10, 1), new DateTime(2026, 9, 15)), gamma, delta));
         KvDatei.Datei(Path.Combine(unter, "TSMV0007"), "<Verfahren>" + KvDatei.Meldung("Meldegrund_10_Versicherungsstatus", "1", "D1") + "</Verfahren>");
         File.WriteAllText(Path.Combine(unter, "TSMV0009"), "kaputt");
+        File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(ordner, "Aktuell")).FullName, "TSMV0009"), "kaputt");
 
-        Assert.Throws<SmvException>(() => DatenbankImport.Import(null!, ordner));
+        Assert.Contains("2 Dateien", Assert.Throws<SmvException>(() => DatenbankImport.Import(null!, ordner)).Message);
 
         Assert.Equal(["TSMV0009"], Directory.GetFiles(Settings.Dakota.DirImportFehler).Select(Path.GetFileName));
         using var context = new eSMVContext();
-        var student = context.Students.Include(x => x.MeldungenHochschule).Include(x => x.MeldungenKrankenkasse).Single();
-        Assert.Equal((new DateTime(2026, 9, 15), eStatus.Import, true), (student.DatumEinschreibung, student.Status, student.IstVersichert));
-        Assert.Equal(eMeldegrund.BeginnStudium, Assert.Single(student.MeldungenHochschule!).Meldegrund);
-        Assert.Equal(eStatus.Import, Assert.Single(student.MeldungenKrankenkasse!).Status);
+        var studenten = context.Students.Include(x => x.MeldungenHochschule).Include(x => x.MeldungenKrankenkasse).OrderBy(x => x.Nachname).ToList();
+        Assert.Equal([("Delta", new DateTime(2026, 9, 20)), ("Gamma", new DateTime(2026, 9, 15)), ("Muster", new DateTime(2026, 9, 15))], studenten.Select(x => (x.Nachname, x.DatumEinschreibung!.Value)));
+        Assert.All(studenten, x => Assert.Equal((eStatus.Import, eMeldegrund.BeginnStudium), (x.Status, Assert.Single(x.MeldungenHochschule!).Meldegrund)));
+        Assert.Equal((true, eStatus.Import), (studenten[2].IstVersichert, Assert.Single(studenten[2].MeldungenKrankenkasse!).Status));
         Assert.Equal(1, context.Transfers.Single().Nummer);
     }
 

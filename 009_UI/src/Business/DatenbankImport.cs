@@ -123,13 +123,13 @@ public class DatenbankImport
     }
 
     /// <summary>
-    /// The subfolder is dropped, so the target is keyed by file name alone; File.Copy without
-    /// overwrite throws if that name already exists.
+    /// The subfolder is dropped, so the target is keyed by file name alone; a later bad file of
+    /// the same name replaces the earlier one.
     /// </summary>
     private static void KopiereInFehlerVerzeichnis(FileInfo datei)
     {
         var fileNameBad = Path.Combine(Settings.Dakota.DirImportFehler, datei.Name);
-        File.Copy(datei.FullName, fileNameBad);
+        File.Copy(datei.FullName, fileNameBad, true);
     }
 
     /// <summary>
@@ -236,13 +236,12 @@ public class DatenbankImport
     #region Stammdaten
 
     /// <summary>
-    /// Students are matched by Kvnr only; for a known student the incoming student data is replaced
-    /// by the stored entity.
+    /// Students are found as Datenabruf finds them (Kvnr, else name and birth date); for a known
+    /// student the incoming student data is replaced by the stored entity.
     /// </summary>
     private static void UpdateStudent(MeldungHochschule meldung, eSMVContext context)
     {
-        var predicate = PredicateBuilder.New<Student>(x => x.Kvnr == meldung.Student.Kvnr);
-        var student = context.Students.FirstOrDefault(predicate);
+        var student = StudentenRepository.FindStudent(meldung, context);
         if (student != null)
         {
             // Marks the last insurer notification of the student as handled at import time.
@@ -257,8 +256,8 @@ public class DatenbankImport
         meldung.StudentId = meldung.Student.Id;
         SetStudentStatus(meldung);
         context.Students.Add(meldung.Student);
-        // Saved at once because the Kvnr lookup queries the database, so a second notification in
-        // the same file would otherwise add the student again.
+        // Saved at once, so that the lookup of a second notification in the same file finds the
+        // student.
         context.SaveChanges();
     }
 
