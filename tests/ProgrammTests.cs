@@ -163,14 +163,16 @@ public class ProgrammTests
     }
 
     [Fact]
-    public void Listen_FilternNachIhrenFeldern()
+    public void Listen_FilternNachIhrenFeldern_UndZeigenDieNeuesten()
     {
         var muster = new Student { Nachname = "Muster", Kvnr = "A123456789", Kategorie = eKategorie.Rot, DatumEinschreibung = new DateTime(2026, 9, 15), Status = eStatus.MeldungVersichert };
         var beispiel = new Student { Nachname = "Beispiel", Status = eStatus.Erstellt };
-        muster.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Muster", Meldegrund = eMeldegrund.BeginnStudium, Status = eStatus.Versendet });
-        beispiel.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Beispiel", Meldegrund = eMeldegrund.EndeStudium });
-        muster.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Muster", Kvnr = "A123456789", Meldegrund = eMeldegrund.Versicherungsstatus, Status = eStatus.MeldungVersichert });
-        beispiel.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Beispiel", Meldegrund = eMeldegrund.ZahlungsverzugLiegtVor, Status = eStatus.Storniert, IstStorniert = true });
+        var (alt, neu) = (new DateTime(2026, 1, 1), new DateTime(2026, 2, 1));
+        muster.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Muster", Meldegrund = eMeldegrund.BeginnStudium, Status = eStatus.Versendet, Zeitpunkt = alt });
+        beispiel.MeldungenHochschule!.Add(new MeldungHochschule { Nachname = "Beispiel", Meldegrund = eMeldegrund.EndeStudium, Zeitpunkt = neu });
+        muster.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Muster", Kvnr = "A123456789", Meldegrund = eMeldegrund.Versicherungsstatus, MeldegrundWert = "1", Status = eStatus.MeldungVersichert, Zeitpunkt = alt });
+        beispiel.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Beispiel", Meldegrund = eMeldegrund.Versicherungsstatus, MeldegrundWert = "2", Status = eStatus.MeldungNichtVersichert, Zeitpunkt = neu });
+        beispiel.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = "Beispiel", Meldegrund = eMeldegrund.ZahlungsverzugLiegtVor, Status = eStatus.Storniert, IstStorniert = true, Zeitpunkt = alt });
         using var context = new eSMVContext();
         context.Students.AddRange(muster, beispiel);
         context.SaveChanges();
@@ -184,6 +186,13 @@ public class ProgrammTests
         var filterKk = new Filter { Kvnr = "A12", IstStorniert = false, Status = eStatus.NeueMeldung };
         Assert.Equal(["Muster"], context.MeldungenKrankenkassen.Where(StudentenRepository.GetFilterMeldungKK(filterKk)).Select(x => x.Nachname));
         Assert.True(filterKk.IstGefiltert);
+        foreach (var (grund, name) in new[] { (eMeldegrund.Versicherungsstatus, "Muster"), (eMeldegrund.VersicherungsstatusNichtVersichert, "Beispiel") })
+            Assert.Equal([name], context.MeldungenKrankenkassen.Where(StudentenRepository.GetFilterMeldungKK(new Filter { Meldegrund = grund })).Select(x => x.Nachname));
+
+        // Past MaxDatensaetze the lists show the newest reports.
+        Settings.ProgrammSettings.MaxDatensaetze = 1;
+        Assert.Equal(neu, Assert.Single(Geladen(new ViewModelMeldungenHS()).Meldungen!).Zeitpunkt);
+        Assert.Equal(neu, Assert.Single(Geladen(new ViewModelMeldungenKK()).MeldungenKrankenkasse).Zeitpunkt);
     }
 
     [Fact]

@@ -569,7 +569,19 @@ namespace UI.Business
 
             if (filter.Meldegrund != null && filter.Meldegrund != eMeldegrund.None)
             {
-                pred = pred.And(m => m.Meldegrund == filter.Meldegrund);
+                // Notices 10 carry 1 when the student is insured; 99 stands for the others.
+                if (filter.Meldegrund == eMeldegrund.Versicherungsstatus)
+                {
+                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert == "1");
+                }
+                else if (filter.Meldegrund == eMeldegrund.VersicherungsstatusNichtVersichert)
+                {
+                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert != "1");
+                }
+                else
+                {
+                    pred = pred.And(m => m.Meldegrund == filter.Meldegrund);
+                }
                 filter.IstGefiltert = true;
             }
 

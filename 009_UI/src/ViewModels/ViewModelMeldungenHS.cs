@@ -55,7 +55,7 @@ namespace UI.ViewModels
                 // AsNoTracking applies because the loaded rows are only displayed and never saved
                 // from here.
                 var query = ctx.MeldungenHochschule.Where(x => x.Status != eStatus.None).Where(filter).Include(x => x.Kasse).Include(x => x.Student).AsNoTracking();
-                Meldungen = query.Take(Settings.ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
+                Meldungen = query.OrderByDescending(x => x.Zeitpunkt).Take(Settings.ProgrammSettings.MaxDatensaetze).ToList();
                 // This counts the whole filtered query rather than the capped list, so it can be
                 // larger than MaxDatensaetze.
                 AnzahlGefiltert = query.Count();

@@ -210,7 +210,7 @@ namespace UI.ViewModels
                 // The unread filter is added before Take and Count, so both the list and
                 // AnzahlGefiltert respect it.
                 if (IstUngelesen) { query = query.Where(x => x.DatumGelesen == null); }
-                MeldungenKrankenkasse = query.Take(Settings.ProgrammSettings.MaxDatensaetze).OrderByDescending(x => x.Zeitpunkt).ToList();
+                MeldungenKrankenkasse = query.OrderByDescending(x => x.Zeitpunkt).Take(Settings.ProgrammSettings.MaxDatensaetze).ToList();
                 AnzahlGefiltert = query.Count();
                 SetFilterText();
             }
