@@ -40,7 +40,7 @@ public class TestdatenTests
 
         var meldung = Assert.Single(sendung.MeldungenAsEnumerable!);
         Assert.Equal((grund, status), (meldung.Meldegrund, meldung.Status));
-        Assert.Equal(DateTime.Parse(jetzt), sendung.Zeitpunkt);
+        Assert.Equal((DateTime.Parse(jetzt), DateTime.Parse(jetzt)), (sendung.Zeitpunkt, meldung.Zeitpunkt));
         var storno = ordner.EndsWith("Storno");
         Assert.Equal((storno, storno ? "KK-" + ordner[..^6] : null), (meldung.IstStorno, meldung.StornoDatensatzId));
         Assert.Equal(ordner.EndsWith("OhneKvNr") ? null : "A123456789", meldung.Kvnr);
