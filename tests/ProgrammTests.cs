@@ -44,8 +44,16 @@ public class ProgrammTests
 
     public ProgrammTests()
     {
-        Settings.Load();
+        Starten();
         datenbank = DatenbankTests.NeueDatenbank();
+    }
+
+    /// <summary>
+    /// What the program does at start: the settings, then its one Verarbeitung.
+    /// </summary>
+    private static void Starten()
+    {
+        Settings.Load();
         SingletonVerarbeitung.Init(Settings.Dakota);
     }
 
@@ -65,13 +73,13 @@ public class ProgrammTests
     /// <summary>
     /// What a list view loads, as it loads it (Reload runs on a background task in the program).
     /// </summary>
-    internal static T Geladen<T>(T viewModel) where T : ViewModelBase
+    private static T Geladen<T>(T viewModel) where T : ViewModelBase
     {
         typeof(T).GetMethod("Reload", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(viewModel, null);
         return viewModel;
     }
 
-    internal static void Routing(string kasse, string dav)
+    private static void Routing(string kasse, string dav)
     {
         using var context = new eSMVContext();
         context.Krankenkasses.Add(new Krankenkasse { Betriebsnummer = kasse, Bezeichnung = "Kasse " + kasse });
@@ -228,8 +236,7 @@ public class ProgrammTests
             Funktionen.KopiereVerzeichnis(Path.Combine(testdaten, "VersicherungLiegtVor"), knopf);
         try
         {
-            Settings.Load();
-            SingletonVerarbeitung.Init(Settings.Dakota);
+            Starten();
             var mock = Assert.IsType<VerarbeitungMock>(SingletonVerarbeitung.Get());
             ViewModelTest.DebugButton = eDebugButton.VersicherungLiegtVor;
             mock.Statusanfrage(Settings.ProgrammSettings.VerzeichnisAktuell);
@@ -239,8 +246,7 @@ public class ProgrammTests
             Directory.Delete(testdaten, true);
             if (knopf != null)
                 Directory.Delete(knopf, true);
-            Settings.Load();
-            SingletonVerarbeitung.Init(Settings.Dakota);
+            Starten();
             eSMVContext.SetConnectionstring(datenbank);
         }
 
