@@ -65,6 +65,11 @@ public class GrundlagenTests
         Datensicherung.Sichern(daten, ziel, 2);
         Assert.Equal([Datensicherung.GetDateiname(), "eSMV_Sicherung_2020_01_02.zip"],
             Directory.GetFiles(ziel).Select(Path.GetFileName).OrderByDescending(x => x));
+
+        File.Delete(Path.Combine(ziel, Datensicherung.GetDateiname()));
+        using (new FileStream(Path.Combine(daten, "eSMV.db3"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => Datensicherung.Sichern(daten, ziel, 1));
+        Assert.Equal(["eSMV_Sicherung_2020_01_02.zip"], Directory.GetFiles(ziel).Select(Path.GetFileName));
     }
 
     [Fact]

@@ -7,8 +7,9 @@ internal static class KvDatei
 {
     private const string Basis = "http://www.gkv-datenaustausch.de/Grundsaetze_Technik/XML/Basistypen";
 
-    public static string Meldung(string grund, string wert, string id, string? stornoId = null) =>
-        $"""
+    public static string Meldung(string grund, string wert, string id, string? stornoId = null, bool v1 = false)
+    {
+        var text = $"""
             <KV:Meldung_Krankenkassen Versionsnummer="2.0.0">
               <KV:Kommunikationsdaten>
                 <tns:Datum_Erstellung>2026-11-02T10:00:00</tns:Datum_Erstellung>
@@ -26,6 +27,9 @@ internal static class KvDatei
               <KV:{grund}>{wert}</KV:{grund}>
             </KV:Meldung_Krankenkassen>
         """;
+        return !v1 ? text : text.Replace(" Versionsnummer=\"2.0.0\">", "><KV:Versionsnummer>1.0.0</KV:Versionsnummer>")
+            .Replace("<tns:Angaben_Identifikation><tns:KVNR>A123456789</tns:KVNR></tns:Angaben_Identifikation>", "<tns:KVNR>A123456789</tns:KVNR><tns:Anschrift/>");
+    }
 
     public static string Datei(string pfad, string body, bool v1 = false)
     {
@@ -34,7 +38,7 @@ internal static class KvDatei
             : ("http://www.gkv-datenaustausch.de/XMLSchema/KV_Header_KVTOHS_V2_0_0/2.0", "2.0.0", "<Verfahrensmerkmal>SMV</Verfahrensmerkmal>");
         File.WriteAllText(pfad, $"""
             <?xml version="1.0" encoding="UTF-8"?>
-            <KVTOHS xmlns="{ns}" xmlns:KV="http://www.gkv-datenaustausch.de/XMLSchema/Meldung_Krankenkassen/2.0" xmlns:tns="{Basis}" Versionsnummer="{version}">
+            <KVTOHS xmlns="{ns}" xmlns:KV="http://www.gkv-datenaustausch.de/XMLSchema/Meldung_Krankenkassen/{(v1 ? "01" : "2.0")}" xmlns:tns="{Basis}" Versionsnummer="{version}">
               <SendungsHeaderKVTOHS Versionsnummer="{version}">
                 <Vorlaufsatz>
                   {merkmal}

@@ -46,6 +46,22 @@ public class TraceTests
         Assert.True(File.Exists(Path.Combine(dir, "smv_2020_01_02.log")));
         Assert.True(File.Exists(Path.Combine(dir, "smv_2020_01_03.log")));
         Assert.True(File.Exists(Path.Combine(dir, "anderes.log")));
+
+        var neu = Path.Combine(dir, "neu.log");
+        Trace.Init(neu, 2);
+        Trace.Info("nach neuem Init");
+        Assert.DoesNotContain("nach neuem Init", Lies(datei));
+        Assert.Contains(";INFO;nach neuem Init", Lies(neu));
+    }
+
+    [Fact]
+    public void Log4NetTrace_NeueDatei_ErsetztAlte()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var trace = new Log4NetTrace("Log4NetTest") { TraceDatei = Path.Combine(dir, "a.log") };
+        trace.TraceDatei = Path.Combine(dir, "b.log");
+        trace.LogWarnung("nur in b");
+        Assert.Equal(("", true), (Lies(Path.Combine(dir, "a.log")), Lies(Path.Combine(dir, "b.log")).Contains("nur in b")));
     }
 
     [Theory]

@@ -48,8 +48,11 @@ public class VerarbeitungTests
         var datei = Path.Combine(config.DirEingang, "TSMV0001");
         SmvWriter.Write(datei, VerfahrenTests.Sendung(VerfahrenTests.Meldung(eMeldegrund.BeginnStudium, "A123456789", new DateTime(2026, 10, 1), new DateTime(2026, 9, 15))));
 
+        var quittung = Path.Combine(config.DirExtra, "TSMV0999.qit.xml");
+        File.WriteAllText(quittung, "<Quittung/>");
         var versand = Neu();
         versand.Datenverarbeiten();
+        Assert.True(File.Exists(quittung));
         Assert.False(File.Exists(datei));
         Assert.Single(Directory.GetFiles(config.DirEingangArchiv, "TSMV0001", SearchOption.AllDirectories));
         var erg = SmvReader.ReadErgebnisXml(versand.ErgebnisXml!);
@@ -64,6 +67,7 @@ public class VerarbeitungTests
         var meldung = Assert.Single(SmkReader.Read(Path.Combine(aktuell, "87654321", "TSMV0555")).MeldungenAsEnumerable!);
         Assert.Equal(eStatus.MeldungVersichert, meldung.Status);
         Assert.Contains(Log().Split('\n'), z => z.Contains("TSMV0001.qit.xml") && z.Contains("TSMV0555.qit.xml"));
+        Assert.Contains(Log().Split('\n'), z => z.Contains("-x TSMV0999.qit.xml:"));
         foreach (var leer in new[] { config.DirDaten, config.DirExtra, config.DirRückmeldungen, Path.Combine(dakotaDaten, "Warteschlange") })
             Assert.Empty(Directory.GetFileSystemEntries(leer));
     }

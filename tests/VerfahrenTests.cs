@@ -30,14 +30,16 @@ public class VerfahrenTests
         storno.IstStorno = true;
         storno.StornoDatensatzId = beginn.DatensatzId;
         var datei = Path.Combine(dir, "TSMV0001");
+        var zweite = Path.Combine(dir, "TSMV0002");
         SmvWriter._writer = null;
         SmvWriter.AlteVersionVerwenden = alteVersion;
-        try { SmvWriter.Write(datei, Sendung(beginn, ende, storno)); }
+        try { SmvWriter.Write(datei, Sendung(beginn, ende, storno)); SmvWriter.Write(zweite, Sendung(ende)); }
         finally { SmvWriter._writer = null; SmvWriter.AlteVersionVerwenden = false; }
 
         Assert.Empty(SmvReader.IsValid(datei));
         Assert.False(SmvReader.IstMeldungKrankenkasse(datei));
         var sendung = SmvReader.Read(datei);
+        SmvReader.Read(zweite);
         Assert.Equal((version, "H1234567", "87654321", 42), (sendung.VersionHsToKv, sendung.Hochschulnummer, sendung.Dav, sendung.Dateifolgenummer));
         var gelesen = sendung.MeldungenAsEnumerable!.ToList();
         Assert.Equal([beginn.DatensatzId, ende.DatensatzId, storno.DatensatzId], gelesen.Select(m => m.DatensatzId));
@@ -69,6 +71,19 @@ public class VerfahrenTests
         Assert.Equal("01.10.2026", m[2].MeldegrundWert);
         Assert.Equal(("A123456789", "12345678"), (m[0].Kvnr, m[0].Student!.Krankenkasse));
         Assert.Equal((true, "D1"), (m[5].IstStorno, m[5].StornoDatensatzId));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void Krankenkassendateien_MeldungenBleibenBeiIhrerDatei(bool v1)
+    {
+        string Datei(string name, string id) =>
+            KvDatei.Datei(Path.Combine(dir, name), "<Verfahren>\n" + KvDatei.Meldung("Meldegrund_10_Versicherungsstatus", "1", id, v1: v1) + "\n</Verfahren>", v1);
+        var erste = SmkReader.Read(Datei("TSMV0010", "D1"));
+        SmkReader.Read(Datei("TSMV0011", "D2"));
+        var meldung = Assert.Single(erste.MeldungenAsEnumerable!);
+        Assert.Equal(("D1", "A123456789", eStatus.MeldungVersichert), (meldung.DatensatzId, meldung.Kvnr, meldung.Status));
     }
 
     [Fact]

@@ -34,13 +34,13 @@ namespace Norbemex.Smv {
                 string dateiname = Path.GetFileNameWithoutExtension(tracedatei);
                 string erweiterung = Path.GetExtension(tracedatei);
 
-                // Example: for C:\log\smv.log the pattern is smv_\d{4}_\d{2}_\d{2}\.log, tested
-                // against the full path.
-                String pattern = $"{dateiname}_\\d{{4}}_\\d{{2}}_\\d{{2}}\\{erweiterung}";
+                // Example: for C:\log\smv.log the pattern is ^smv_\d{4}_\d{2}_\d{2}\.log$, tested
+                // against the file name.
+                String pattern = $"^{Regex.Escape(dateiname)}_\\d{{4}}_\\d{{2}}_\\d{{2}}{Regex.Escape(erweiterung)}$";
                 // The date format makes descending name order newest first, so Skip keeps the
                 // newest maxLogFiles; 0 or less deletes every match.
                 Directory.GetFiles(verzeichnis, "*" + erweiterung, SearchOption.TopDirectoryOnly)
-                                    .Where(x => Regex.IsMatch(x, pattern))
+                                    .Where(x => Regex.IsMatch(Path.GetFileName(x), pattern))
                                     .OrderByDescending(x => x)
                                     .Skip(maxLogFiles)
                                     .AsParallel().ForAll(file => File.Delete(file));

@@ -36,10 +36,9 @@ public class Datensicherung {
             return;
         }
 
-        // Pruning runs before the archive is created, so old backups are gone even if creation
-        // then fails.
-        LoescheAlteDateien(dirZiel, maxBackups);
+        // Pruning runs only after the archive is created, so a failed backup keeps the old ones.
         ErstelleArchiv(dirDaten, dateiBackup);
+        LoescheAlteDateien(dirZiel, maxBackups);
     }
 
     private static void ErstelleArchiv(string dirDaten, string dateiBackup) {
@@ -71,11 +70,11 @@ public class Datensicherung {
             return;
         }
 
-        const string pattern = @"eSMV_Sicherung_\d{4}_\d{2}_\d{2}\.zip";
+        const string pattern = @"^eSMV_Sicherung_\d{4}_\d{2}_\d{2}\.zip$";
         var files = Directory.GetFiles(dirZiel, "*.zip", SearchOption.TopDirectoryOnly)
-            .Where(x => Regex.IsMatch(x, pattern))
+            .Where(x => Regex.IsMatch(Path.GetFileName(x), pattern))
             .OrderByDescending(x => x)
-            .Skip(maxBackups - 1)
+            .Skip(maxBackups)
             .ToList();
         files.AsParallel().ForAll(file => File.Delete(file));
     }

@@ -465,7 +465,8 @@ public class Verarbeitung
     /// </summary>
     private void Bereinigen()
     {
-        ClearDirectory(config.DirExtra);
+        // Receipts stay for the next run's Quittieren.
+        ClearDirectory(config.DirExtra, ".qit.xml");
         ClearDirectory(config.DirDaten);
         ClearDirectory(config.DirVersand);
         ClearDirectory(config.DirEingangVerschlüsselt);
@@ -486,16 +487,16 @@ public class Verarbeitung
     /// <summary>
     /// Löscht alle Dateien aus den Unterverzeichnissen.
     /// </summary>
-    private void ClearDirectory(string directory)
+    private void ClearDirectory(string directory, string? ausser = null)
     {
         // A missing folder is ignored. The folder itself is kept, and only its contents are
-        // removed.
+        // removed, but for files that end with ausser.
         if (!Directory.Exists(directory))
         {
             return;
         }
 
-        foreach (string file in Directory.GetFiles(directory))
+        foreach (string file in Directory.GetFiles(directory).Where(x => ausser == null || !x.EndsWith(ausser)))
         {
             File.Delete(file);
         }

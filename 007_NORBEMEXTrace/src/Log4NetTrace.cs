@@ -103,6 +103,8 @@ namespace NORBEMEX.Trace
             hierarchy.Configured = true;
 
             logger = LogManager.GetLogger(produkt);
+            // The appender of an earlier file is closed, so each message goes to the new file only.
+            ((Logger)logger.Logger).RemoveAllAppenders();
             ((Logger)logger.Logger).AddAppender(appender);
         }
 

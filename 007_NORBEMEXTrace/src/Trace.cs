@@ -116,6 +116,8 @@ namespace NORBEMEX.Trace
 
             hierarchy.Root.Level = Level.All;
             hierarchy.Configured = true;
+            // The appender of an earlier call is closed, so each message goes to the new file only.
+            ((Logger)LogManager.GetLogger(Produkt).Logger).RemoveAllAppenders();
 
             // In Async and Parallel mode the file appender is wrapped, and messages reach the file
             // in the background through the forwarding appender.

@@ -40,6 +40,7 @@ namespace Norbemex.Smv
             return new RoutingKasseDav
             {
                 Kasse = this.Kasse,
+                Kurzbezeichnung = this.Kurzbezeichnung,
                 Nachfolger = this.Nachfolger,
                 Dav = this.Dav,
                 ValidFrom = this.ValidFrom,

@@ -19,7 +19,6 @@ namespace Norbemex.Smv.Verfahren
         const string schema_basis = @"Ressourcen\Basistypen.xsd";
         const string schema_Header_hs = @"Ressourcen\HS_Header_HSTOKV.xsd";
         const string schema_meldung_hs = @"Ressourcen\Meldung_Hochschulen.xsd";
-        private string datei;
         
 
 
@@ -38,16 +37,12 @@ namespace Norbemex.Smv.Verfahren
         /// </summary>
         public override SendungHochschule Read(string datei)
         {
-            // ReadMeldungen takes the path from this field only when enumeration starts. Reading
-            // another file with the same instance first redirects earlier, unenumerated results to
-            // that file.
-            this.datei = datei;
            
             // This reader serves only the header and is disposed before any report is read.
             using (XmlReader reader = XmlReader.Create(datei))
             {
                 var sendung = ReadSendungsHeader(reader);
-                sendung.MeldungenAsEnumerable = ReadMeldungen();
+                sendung.MeldungenAsEnumerable = ReadMeldungen(datei);
 
                 return sendung;
             }
@@ -73,7 +68,7 @@ namespace Norbemex.Smv.Verfahren
             return sendung;
         }
 
-        internal IEnumerable<MeldungHochschule> ReadMeldungen()
+        internal IEnumerable<MeldungHochschule> ReadMeldungen(string datei)
         {
             // A separate reader, because the one from Read is already disposed when this runs. It
             // is disposed when enumeration ends or the enumerator is disposed.
@@ -213,6 +208,10 @@ namespace Norbemex.Smv.Verfahren
                         // Steps into the address so its children pass through the same switch. Its
                         // end tag is skipped by the else branch.
                         case "Anschrift":         
+                            reader.Read();
+                            break;
+                        // Any other element is stepped over node by node.
+                        default:
                             reader.Read();
                             break;
                     }                    

@@ -19,8 +19,6 @@ namespace Norbemex.Smv.Verfahren
         const string schema_Header_hs = @"Ressourcen\HS_Header_HSTOKV_V2_0_0.xsd";
         const string schema_meldung_hs = @"Ressourcen\SMV_Meldung_Hochschulen_V2_0_0.xsd";
 
-        private string datei;
-
         internal ReaderHochschule2_0_0() : base()
         {
             // A null target namespace makes each schema file supply its own target namespace.
@@ -30,17 +28,16 @@ namespace Norbemex.Smv.Verfahren
         }
 
         /// <summary>
-        /// Keeps the path because MeldungenAsEnumerable reopens the file. The reader opened here is
+        /// MeldungenAsEnumerable reopens the file from its path. The reader opened here is
         /// disposed before the reports are enumerated. Each enumeration rereads the file, so the
         /// file must still exist at that point.
         /// </summary>
         public override SendungHochschule Read(string datei)
         {
-            this.datei = datei;
             using (XmlReader reader = XmlReader.Create(datei))
             {
                 SendungHochschule result = this.ReadSendungsHeader(reader);
-                result.MeldungenAsEnumerable = this.ReadMeldungen();
+                result.MeldungenAsEnumerable = this.ReadMeldungen(datei);
 
                 return result;
             }
@@ -70,9 +67,9 @@ namespace Norbemex.Smv.Verfahren
         /// when enumeration finishes or the enumerator is disposed. Reader position carries over
         /// between yields, so each report must be read completely before it is yielded.
         /// </summary>
-        internal IEnumerable<MeldungHochschule> ReadMeldungen()
+        internal IEnumerable<MeldungHochschule> ReadMeldungen(string datei)
         {
-            using (XmlReader reader = XmlReader.Create(this.datei))
+            using (XmlReader reader = XmlReader.Create(datei))
             {
                 reader.ReadToFollowing(Xml_HS_Meldung, NS_HS);
 
@@ -216,6 +213,7 @@ namespace Norbemex.Smv.Verfahren
                             reader.Read();
                             break;
                         default:
+                            reader.Read();
                             break;
                     }
                 }

@@ -32,8 +32,7 @@ namespace Norbemex.Smv.Verfahren
         /// </summary>
         public override SendungKrankenkasse Read(string datei)
         {
-            // ReadMeldungen takes the path from this field only when enumeration starts. Reading
-            // another file first redirects unenumerated results to that file.
+            // ReadBody hands this path to ReadMeldungen, which keeps it for the later enumeration.
             this.datei = datei;
             using (XmlReader reader = XmlReader.Create(datei))
             {
@@ -71,7 +70,7 @@ namespace Norbemex.Smv.Verfahren
             MoveToNextElement(reader);
             if (reader.LocalName.Equals("Verfahren"))
             {
-                sendung.MeldungenAsEnumerable = ReadMeldungen();
+                sendung.MeldungenAsEnumerable = ReadMeldungen(datei);
             }
             else
             {
@@ -79,7 +78,7 @@ namespace Norbemex.Smv.Verfahren
             }
         }
 
-        internal IEnumerable<MeldungKrankenkasse> ReadMeldungen()
+        internal IEnumerable<MeldungKrankenkasse> ReadMeldungen(string datei)
         {
             // A separate reader, because the one from Read is disposed by the time this runs.
             using (XmlReader reader = XmlReader.Create(datei))
@@ -234,6 +233,10 @@ namespace Norbemex.Smv.Verfahren
                         case "Anschrift":
                             // Steps into the address so its children pass through the same switch.
                             // Its end tag is skipped by the else branch.
+                            reader.Read();
+                            break;
+                        // Any other element is stepped over node by node.
+                        default:
                             reader.Read();
                             break;
                     }

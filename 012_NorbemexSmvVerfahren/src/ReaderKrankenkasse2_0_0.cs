@@ -78,7 +78,7 @@ namespace Norbemex.Smv.Verfahren
             {
                 // Only the lazy sequence is stored here. It reopens the file, so this reader is
                 // not consumed any further.
-                sendung.MeldungenAsEnumerable = this.ReadMeldungen();
+                sendung.MeldungenAsEnumerable = this.ReadMeldungen(datei);
             }
             else
             {
@@ -89,9 +89,9 @@ namespace Norbemex.Smv.Verfahren
         /// <summary>
         /// Deferred iterator on its own reader. The same rules apply as in the university reader.
         /// </summary>
-        internal IEnumerable<MeldungKrankenkasse> ReadMeldungen()
+        internal IEnumerable<MeldungKrankenkasse> ReadMeldungen(string datei)
         {
-            using (XmlReader reader = XmlReader.Create(this.datei))
+            using (XmlReader reader = XmlReader.Create(datei))
             {
                 reader.ReadToFollowing(Xml_KV_Meldung, NS_KV);
 
@@ -172,7 +172,7 @@ namespace Norbemex.Smv.Verfahren
         }
 
         /// <summary>
-        /// Unlike the university reader, unlisted elements are stepped over node by node. Their
+        /// As in the university reader, unlisted elements are stepped over node by node. Their
         /// text and end tags then pass through the else branch until the Student end tag is
         /// reached.
         /// </summary>

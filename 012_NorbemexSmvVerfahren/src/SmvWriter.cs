@@ -28,7 +28,7 @@ namespace Norbemex.Smv.Verfahren
             }
 
             // Setting AlteVersionVerwenden forces the 1.0.0 writer, whatever the date.
-            if ((Constant.TODAY.Year <= 2023 && Constant.TODAY.Month < 7) || AlteVersionVerwenden)
+            if (Constant.TODAY < new DateTime(2023, 7, 1) || AlteVersionVerwenden)
                 _writer = new WriterHochschule1_0_0();
             else
                 _writer = new WriterHochschule2_0_0();

@@ -25,9 +25,8 @@ namespace Norbemex.Smv.dakota
         public DakotaErgebnis PrüfeDakotaStatus()
         {
             var process = Process.Start(dakotaExe, "-s");
-            process.WaitForExit(timeout);
             DakotaErgebnis result = new DakotaErgebnis();
-            result.ExitCode = process.ExitCode;
+            result.ExitCode = WarteAufExitCode(process);
             PruefeExitCode(ref result);
 
             return result;
@@ -40,9 +39,8 @@ namespace Norbemex.Smv.dakota
             startInfo.ArgumentList.Add("-z");
             startInfo.ArgumentList.Add("BN" + zertifikat);
             var process = Process.Start(startInfo);
-            process.WaitForExit(timeout);
             DakotaErgebnis result = new DakotaErgebnis();
-            result.ExitCode = process.ExitCode;
+            result.ExitCode = WarteAufExitCode(process);
 
             PruefeExitCode(ref result);
             return result;
@@ -50,10 +48,9 @@ namespace Norbemex.Smv.dakota
         public DakotaErgebnis Datenverarbeiten()
         {
             var process = Process.Start(dakotaExe, "-x");
-            process.WaitForExit(timeout);
 
             DakotaErgebnis result = new DakotaErgebnis();
-            result.ExitCode = process.ExitCode;
+            result.ExitCode = WarteAufExitCode(process);
 
             PruefeExitCode(ref result);
             return result;
@@ -61,10 +58,9 @@ namespace Norbemex.Smv.dakota
         public DakotaErgebnis Stammdatenupdate()
         {
             var process = Process.Start(dakotaExe, "-staup");
-            process.WaitForExit(timeout);
           
             DakotaErgebnis result = new DakotaErgebnis();
-            result.ExitCode = process.ExitCode;
+            result.ExitCode = WarteAufExitCode(process);
 
             PruefeExitCode(ref result);
             return result;
@@ -74,13 +70,29 @@ namespace Norbemex.Smv.dakota
         {
             // The backup runs through the assistant executable, not through dakota.
             var process = Process.Start(assistentExe, "-backupx");
-            process.WaitForExit(timeout);
 
             DakotaErgebnis result = new DakotaErgebnis();
-            result.ExitCode = process.ExitCode;
+            result.ExitCode = WarteAufExitCode(process);
 
             PruefeExitCode(ref result);
             return result;
+        }
+
+        /// <summary>
+        /// Waits up to the timeout. A run still going then is ended with its child processes, and
+        /// the exit code it gets from that is not one of dakota's, so it counts as an error.
+        /// </summary>
+        private int WarteAufExitCode(Process process)
+        {
+            using (process)
+            {
+                if (!process.WaitForExit(timeout))
+                {
+                    process.Kill(true);
+                    process.WaitForExit();
+                }
+                return process.ExitCode;
+            }
         }
 
         /// <summary>
@@ -88,7 +100,7 @@ namespace Norbemex.Smv.dakota
         /// </summary>
         public void ZeigeKurzprotokoll()
         {
-            Process.Start(dakotaExe, "-k");
+            Process.Start(dakotaExe, "-k")?.Dispose();
         }
 
 
@@ -99,7 +111,7 @@ namespace Norbemex.Smv.dakota
         /// </summary>
         public void ErzeugeAnalysedatei()
         {
-            Process.Start(Path.Combine(Path.GetDirectoryName(dakotaExe), "SupportAssistent.exe"));
+            Process.Start(Path.Combine(Path.GetDirectoryName(dakotaExe), "SupportAssistent.exe"))?.Dispose();
         }
 
         /// <summary>
