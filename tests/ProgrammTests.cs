@@ -227,6 +227,50 @@ public class ProgrammTests
     }
 
     [Fact]
+    public void ImportAlterDateien_StornoDerExmatrikulation_NimmtKasseDerLetztenImmatrikulation()
+    {
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        MeldungHochschule Meldung(eMeldegrund grund, string kasse, int tag)
+        {
+            var meldung = VerfahrenTests.Meldung(grund, "A123456789", new DateTime(2026, 10, 1), new DateTime(2026, 9, 15));
+            (meldung.Krankenkasse, meldung.Zeitpunkt) = (kasse, new DateTime(2026, 11, tag));
+            return meldung;
+        }
+        var (ende, storno) = (Meldung(eMeldegrund.EndeStudium, "22222222", 3), Meldung(eMeldegrund.EndeStudium, "22222222", 4));
+        (storno.IstStorno, storno.StornoDatensatzId) = (true, ende.DatensatzId);
+        SmvWriter.Write(Path.Combine(ordner, "TSMV0001"), VerfahrenTests.Sendung(Meldung(eMeldegrund.BeginnStudium, "11111111", 1)));
+        SmvWriter.Write(Path.Combine(ordner, "TSMV0002"), VerfahrenTests.Sendung(Meldung(eMeldegrund.BeginnStudium, "22222222", 2), ende));
+        SmvWriter.Write(Path.Combine(ordner, "TSMV0003"), VerfahrenTests.Sendung(storno));
+
+        DatenbankImport.Import(null!, ordner);
+
+        using var context = new eSMVContext();
+        Assert.Equal("22222222", context.Students.Single().Krankenkasse);
+    }
+
+    [Fact]
+    public void Begleichung_StorniertDieGueltigeExmatrikulation()
+    {
+        var eva = Student("Muster", "A123456789", "10000001");
+        MeldungHochschule Ende(eStatus status, int monat) => new() { StudentId = eva.Id, Meldegrund = eMeldegrund.EndeStudium, Status = status, Zeitpunkt = new DateTime(2026, monat, 1) };
+        var (gueltig, storniert, storno) = (Ende(eStatus.Versendet, 3), Ende(eStatus.Storniert, 4), Ende(eStatus.Versendet, 5));
+        (storno.IstStorno, storno.StornoDatensatzId) = (true, storniert.DatensatzId);
+        using (var context = new eSMVContext())
+        {
+            context.MeldungenHochschule.AddRange(gueltig, storniert, storno);
+            context.SaveChanges();
+        }
+
+        StudentenRepository.StorniereLetzteExmatrikulation(Neu(eva));
+
+        using (var context = new eSMVContext())
+        {
+            var neu = context.MeldungenHochschule.OrderBy(m => m.Zeitpunkt).Last();
+            Assert.Equal((true, gueltig.DatensatzId, eStatus.Erstellt), (neu.IstStorno, neu.StornoDatensatzId, context.Students.Find(eva.Id)!.Status));
+        }
+    }
+
+    [Fact]
     public void Debugmodus_MeldungsknopfSpeichertSeineMeldung()
     {
         // The mock reads "Testdaten\\<button>" relative to the working directory; on Linux that is one folder name.

@@ -298,11 +298,11 @@ public class DatenbankImport
                 //           Dies ist für den Export der letzten Immatrikulation beim Stornieren der Exmatrikulation notwendig.
                 if (meldung.Meldegrund == eMeldegrund.EndeStudium)
                 {
-                    // Newest insurer notification of the student that is neither cancelled nor
-                    // rejected; if none exists the insurer stays as it is.
-                    var letzteMeldung = context.MeldungenKrankenkassen
+                    // Newest report of the student other than the cancelled one that is neither a
+                    // cancellation nor cancelled; if none exists the insurer stays as it is.
+                    var letzteMeldung = context.MeldungenHochschule
                                                .Where(x => x.StudentId == meldung.Student.Id
-                                                        && x.Id != ursprungsmeldung.DatensatzId
+                                                        && x.DatensatzId != ursprungsmeldung.DatensatzId
                                                         && x.IstStorno == false
                                                         && x.Status != eStatus.Storniert)
                                                .OrderByDescending(x => x.Zeitpunkt)

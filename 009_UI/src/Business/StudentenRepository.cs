@@ -239,9 +239,9 @@ namespace UI.Business
                 context.Students.Attach(student);
                 student.Status = eStatus.Erstellt;
 
-                var query = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == eMeldegrund.EndeStudium);
-                // First throws if the student has no exmatriculation report; callers must ensure
-                // one exists.
+                var query = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == eMeldegrund.EndeStudium && !x.IstStorno && x.Status != eStatus.Storniert);
+                // First throws if the student has no exmatriculation report that is neither a
+                // cancellation nor cancelled; callers must ensure one exists.
                 MeldungHochschule zuStornierendeMeldung = query.OrderByDescending(x => x.Zeitpunkt).First();
 
                 MeldungHochschule meldungStorno = zuStornierendeMeldung.Copy();
