@@ -129,7 +129,7 @@ public class DatenbankTests
             Student Student(string name, int? monateGeloescht)
             {
                 var s = new Student { Nachname = name, IstGeloescht = monateGeloescht != null, DatumGeloescht = monateGeloescht == null ? null : DateTime.Now.AddMonths(-monateGeloescht.Value) };
-                s.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = name, Status = eStatus.MeldungVersichert });
+                s.MeldungenKrankenkasse!.Add(new MeldungKrankenkasse { Nachname = name, Status = eStatus.MeldungVersichert, DatumGelesen = name == "neu" ? new DateTime(2026, 1, 5) : null });
                 return s;
             }
             context.Students.AddRange(Student("alt", 7), Student("neu", 1), Student("aktiv", null));
@@ -154,6 +154,7 @@ public class DatenbankTests
             Assert.All(context.Students, s => Assert.Equal(eStatus.Import, s.Status));
             Assert.All(context.MeldungenKrankenkassen, m => Assert.Equal(eStatus.Import, m.Status));
             Assert.All(context.MeldungenKrankenkassen, m => Assert.NotNull(m.DatumGelesen));
+            Assert.Equal(new DateTime(2026, 1, 5), context.MeldungenKrankenkassen.Single(m => m.Nachname == "neu").DatumGelesen);
         }
 
         eSMVContext.Reset();

@@ -277,10 +277,10 @@ namespace UI.EF
                 conn.Open();
                 using (SQLiteCommand comm = conn.CreateCommand())
                 {
-                    // No WHERE clause: every row gets the current local time, including rows read
-                    // earlier. This bypasses EF, so entities already tracked in an open context
-                    // keep their old value.
-                    comm.CommandText = "update MeldungKrankenkasse set DatumGelesen = datetime('now', 'localtime')";
+                    // Only rows not read yet get the current local time; earlier read dates stay.
+                    // This bypasses EF, so entities already tracked in an open context keep their
+                    // old value.
+                    comm.CommandText = "update MeldungKrankenkasse set DatumGelesen = datetime('now', 'localtime') where DatumGelesen is null";
                     _ = comm.ExecuteNonQuery();
                 }
             }

@@ -10,7 +10,7 @@ namespace UI.UserControls
 	public partial class CustomDateTimePicker : UserControl
 	{
 		public static readonly DependencyProperty ValueProperty =
-			DependencyProperty.Register(nameof(Value), typeof(DateTime), typeof(CustomDateTimePicker), new PropertyMetadata(null));
+			DependencyProperty.Register(nameof(Value), typeof(DateTime), typeof(CustomDateTimePicker), new PropertyMetadata(default(DateTime)));
 
 		public static readonly DependencyProperty CommandProperty =
 			DependencyProperty.Register(nameof(Command), typeof(ICommand), typeof(CustomDateTimePicker), new PropertyMetadata(null));

@@ -16,6 +16,6 @@ namespace UI.UserControls
 		}
 
 		public static readonly DependencyProperty IsBusyProperty =
-			DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(CustomUserControl), new PropertyMetadata(null));
+			DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(CustomUserControl), new PropertyMetadata(false));
 	}
 }

@@ -25,7 +25,7 @@ namespace UI.UserControls
 		}
 
 		public static readonly DependencyProperty AnzahlProperty =
-		DependencyProperty.Register(nameof(Anzahl), typeof(int), typeof(Notification), new PropertyMetadata(null));
+		DependencyProperty.Register(nameof(Anzahl), typeof(int), typeof(Notification), new PropertyMetadata(0));
 
 		public Brush ColorForeground
 		{

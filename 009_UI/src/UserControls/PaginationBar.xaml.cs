@@ -36,6 +36,6 @@ namespace UI.UserControls
 		}
 
 		public static readonly DependencyProperty IsBusyProperty =
-			DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(PaginationBar), new PropertyMetadata(null));
+			DependencyProperty.Register(nameof(IsBusy), typeof(bool), typeof(PaginationBar), new PropertyMetadata(false));
 	}
 }

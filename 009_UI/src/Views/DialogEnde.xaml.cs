@@ -20,8 +20,9 @@ public partial class DialogEnde : Window, INotifyPropertyChanged
         // The pickers are filled before IsLocked is set, so both start with the same computed end
         // date.
         SetVorauswahl();
-        DataContext = this;
+        // Set before the data context, since setting it raises no change notification.
         IsLocked = true;
+        DataContext = this;
 
         this.radioStudent.Content = "Aktueller Student: " + student.VorUndNachname;
         this.radioAlle.Content = $"Ausgewählte Studenten: {anzahl}";
