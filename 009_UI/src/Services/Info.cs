@@ -42,8 +42,9 @@ namespace UI.Services
 				try
 				{
 					// The caption is read through WMI, and any query failure returns "?".
-					var version = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem")
-						.Get()
+					using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem");
+					using var objekte = searcher.Get();
+					var version = objekte
 						.OfType<ManagementObject>()
 						.Select(x => x.GetPropertyValue("Caption"))
 						.FirstOrDefault();
@@ -107,7 +108,7 @@ namespace UI.Services
 						wert /= 1024;
 						einheit = "GB";
 					}
-					return (wert.ToString("#.##") + " " + einheit);
+					return (wert.ToString("0.##") + " " + einheit);
 				}
 				catch
 				{

@@ -470,6 +470,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         // Task zum Datenbankabfrage
         Task.Run(() =>
         {
+            string? studentMeldungId = null;
             try
             {
                 IsBusyGetMeldungen = true;
@@ -479,7 +480,6 @@ public abstract class ViewModelBase : INotifyPropertyChanged
                 Meldung[]? meldungen = null;
 
                 // async Datenbankabfrage auf einen anderen Thread
-                string? studentMeldungId;
                 string? auswahlId;
                 // Repeats the query until the selection read after it matches the student just
                 // queried. A switch made while the query runs therefore never leaves the previous
@@ -509,6 +509,10 @@ public abstract class ViewModelBase : INotifyPropertyChanged
             {
                 IsBusyGetMeldungen = false;
             }
+
+            // A selection made after the last comparison was turned away while busy; load it now.
+            if (!IstFehlerMeldungen && AuswahlStudent?.Id != studentMeldungId)
+                SetMeldungenAsync();
         });
     }
 

@@ -154,6 +154,7 @@ namespace UI.ViewModels
             if (istImportBeitragssatzdateiBusy) return;
             try
             {
+                istImportBeitragssatzdateiBusy = true;
                 var beitragssatz = new StammdatenImport().GetStammdaten(Settings.ProgrammSettings.UriBeitragssatzdatei);
                 if (beitragssatz == null)
                 {

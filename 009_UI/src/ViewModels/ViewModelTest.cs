@@ -266,7 +266,7 @@ public class ViewModelTest : ViewModelBase
         Wohnort = student.Wohnort
     };
 
-    private eMeldegrund RandomGrundKK() => new eMeldegrund[] { eMeldegrund.Krankenkassenwechsel, eMeldegrund.ZahlungsverzugLiegtVor, eMeldegrund.Versicherungsstatus, eMeldegrund.ZahlungsverzugLiegtNichtVor }[random.Next(0, 3)];
+    private eMeldegrund RandomGrundKK() => new eMeldegrund[] { eMeldegrund.Krankenkassenwechsel, eMeldegrund.ZahlungsverzugLiegtVor, eMeldegrund.Versicherungsstatus, eMeldegrund.ZahlungsverzugLiegtNichtVor }[random.Next(0, 4)];
 
     private MeldungHochschule NewMeldungHochschule(Student student)
     {
@@ -274,14 +274,14 @@ public class ViewModelTest : ViewModelBase
         {
             DatumSemester = RandomNotNullDate(),
             DatumTag = RandomNotNullDate(),
-            Grund = (eMeldegrund)((random.Next(1, 2) == 1) ? 20 : 30)
+            Grund = (eMeldegrund)((random.Next(1, 3) == 1) ? 20 : 30)
         };
         var m = new MeldungHochschule(DateTime.Now, meldeAuswahl, student);
         m.Status = RandomStatusHS();
         return m;
     }
 
-    private eStatus RandomStatusHS() => new eStatus[] { eStatus.Erstellt, eStatus.Versendet, eStatus.VerarbeitungErfolg, eStatus.VerarbeitungFehler, eStatus.Storniert }[random.Next(0, 4)];
+    private eStatus RandomStatusHS() => new eStatus[] { eStatus.Erstellt, eStatus.Versendet, eStatus.VerarbeitungErfolg, eStatus.VerarbeitungFehler, eStatus.Storniert }[random.Next(0, 5)];
 
     /// <summary>
     /// Picks a uniformly random row by skipping 0..count-1 rows. First throws when the insurer
@@ -309,7 +309,7 @@ public class ViewModelTest : ViewModelBase
     private static DateTime RandomNotNullDate()
     {
         var year = random.Next(2000, 9999);
-        var month = random.Next(1, 12);
+        var month = random.Next(1, 13);
         var day = random.Next(1, 28);
         return new DateTime(year, month, day);
     }
@@ -322,7 +322,7 @@ public class ViewModelTest : ViewModelBase
             return null;
         }
         var year = random.Next(2000, 9999);
-        var month = random.Next(1, 12);
+        var month = random.Next(1, 13);
         var day = random.Next(1, 28);
         return new DateTime(year, month, day);
     }
