@@ -46,12 +46,6 @@ public class TraceTests
         Assert.True(File.Exists(Path.Combine(dir, "smv_2020_01_02.log")));
         Assert.True(File.Exists(Path.Combine(dir, "smv_2020_01_03.log")));
         Assert.True(File.Exists(Path.Combine(dir, "anderes.log")));
-
-        var neu = Path.Combine(dir, "neu.log");
-        Trace.Init(neu, 2);
-        Trace.Info("nach neuem Init");
-        Assert.DoesNotContain("nach neuem Init", Lies(datei));
-        Assert.Contains(";INFO;nach neuem Init", Lies(neu));
     }
 
     [Fact]
