@@ -490,7 +490,7 @@ public class Verarbeitung
     private void ClearDirectory(string directory, string? ausser = null)
     {
         // A missing folder is ignored. The folder itself is kept, and only its contents are
-        // removed, but for files that end with ausser.
+        // removed, except files that end with ausser.
         if (!Directory.Exists(directory))
         {
             return;
