@@ -1,5 +1,4 @@
 using System;
-using Norbemex.Smv.Crosscutting.Models;
 
 namespace Norbemex.Smv.Crosscutting.Models
 {
