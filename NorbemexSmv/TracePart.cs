@@ -38,9 +38,9 @@ namespace Norbemex.Smv {
             if (anzahlZeilenNeu <= anzahlZeilen)
                 return string.Empty;
 
-            string[] files = File.ReadLines(datei, Constant.StandardEncoding).Skip(anzahlZeilen).ToArray();
+            string[] zeilen = File.ReadLines(datei, Constant.StandardEncoding).Skip(anzahlZeilen).ToArray();
             // Lines are joined without a trailing newline.
-            return string.Join(Environment.NewLine, files);
+            return string.Join(Environment.NewLine, zeilen);
         }
     }
 }
