@@ -3,7 +3,7 @@ namespace Norbemex.Smv;
 using Norbemex.Smv.dakota;
 
 /// <summary>
-/// Intstanz für einen Verarbeitungsdurchlauf.
+/// Instanz für einen Verarbeitungsdurchlauf.
 /// </summary>
 public class Verarbeitung
 {
@@ -48,7 +48,7 @@ public class Verarbeitung
     protected string dirEingangArchivZeitstempel = "";
 
     /// <summary>
-    /// Createa a new instance of <see cref="Verarbeitung"/> with the specified configuration.
+    /// Creates a new instance of <see cref="Verarbeitung"/> with the specified configuration.
     /// </summary>
     /// <param name="config">The configuration.</param>
     /// <param name="dakotaApi">The dakota interface.</param>
@@ -62,7 +62,7 @@ public class Verarbeitung
     /// <summary>
     /// Führt die Statusanfragen für Smk und Smv aus. Die Rückmeldungen werden im Ausgabeverzeichnis gespeichert.
     /// </summary>
-    /// <param name="dirAktuell">Optionales Zieverzeichnis für die letzte Statusanfrage</param>
+    /// <param name="dirAktuell">Optionales Zielverzeichnis für die letzte Statusanfrage</param>
     public virtual void Statusanfrage(string? dirAktuell = null)
     {
         try
@@ -369,7 +369,7 @@ public class Verarbeitung
         }
         else
         {
-            Trace.Info($"Keine Rückmeldungen vorhanden");
+            Trace.Info("Keine Rückmeldungen vorhanden");
         }
 
         // Protokollausgaben einsammeln
@@ -445,7 +445,7 @@ public class Verarbeitung
             return;
         }
 
-        // Fehlerneue Protokolleinträge merken
+        // Neue Protokolleinträge merken
         fehler.TryAdd(ergebnis.ExitCode, ergebnis);
 
         // Warnings are recorded in fehler just like errors, so any non-zero exit code makes
