@@ -5,12 +5,12 @@ namespace NORBEMEX.Trace
     internal class Ereignisanzeige
     {
         //Der Name des LOGs
-        //letzlich kann auch jedes bestehnede genutzt werden, also auch System oder Security
+        //letztlich kann auch jedes bestehende genutzt werden, also auch System oder Security
         private const string LOG = "Application";
 
         private bool initialisiert;
 
-        // Quelle ist der Name der Anwendung, die Logs eintraege schreibt
+        // Quelle ist der Name der Anwendung, die Log-Einträge schreibt
         public string Quelle
         {
             get;
