@@ -15,7 +15,7 @@ using Xunit;
 namespace Norbemex.Smv.Tests;
 
 /// <summary>
-/// The program's own classes (009_UI), started as the program starts them: appsettings.json beside it,
+/// The program's own classes (UI), started as the program starts them: appsettings.json beside it,
 /// editsettings.json in the data directory, the dakota stand-in, a database made by MigrationSqlite.
 /// </summary>
 public class ProgrammTests
