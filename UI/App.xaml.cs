@@ -88,7 +88,7 @@ namespace UI
         private static void ZertifikatspruefungImHintergrund(StartupEventArgs e)
         {
             string[] args = e.Args;
-            if (args.Length > 0 && int.TryParse(args[0].ToString(), out int tage))
+            if (args.Length > 0 && int.TryParse(args[0], out int tage))
             {
                 Settings.Load();
                 Funktionen.ZertifikatAblaufNachricht(tage);
@@ -185,7 +185,7 @@ namespace UI
                 Settings.EditSettings.ImportBeitragssatzdatei.Dateiname = stammdaten.Stammdatendatei.Dateiname;
                 Settings.Save();
                 MessageBox.Show($"Die Stammdatendatei '{dateiname}' wurde erfolgreich importiert.", "Stammdatendatei importiert", MessageBoxButton.OK, MessageBoxImage.Information);
-                Trace.Info($"Stammdatendatei erfolgreich importiert");
+                Trace.Info("Stammdatendatei erfolgreich importiert");
                 Trace.Info("*** Programmende");
                 Environment.Exit(0);
                 return;
@@ -205,7 +205,7 @@ namespace UI
                     Settings.EditSettings.ImportBeitragssatzdatei.LetzteAusfuehrung = DateTime.Now;
                     Settings.EditSettings.ImportBeitragssatzdatei.Dateiname = stammdaten.Stammdatendatei.Dateiname;
                     Settings.Save();
-                    Trace.Info($"Stammdatendatei erfolgreich importiert");
+                    Trace.Info("Stammdatendatei erfolgreich importiert");
                 }
             }
         }

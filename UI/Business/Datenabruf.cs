@@ -41,9 +41,9 @@ namespace UI.Business
                 Trace.Info("--- Statusanfrage gestartet");
                 _worker = worker;
 
-                var istFehler = false;
+                var istNeueDaten = false;
                 
-                Log($"Prüfe letzte Verarbeitung", false);
+                Log("Prüfe letzte Verarbeitung", false);
                 // Prüfung auf alte Daten, die noch nicht verarbeitet sind
                 Directory.CreateDirectory(Settings.ProgrammSettings.VerzeichnisAktuell);
                 // "*." matches only names without an extension, so .tid.xml files do not count.
@@ -52,12 +52,12 @@ namespace UI.Business
                 {
                     // Leftovers are imported before the directory is cleared below; otherwise they
                     // would be lost with it. If this throws, no new data is fetched.
-                    Log($"Es wurden Daten aus der letzten Verarbeitung gefunden.", false);
+                    Log("Es wurden Daten aus der letzten Verarbeitung gefunden.", false);
 
                     // prüft Sendungen und legt das Ergebnis dann ab
                     RueckmeldungenVerarbeiten(worker);
                     // Set whenever files were processed, not only on failure.
-                    istFehler = true;
+                    istNeueDaten = true;
                 }
                 else
                 {
@@ -68,7 +68,7 @@ namespace UI.Business
                 if (worker?.CancellationPending != true)
                 {
                     // Skipped when a cancellation is pending; with no worker it always runs.
-                    Log($"Rufe neue Daten vom Server ab. Dies kann einen Moment dauern.", false);
+                    Log("Rufe neue Daten vom Server ab. Dies kann einen Moment dauern.", false);
                     worker?.ReportProgress(0, new Fortschritt(false, false, true));
 
                     // das Zielverzeichnis leeren
@@ -82,14 +82,14 @@ namespace UI.Business
                     if (Directory.GetFiles(Settings.ProgrammSettings.VerzeichnisAktuell, "*.", SearchOption.AllDirectories).Where(x => !x.Contains("Archiv") && !x.Contains("eXTra")).Any())
                     {
                         RueckmeldungenVerarbeiten(worker);
-                        istFehler = true;
+                        istNeueDaten = true;
                     }
                     else
                     {
-                        Log($"Keine neuen Daten vorhanden", false);
+                        Log("Keine neuen Daten vorhanden", false);
                     }
                 }
-                return istFehler;
+                return istNeueDaten;
             }
             finally
             {
@@ -156,9 +156,9 @@ namespace UI.Business
 
                 try
                 {
-                    var trackingDateien = Directory.GetFiles(verzeichnis).Where(x => !x.EndsWith(".tid.xml"));
+                    var rueckmeldeDateien = Directory.GetFiles(verzeichnis).Where(x => !x.EndsWith(".tid.xml"));
 
-                    var dateiAnzahlKasse = trackingDateien.Count();
+                    var dateiAnzahlKasse = rueckmeldeDateien.Count();
                     Trace.Info($"Importiere {dateiAnzahlKasse} Dateien für Kasse {kassenKz}");
 
                     worker?.ReportProgress(dateiAnzahlKasse, new Fortschritt(false, true, false));
@@ -166,7 +166,7 @@ namespace UI.Business
 
                     // Each file is committed before the next one is read, so a cancellation in a
                     // later file finds its original from an earlier file in the database.
-                    foreach (string datei in trackingDateien.OrderBy(x => x)) // sortiert nach Dateinamen aufsteigend
+                    foreach (string datei in rueckmeldeDateien.OrderBy(x => x)) // sortiert nach Dateinamen aufsteigend
                     {
                         var dateiName = Path.GetFileName(datei);
 
@@ -263,7 +263,7 @@ namespace UI.Business
                 {
                     istFehler = true;
                     Log(exp.Message, true);
-                    Trace.Fehler(exp.StackTrace?.ToString() ?? "");
+                    Trace.Fehler(exp.StackTrace ?? "");
                 }
             }
             _worker?.ReportProgress(0, "");
@@ -459,37 +459,37 @@ namespace UI.Business
                     // The query reads the database, where the original is not yet marked
                     // IstStorniert, so it has to be excluded by Id. The cancellation message
                     // itself is not saved yet either.
-                    var studentMeldungMitNeusterIstvers = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false)
+                    var neuesteGueltigeMeldung = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false)
                     .OrderByDescending(x => x.Zeitpunkt)
                     .FirstOrDefault();
 
                     // With no remaining message, the student keeps the data from the cancellation
                     // message that UpdateStudent applied.
-                    if (studentMeldungMitNeusterIstvers != null)
+                    if (neuesteGueltigeMeldung != null)
                     {
-                        meldung.Student.Krankenkasse = studentMeldungMitNeusterIstvers.Krankenkasse;
-                        meldung.Student.Nachname = studentMeldungMitNeusterIstvers.Nachname;
-                        meldung.Student.Vorname = studentMeldungMitNeusterIstvers.Vorname;
-                        meldung.Student.Vorsatzwort = studentMeldungMitNeusterIstvers.Vorsatzwort;
-                        meldung.Student.Namenszusatz = studentMeldungMitNeusterIstvers.Namenszusatz;
-                        meldung.Student.Geschlecht = studentMeldungMitNeusterIstvers.Geschlecht;
-                        meldung.Student.Geburtsdatum = studentMeldungMitNeusterIstvers.Geburtsdatum;
-                        meldung.Student.Krankenkasse = studentMeldungMitNeusterIstvers.Krankenkasse;
-                        meldung.Student.Strasse = studentMeldungMitNeusterIstvers.Strasse;
-                        meldung.Student.Hausnummer = studentMeldungMitNeusterIstvers.Hausnummer;
-                        meldung.Student.Adresszusatz = studentMeldungMitNeusterIstvers.Adresszusatz;
-                        meldung.Student.Plz = studentMeldungMitNeusterIstvers.Plz;
-                        meldung.Student.Wohnort = studentMeldungMitNeusterIstvers.Wohnort;
-                        meldung.Student.Kvnr = studentMeldungMitNeusterIstvers.Kvnr;
+                        meldung.Student.Krankenkasse = neuesteGueltigeMeldung.Krankenkasse;
+                        meldung.Student.Nachname = neuesteGueltigeMeldung.Nachname;
+                        meldung.Student.Vorname = neuesteGueltigeMeldung.Vorname;
+                        meldung.Student.Vorsatzwort = neuesteGueltigeMeldung.Vorsatzwort;
+                        meldung.Student.Namenszusatz = neuesteGueltigeMeldung.Namenszusatz;
+                        meldung.Student.Geschlecht = neuesteGueltigeMeldung.Geschlecht;
+                        meldung.Student.Geburtsdatum = neuesteGueltigeMeldung.Geburtsdatum;
+                        meldung.Student.Krankenkasse = neuesteGueltigeMeldung.Krankenkasse;
+                        meldung.Student.Strasse = neuesteGueltigeMeldung.Strasse;
+                        meldung.Student.Hausnummer = neuesteGueltigeMeldung.Hausnummer;
+                        meldung.Student.Adresszusatz = neuesteGueltigeMeldung.Adresszusatz;
+                        meldung.Student.Plz = neuesteGueltigeMeldung.Plz;
+                        meldung.Student.Wohnort = neuesteGueltigeMeldung.Wohnort;
+                        meldung.Student.Kvnr = neuesteGueltigeMeldung.Kvnr;
                     }
 
                     // Status der Meldung mit der neusten Meldung füllen              
-                    var studentMeldungIstVersichert = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false && x.Meldegrund == eMeldegrund.Versicherungsstatus)
+                    var letzteVersicherungsmeldung = context.MeldungenKrankenkassen.Where(x => x.StudentId == meldung.Student.Id && x.Id != ursprungsmeldung.Id && x.IstStorno == false && x.IstStorniert == false && x.Meldegrund == eMeldegrund.Versicherungsstatus)
                         .OrderByDescending(x => x.Zeitpunkt)
                         .FirstOrDefault();
 
                     // False when no remaining RueckmeldungBeitragsstatus message exists.
-                    meldung.Student.IstVersichert = studentMeldungIstVersichert?.MeldegrundWert?.Equals("1") == true;
+                    meldung.Student.IstVersichert = letzteVersicherungsmeldung?.MeldegrundWert?.Equals(Constant.MELDEGRUND_ISTVERSICHERT) == true;
 
                     meldung.Student.Status = StudentenRepository.GetLetzterStatus(meldung.Student, context, new HashSet<string>(){ursprungsmeldung.Id});
                 }

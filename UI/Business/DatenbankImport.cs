@@ -161,7 +161,7 @@ public class DatenbankImport
         sendung.Transfernummer = dateiInfo.TransfernummerAsString;
 
         // Transfer number, method and version all come from the file name, not from the content.
-        dbContext.UpdateTransfernummer(dateiInfo.Verfahren, (long)dateiInfo.Transfernummer);
+        dbContext.UpdateTransfernummer(dateiInfo.Verfahren, dateiInfo.Transfernummer);
 
         foreach (var meldung in sendung.MeldungenAsEnumerable)
         {
@@ -210,7 +210,7 @@ public class DatenbankImport
         else
         {
             // SMKK
-            Trace.Info($"Datei {datName} enhält {sendung.MeldungenAsEnumerable.Count()} Meldungen");
+            Trace.Info($"Datei {datName} enthält {sendung.MeldungenAsEnumerable.Count()} Meldungen");
 
             foreach (var meldung in sendung.MeldungenAsEnumerable)
             {

@@ -34,31 +34,31 @@ namespace UI.Business
             string caption = (meldeAuswahl.Grund == eMeldegrund.BeginnStudium ? "Studenten immatrikulieren" : "Studenten exmatrikulieren");
 
             //Vorbedingungen prüfen
-            Student? studIstBearbeit = studenten.FirstOrDefault(x => x.Status == eStatus.Erstellt);
+            Student? betroffenerStudent = studenten.FirstOrDefault(x => x.Status == eStatus.Erstellt);
             // A student may have only one unsent report at a time, so one such student blocks the
             // whole batch.
-            if (studIstBearbeit != null)
+            if (betroffenerStudent != null)
             {
-                MessageBox.Show($"Mindestens ein Student ({studIstBearbeit.VorUndNachname}) hat eine Meldung, die noch nicht versendet wurde.{Environment.NewLine}{Environment.NewLine}Löschen oder senden Sie die Meldung zuerst, um eine weitere Meldung zu erstellen.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show($"Mindestens ein Student ({betroffenerStudent.VorUndNachname}) hat eine Meldung, die noch nicht versendet wurde.{Environment.NewLine}{Environment.NewLine}Löschen oder senden Sie die Meldung zuerst, um eine weitere Meldung zu erstellen.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
 
-            studIstBearbeit = studenten.FirstOrDefault(x => x.DatumEinschreibung == null);
+            betroffenerStudent = studenten.FirstOrDefault(x => x.DatumEinschreibung == null);
             // Exmatriculating a student with no enrolment date is allowed after confirmation.
-            if (meldeAuswahl.Grund == eMeldegrund.EndeStudium && studIstBearbeit != null)
+            if (meldeAuswahl.Grund == eMeldegrund.EndeStudium && betroffenerStudent != null)
             {
-                if (MessageBox.Show($"Mindestens ein Student ({studIstBearbeit.VorUndNachname}) ist nicht immatrikuliert.{Environment.NewLine}Möchten Sie wirklich alle ausgewählten Studenten exmatrikulieren?", caption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
+                if (MessageBox.Show($"Mindestens ein Student ({betroffenerStudent.VorUndNachname}) ist nicht immatrikuliert.{Environment.NewLine}Möchten Sie wirklich alle ausgewählten Studenten exmatrikulieren?", caption, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
                 {
                     return false;
                 }
             }
 
-            studIstBearbeit = studenten.FirstOrDefault(x => x.DatumEinschreibung == null || x.DatumBeginnSemester == null);
+            betroffenerStudent = studenten.FirstOrDefault(x => x.DatumEinschreibung == null || x.DatumBeginnSemester == null);
             // Taking the enrolment data over needs both the enrolment date and the semester start
             // for every student.
-            if (meldeAuswahl.IstUebernehmenAusgewaehlt && studIstBearbeit != null)
+            if (meldeAuswahl.IstUebernehmenAusgewaehlt && betroffenerStudent != null)
             {
-                MessageBox.Show($"Mindestens ein Student ({studIstBearbeit.VorUndNachname}) ist nicht immatrikuliert.{Environment.NewLine}Das Immatrikulationsdatum kann nicht übernommen werden.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show($"Mindestens ein Student ({betroffenerStudent.VorUndNachname}) ist nicht immatrikuliert.{Environment.NewLine}Das Immatrikulationsdatum kann nicht übernommen werden.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
 
@@ -214,12 +214,12 @@ namespace UI.Business
                 using (eSMVContext context = new eSMVContext())
                 {
                     var queryStornoMeldung = context.MeldungenHochschule.Where(x => x.StudentId.Equals(student.Id) && x.Meldegrund == meldegrund && x.Status != eStatus.VerarbeitungFehler && x.Status != eStatus.Storniert && !x.IstStorno);
-                    var stornoMeldung = queryStornoMeldung.OrderByDescending(x => x.Zeitpunkt).FirstOrDefault();
+                    var zuStornierendeMeldung = queryStornoMeldung.OrderByDescending(x => x.Zeitpunkt).FirstOrDefault();
 
-                    if (stornoMeldung != null)
+                    if (zuStornierendeMeldung != null)
                     {
-                        MeldungHochschule meldungStorno = stornoMeldung.Copy();
-                        meldungStorno.StornoDatensatzId = stornoMeldung.DatensatzId;
+                        MeldungHochschule meldungStorno = zuStornierendeMeldung.Copy();
+                        meldungStorno.StornoDatensatzId = zuStornierendeMeldung.DatensatzId;
                         meldungStorno.IstStorno = true;
                         return meldungStorno;
                     }
@@ -321,7 +321,7 @@ namespace UI.Business
                 meldungStorno.IstStorno = true;
 
                 meldung.Student = context.Students.Find(meldung.StudentId);
-                // Setting istBearbeitung marks the student as having an unsent report, which
+                // Setting Erstellt marks the student as having an unsent report, which
                 // blocks new reports in ErstelleMeldung until it is sent or deleted.
                 meldung.Student.Status = eStatus.Erstellt;
 
@@ -333,7 +333,7 @@ namespace UI.Business
 
         /// <summary>
         /// Every report of the sending is added again as an unsent report with the current
-        /// timestamp, and each affected student is set to istBearbeitung.
+        /// timestamp, and each affected student is set to Erstellt.
         /// </summary>
         internal static void KopiereMeldungen(SendungHochschule sendung)
         {
@@ -572,11 +572,11 @@ namespace UI.Business
                 // Notices 10 carry 1 when the student is insured; 99 stands for the others.
                 if (filter.Meldegrund == eMeldegrund.Versicherungsstatus)
                 {
-                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert == "1");
+                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert == Constant.MELDEGRUND_ISTVERSICHERT);
                 }
                 else if (filter.Meldegrund == eMeldegrund.VersicherungsstatusNichtVersichert)
                 {
-                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert != "1");
+                    pred = pred.And(m => m.Meldegrund == eMeldegrund.Versicherungsstatus && m.MeldegrundWert != Constant.MELDEGRUND_ISTVERSICHERT);
                 }
                 else
                 {

@@ -76,7 +76,7 @@ namespace UI.Business
                     var list = meldungen.Where(x => routing.Value.Contains(x.Krankenkasse)).OrderBy(x => x.Zeitpunkt);
                     int anzahl = list.Count();
                     // For example, 12001 reports give 3 files of 5000, 5000 and 2001.
-                    int anzahlSendungen = (int)Math.Ceiling(anzahl / 5000d);   // max. zulässige Datensätze
+                    int anzahlSendungen = (int)Math.Ceiling(anzahl / (double)Konstanten.MAX_MELDUNGEN);   // max. zulässige Datensätze
                     Log($"Sende {anzahl} Meldungen in {anzahlSendungen} Dateien an Annahmestelle {dav}");
                     worker?.ReportProgress(anzahlSendungen, new Fortschritt(false, true));
 
@@ -84,11 +84,11 @@ namespace UI.Business
 
                     Funktionen.BereinigeVerzeichnis(Settings.Dakota.DirEingang, false);
 
-                    for (int i = 0; i * 5000 < anzahl; i++)
+                    for (int i = 0; i * Konstanten.MAX_MELDUNGEN < anzahl; i++)
                     {
                         // This query is deferred and is evaluated again by the writer and by the
                         // update loop. The ordering by Zeitpunkt keeps the batches chronological.
-                        var meldungenProSendung = list.Skip(i * 5000).Take(5000);
+                        var meldungenProSendung = list.Skip(i * Konstanten.MAX_MELDUNGEN).Take(Konstanten.MAX_MELDUNGEN);
 
                         string transfernummer = context.NextTransfernummer(verfahren);
 

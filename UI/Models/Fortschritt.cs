@@ -6,11 +6,11 @@ namespace UI.Models;
 /// </summary>
 public class Fortschritt
 {
-    public Fortschritt(bool hatUpdate, bool hatBeschreibung, bool hatFortschritt = false)
+    public Fortschritt(bool istMain, bool istMaximum, bool istEndlos = false)
     {
-        IstMain = hatUpdate;
-        IstMaximum = hatBeschreibung;
-        IstEndlos = hatFortschritt;
+        IstMain = istMain;
+        IstMaximum = istMaximum;
+        IstEndlos = istEndlos;
     }
 
     public bool IstMain { get; }

@@ -15,8 +15,8 @@ namespace UI.Services
 			if (PruefeAblaufdatumInnerhalbZeitraum(Settings.Dakota.GueltigBis,monate))
 			{
 				MessageBox.Show($"Ihr Zertifikat für das elektronische Studentenmeldeverfahren läuft am {Settings.Dakota.GueltigBis} ab.\r\n\r\n" +
-								$"Bitte stellen Sie rechtzeitig einen Folgeantrag über dakota.ag, um eine unterbrechungsfreie Nutzung sicherzustellen.\r\n" +
-								$"Wir empfehlen, den Folgeantrag spätestens 3 Wochen vor Ablauf des Zertifikats zu stellen.", "Zertifikat läuft demnächst ab", MessageBoxButton.OK, MessageBoxImage.Warning);
+								"Bitte stellen Sie rechtzeitig einen Folgeantrag über dakota.ag, um eine unterbrechungsfreie Nutzung sicherzustellen.\r\n" +
+								"Wir empfehlen, den Folgeantrag spätestens 3 Wochen vor Ablauf des Zertifikats zu stellen.", "Zertifikat läuft demnächst ab", MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
 		}
 
@@ -86,7 +86,7 @@ namespace UI.Services
 
 		internal static void SendMail()
 		{
-			string subjekt = $"{Info.ProgrammName} - {"Supportanfrage"} ({Settings.ProgrammSettings.Hochschulnummer})";
+			string subjekt = $"{Info.ProgrammName} - {Konstanten.MAIL_BETREFF} ({Settings.ProgrammSettings.Hochschulnummer})";
 			// The subject is escaped so spaces and parentheses survive in the mailto URI.
 			// UseShellExecute lets the shell open it with the default mail client.
 			var psi = new ProcessStartInfo("mailto:support@hersteller.example?subject=" + Uri.EscapeDataString(subjekt))
@@ -110,20 +110,20 @@ namespace UI.Services
 			Process.Start(psi);
 		}
 
-		internal static string ErmittleZertifikatGueltigkeit(string DakotaSystem)
+		internal static string ErmittleZertifikatGueltigkeit(string dakotaSystem)
 		{
 			string result = string.Empty;
 
 			// The subfolder comes from the SELECTED= line of Zertifikat.ini, then the date from
 			// VALIDUNTIL= in that subfolder's Zert.ini. Any missing step returns the empty result.
-			if (Path.Exists(DakotaSystem))
+			if (Path.Exists(dakotaSystem))
 			{
-				string Zertdatei = Path.Combine(DakotaSystem, "Zertifikat.ini");
+				string zertdatei = Path.Combine(dakotaSystem, "Zertifikat.ini");
 
-				if (File.Exists(Zertdatei))
+				if (File.Exists(zertdatei))
 				{
-					var teilverzeichnis = LeseBis(Zertdatei, "SELECTED=");
-					var verzeichnisgesamt = Path.Combine(DakotaSystem, teilverzeichnis);
+					var teilverzeichnis = LeseBis(zertdatei, "SELECTED=");
+					var verzeichnisgesamt = Path.Combine(dakotaSystem, teilverzeichnis);
 
 					if (Path.Exists(verzeichnisgesamt))
 					{

@@ -101,7 +101,7 @@ public class MainViewModel : ViewModelBase
 			else
 			{
 				// Declining the import still offers a status query.
-				if (MessageBox.Show($"Möchten Sie jetzt neue Daten vom Server abrufen?", "Datenabruf", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+				if (MessageBox.Show("Möchten Sie jetzt neue Daten vom Server abrufen?", "Datenabruf", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
 				{
 					Statusanfrage();
 				}

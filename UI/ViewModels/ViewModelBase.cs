@@ -308,7 +308,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Zeige einen einzelnen Stutenen. Funktion für das Anzeigen eines Studenten aus der Historie.
+    /// Zeige einen einzelnen Studenten. Funktion für das Anzeigen eines Studenten aus der Historie.
     /// </summary>
     protected void ZeigeStudent(object x)
     {
@@ -342,10 +342,10 @@ public abstract class ViewModelBase : INotifyPropertyChanged
             return;
         }
 
-        eKategorie? kategorieAltSN = AuswahlStudent.Kategorie;
+        eKategorie? kategorieAlt = AuswahlStudent.Kategorie;
 
         // Nothing is written when the category is unchanged.
-        if (kategorieAltSN == kat) // Kategorie wurde nicht geändert
+        if (kategorieAlt == kat) // Kategorie wurde nicht geändert
         {
             return;
         }
@@ -727,20 +727,20 @@ public abstract class ViewModelBase : INotifyPropertyChanged
             bool? ok = dialog.ShowDialog();
             if (ok == true)
             {
-                List<Student> meldungenGewaehlt;
+                List<Student> studentenGewaehlt;
                 // "All selected" means every student in the currently loaded list, not only the
                 // selected one.
                 if (!dialog.MeldeAuswahl.IstAlleAusgewaehlt)
                 {
-                    meldungenGewaehlt = new();
-                    meldungenGewaehlt.Add(AuswahlStudent!);
+                    studentenGewaehlt = new();
+                    studentenGewaehlt.Add(AuswahlStudent!);
                 }
                 else
                 {
-                    meldungenGewaehlt = Studenten;
+                    studentenGewaehlt = Studenten;
                 }
 
-                StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, meldungenGewaehlt, stornoErstellen);
+                StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, studentenGewaehlt, stornoErstellen);
                 OnDataChanged();
             }
         }
@@ -773,20 +773,20 @@ public abstract class ViewModelBase : INotifyPropertyChanged
             bool? ok = dialog.ShowDialog();
             if (ok == true)
             {
-                List<Student> meldungenGewaehlt;
+                List<Student> studentenGewaehlt;
                 if (!dialog.MeldeAuswahl.IstAlleAusgewaehlt)
                 {
-                    meldungenGewaehlt = new();
-                    meldungenGewaehlt.Add(AuswahlStudent!);
+                    studentenGewaehlt = new();
+                    studentenGewaehlt.Add(AuswahlStudent!);
                 }
                 else
                 {
-                    meldungenGewaehlt = Studenten;
+                    studentenGewaehlt = Studenten;
                 }
 
                 // Leaving notices are always created with a cancellation notice, unlike
                 // Immatrikulieren, where the caller decides.
-                StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, meldungenGewaehlt, true); // true <=> Stornomeldung soll immer erstellt werden
+                StudentenRepository.ErstelleMeldung(dialog.MeldeAuswahl, studentenGewaehlt, true); // true <=> Stornomeldung soll immer erstellt werden
                 OnDataChanged();
             }
         }
@@ -813,7 +813,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
 
         try
         {
-            // Only notices with status OK or Unzustellbar can be cancelled. Any other status
+            // Only notices with status VerarbeitungErfolg or Import can be cancelled. Any other status
             // returns without a message.
             if (meldung.Status == eStatus.VerarbeitungErfolg || meldung.Status == eStatus.Import)
             {
@@ -866,7 +866,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
             // Student löschen
             else
             {
-                // Deletion is refused while the student has a notice with status Offen. Restoring
+                // Deletion is refused while the student has a notice with status Erstellt. Restoring
                 // has no such check.
                 if (NichtVersendeteMeldungenVorhanden(AuswahlStudent))
                 {
@@ -903,7 +903,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
     {
         using eSMVContext context = new();
 
-        // Only rows with status Offen count; rows without a StudentId are ignored.
+        // Only rows with status Erstellt count; rows without a StudentId are ignored.
         return context.MeldungenHochschule.Any(x => x.StudentId != null && x.StudentId == student.Id && x.Status == eStatus.Erstellt);
     }
     #endregion // public Methoden

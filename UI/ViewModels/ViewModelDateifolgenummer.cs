@@ -122,18 +122,18 @@ namespace UI.ViewModels
                     return;
                 }
 
-                var neuesFolgenummer = Routings.FirstOrDefault(x => !Routing.IsValid(x.Dateifolgenummer));
-                if (neuesFolgenummer != null)
+                var ungueltigesRouting = Routings.FirstOrDefault(x => !Routing.IsValid(x.Dateifolgenummer));
+                if (ungueltigesRouting != null)
                 {
-                    MessageBox.Show($"Die Dateifolgenummer für die Annahmestelle {neuesFolgenummer.Dav} ist ungültig.");
+                    MessageBox.Show($"Die Dateifolgenummer für die Annahmestelle {ungueltigesRouting.Dav} ist ungültig.");
                     return;
                 }
                 // Dav values are compared exactly, so values differing only in case or surrounding
                 // spaces count as distinct.
-                var neuesDuplikat = Routings.GroupBy(x => x.Dav).Where(x => x.Count() > 1).FirstOrDefault();
-                if (neuesDuplikat != null)
+                var duplikat = Routings.GroupBy(x => x.Dav).Where(x => x.Count() > 1).FirstOrDefault();
+                if (duplikat != null)
                 {
-                    MessageBox.Show($"Die Annahmestelle {neuesDuplikat.Key} darf nicht mehrfach angegeben werden.");
+                    MessageBox.Show($"Die Annahmestelle {duplikat.Key} darf nicht mehrfach angegeben werden.");
                     return;
                 }
 

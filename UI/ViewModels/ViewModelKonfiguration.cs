@@ -94,21 +94,21 @@ namespace UI.ViewModels
         //---------------------------------------------------------------------
         private void Timer_Tick(object? sender, EventArgs e)
         {
-            var now = GetDateTimeWithouthSeconds(DateTime.Now);
+            var now = GetDateTimeWithoutSeconds(DateTime.Now);
 
             var datenabruf = Settings.EditSettings.Datenabruf;
             if (datenabruf.Aktiviert)
             {
                 // Due once the current minute reaches last run plus Intervall hours, e.g. last run
                 // 08:15:40 with Intervall 6 is due from 14:15:00.
-                if (now >= GetDateTimeWithouthSeconds(datenabruf.LetzteAusfuehrung.AddHours(datenabruf.Intervall))) Statusanfrage();
+                if (now >= GetDateTimeWithoutSeconds(datenabruf.LetzteAusfuehrung.AddHours(datenabruf.Intervall))) Statusanfrage();
             }
             var bereinigung = Settings.EditSettings.Bereinigung;
             if (bereinigung.Aktiviert)
             {
                 // Here Intervall counts months, e.g. last cleanup on 31 January with Intervall 1
                 // gives 28 or 29 February.
-                if (now >= GetDateTimeWithouthSeconds(bereinigung.LetzteAusfuehrung.AddMonths(bereinigung.Intervall))) Bereinigen();
+                if (now >= GetDateTimeWithoutSeconds(bereinigung.LetzteAusfuehrung.AddMonths(bereinigung.Intervall))) Bereinigen();
             }
             // Tried on each tick until today is recorded; LetzteAusfuehrung changes only after a
             // new file was imported, so an unchanged file or a null result is fetched again every
@@ -119,7 +119,7 @@ namespace UI.ViewModels
         //---------------------------------------------------------------------
         // Sekunden weglassen für korrekten Vergleich
         //---------------------------------------------------------------------
-        private DateTime GetDateTimeWithouthSeconds(DateTime datetime)
+        private DateTime GetDateTimeWithoutSeconds(DateTime datetime)
         {
             // Drops seconds and fractions so both sides compare by minute, e.g. 14:15:59.9 becomes
             // 14:15:00.

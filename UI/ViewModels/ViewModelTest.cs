@@ -79,15 +79,15 @@ public class ViewModelTest : ViewModelBase
         DebugButton = (eDebugButton)x;
 
         bool istNeueDaten = false;
-        var worker = new DialogFortschritt("Daten abrufen", istAbbrechenErlaubt: true);
-        worker.IstAutomatischSchliessen = false;
-        worker.SetDoWorkMethod((worker, o) =>
+        var dialogView = new DialogFortschritt("Daten abrufen", istAbbrechenErlaubt: true);
+        dialogView.IstAutomatischSchliessen = false;
+        dialogView.SetDoWorkMethod((worker, o) =>
         {
             istNeueDaten = Datenabruf.Statusanfrage(worker as BackgroundWorker);
         });
-        worker.ShowDialog();
+        dialogView.ShowDialog();
 
-        if (istNeueDaten || worker.Fehler is not null)
+        if (istNeueDaten || dialogView.Fehler is not null)
         {
             OnDataChanged();
         }
@@ -107,7 +107,7 @@ public class ViewModelTest : ViewModelBase
             if (stammdaten is not null && !stammdaten.Stammdatendatei.Dateiname.Equals(Settings.EditSettings.ImportBeitragssatzdatei.Dateiname))
             {
                 eSMVContext.ImportRoutingKasseDav(stammdaten);
-                Trace.Info($"Aktualisiere Stammdatendatei");
+                Trace.Info("Aktualisiere Stammdatendatei");
             }
             // The run time is recorded even when nothing was imported, including when no master
             // data came back.
@@ -155,12 +155,12 @@ public class ViewModelTest : ViewModelBase
         // Wipes all data first, so generated records replace existing data rather than add to it.
         Reset();
 
-        var worker = new DialogFortschritt("Test");
-        worker.SetDoWorkMethod((w, o) =>
+        var dialogView = new DialogFortschritt("Test");
+        dialogView.SetDoWorkMethod((w, o) =>
         {
             var worker = w as BackgroundWorker;
             // 50000 announces the total and must match the loop bound below.
-            worker.ReportProgress(50000, new Fortschritt(hatUpdate: true, hatBeschreibung: true, hatFortschritt: false));
+            worker.ReportProgress(50000, new Fortschritt(istMain: true, istMaximum: true, istEndlos: false));
 
             using var context = new eSMVContext();
             context.Database.ExecuteSqlRaw("pragma journal_mode = OFF");
@@ -173,7 +173,7 @@ public class ViewModelTest : ViewModelBase
                     return;
                 }
 
-                worker.ReportProgress(i, new Fortschritt(hatUpdate: true, hatBeschreibung: false, hatFortschritt: false));
+                worker.ReportProgress(i, new Fortschritt(istMain: true, istMaximum: false, istEndlos: false));
 
                 // Each student queries the insurer table twice (see RandomKrankenkasse). The Kvnr
                 // follows the loop index, e.g. i = 42 gives "A000000042". Every 10th student (i =
@@ -240,7 +240,7 @@ public class ViewModelTest : ViewModelBase
             }
             context.SaveChanges();
         });
-        worker.ShowDialog();
+        dialogView.ShowDialog();
         OnDataChanged();
     }
 
@@ -274,7 +274,7 @@ public class ViewModelTest : ViewModelBase
         {
             DatumSemester = RandomNotNullDate(),
             DatumTag = RandomNotNullDate(),
-            Grund = (eMeldegrund)((random.Next(1, 3) == 1) ? 20 : 30)
+            Grund = random.Next(1, 3) == 1 ? eMeldegrund.BeginnStudium : eMeldegrund.EndeStudium
         };
         var m = new MeldungHochschule(DateTime.Now, meldeAuswahl, student);
         m.Status = RandomStatusHS();

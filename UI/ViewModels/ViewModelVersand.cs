@@ -63,7 +63,7 @@ public class ViewModelVersand : ViewModelBase
                     .ThenBy(x => x.Vorname);
             // At most 5000 rows are loaded while Count holds the full number, so "send all" sends
             // only the loaded reports.
-            MeldungenHochschule = [.. query.Take(5000)];
+            MeldungenHochschule = [.. query.Take(Konstanten.MAX_MELDUNGEN)];
             Count = query.Count();
         }
     }
@@ -152,20 +152,20 @@ public class ViewModelVersand : ViewModelBase
                 return;
             }
 
-            var worker = new DialogFortschritt("Versand");
-            worker.SetDoWorkMethod((worker, o) =>
+            var dialogView = new DialogFortschritt("Versand");
+            dialogView.SetDoWorkMethod((worker, o) =>
             {
                 Versand.SendeMeldungen(meldungen, worker as BackgroundWorker);
             });
-            worker.ShowDialog();
+            dialogView.ShowDialog();
             OnDataChanged();
-            if (worker.Fehler is not null)
+            if (dialogView.Fehler is not null)
             {
-                Trace.Fehler(worker.Fehler.Message);
+                Trace.Fehler(dialogView.Fehler.Message);
             }
             // Success is reported only when there was neither an error nor a cancellation. The
             // view is refreshed in every case.
-            if (worker.Fehler is null && !worker.Abgebrochen)
+            if (dialogView.Fehler is null && !dialogView.Abgebrochen)
             {
                 MessageBox.Show("Meldungen wurden erfolgreich versendet", "Meldungen senden", MessageBoxButton.OK, MessageBoxImage.Information);
             }

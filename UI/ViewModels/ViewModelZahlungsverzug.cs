@@ -11,7 +11,7 @@ namespace UI.ViewModels
 	{
 		public ViewModelZahlungsverzug()
 		{
-			Debug.WriteLine($">> ViewModelZahlungsverzug");
+			Debug.WriteLine(">> ViewModelZahlungsverzug");
 		}
 
 		protected override void Reload()

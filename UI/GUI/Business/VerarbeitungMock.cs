@@ -137,10 +137,10 @@ namespace GUI.Business
 
             // The template must contain exactly these empty tags. Otherwise the text is written
             // back unchanged.
-            string responsee = File.ReadAllText(responseCopyPath);
-            responsee = responsee.Replace("<PackageFile></PackageFile>", "<PackageFile>" + filename + "</PackageFile>")
+            string responseText = File.ReadAllText(responseCopyPath);
+            responseText = responseText.Replace("<PackageFile></PackageFile>", "<PackageFile>" + filename + "</PackageFile>")
                 .Replace("<PackageResponseID></PackageResponseID>", "<PackageResponseID>" + responseId + "</PackageResponseID>");
-            File.WriteAllText(responseCopyPath, responsee);
+            File.WriteAllText(responseCopyPath, responseText);
         }
 
         /// <summary>
@@ -223,7 +223,7 @@ namespace GUI.Business
                 string text = File.ReadAllText(newFile);
                 // The attributes captured in group 1 are kept. The new value has the form
                 // yyyy-MM-ddTHH:mm:ss, with no fraction and no offset.
-                text = Regex.Replace(text, @"<Datum_Erstellung(.*)>.+<\/Datum_Erstellung>", "<Datum_Erstellung$1>" + DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss") + "</Datum_Erstellung>");
+                text = Regex.Replace(text, @"<Datum_Erstellung(.*)>.+<\/Datum_Erstellung>", "<Datum_Erstellung$1>" + DateTime.Now.ToString(Constant.DATUM_ZEIT) + "</Datum_Erstellung>");
 
                 File.WriteAllText(newFile, text);
             }
@@ -259,11 +259,11 @@ namespace GUI.Business
 
                 // Each result file consumes one queued pair. If there are more files than pairs,
                 // Dequeue throws InvalidOperationException partway through the loop.
-                Tuple<string, string> fetch = ResponseIds.Dequeue();
+                Tuple<string, string> antwort = ResponseIds.Dequeue();
 
                 string text = File.ReadAllText(newFile);
-                text = text.Replace("<Response_ID></Response_ID>", "<Response_ID>" + fetch.Item1 + "</Response_ID>")
-                    .Replace("<Absendernummer></Absendernummer>", "<Absendernummer>" + fetch.Item2 + "</Absendernummer>");
+                text = text.Replace("<Response_ID></Response_ID>", "<Response_ID>" + antwort.Item1 + "</Response_ID>")
+                    .Replace("<Absendernummer></Absendernummer>", "<Absendernummer>" + antwort.Item2 + "</Absendernummer>");
 
                 File.WriteAllText(newFile, text);
             }
