@@ -90,9 +90,9 @@ public class StammdatenImport
                 replacements.Add(routing);
 
                 // Depth first, so entries follow the chain order.
-                var neueReplacement = GetDavReplacement(kasse, nachfolger, datenannahmestelle.NachfolgeBetriebsNummer);
-                replacements.AddRange(neueReplacement);
-                if (neueReplacement.Count < 1)
+                var nachfolgeReplacements = GetDavReplacement(kasse, nachfolger, datenannahmestelle.NachfolgeBetriebsNummer);
+                replacements.AddRange(nachfolgeReplacements);
+                if (nachfolgeReplacements.Count < 1)
                 {
                     var letzte = stammdatendatei.Datenannahmestellen.FirstOrDefault(x => String.Compare(datenannahmestelle.NachfolgeBetriebsNummer, x.Betriebsnummer, StringComparison.InvariantCultureIgnoreCase) == 0);
                     replacements.Add(AddRouting(kasse, nachfolger, GetDate(letzte?.GueltigAb, Constant.DatabaseDateTimeMinValue), DateTime.MaxValue, datenannahmestelle.NachfolgeBetriebsNummer));
@@ -113,18 +113,18 @@ public class StammdatenImport
         }
 
         // Es kann vorkommen, dass die Datenannahmestelle eine Nachfolger Nummer hat, die wiederum eine Nachfolger Nummer hat.
-        // Dieser Prozess macht sich auf die Suche nach der jeweils aktuellen Datanannahmestelle.
+        // Dieser Prozess macht sich auf die Suche nach der jeweils aktuellen Datenannahmestelle.
         foreach (var item in krankenkasse.Adressdaten.Uebertragungsdaten)
         {
             // The decryption point (Davbn) decides the routing. Astbn is not used.
-            var replacements = GetDavReplacement(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, item.DavEntschluesslung?.Betriebsnummer);
+            var replacements = GetDavReplacement(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, item.DavEntschluesselung?.Betriebsnummer);
 
             // The successor chain is taken as it is; a direct, open-ended routing is added only
             // when no successor chain exists.
             result.AddRange(replacements);
             if (replacements.Count < 1)
             {
-                result.Add(AddRouting(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, GetDate(item.GueltigAb, Constant.DatabaseDateTimeMinValue), DateTime.MaxValue, item.DavEntschluesslung?.Betriebsnummer));
+                result.Add(AddRouting(krankenkasse.BetriebsNummer, krankenkasse.NachfolgeBetriebsNummer, GetDate(item.GueltigAb, Constant.DatabaseDateTimeMinValue), DateTime.MaxValue, item.DavEntschluesselung?.Betriebsnummer));
             }
         }
 

@@ -32,7 +32,7 @@ namespace Norbemex.Smv
         /// die Entschlüsselungs- möglichkeit erworben hat
         /// </summary>
         [XmlElement("Davbn")]
-        public BetriebsNummer DavEntschluesslung { get; set; }
+        public BetriebsNummer DavEntschluesselung { get; set; }
         #endregion
 
         #region ASNEmpfang
