@@ -62,8 +62,8 @@ namespace Norbemex.Smv
                         switch (versionNeu)
                         {
                             case 1:
-                                Execute(cmd, @$"ALTER TABLE {"Student"} ADD COLUMN {"Notiz"} TEXT;");
-                                Execute(cmd, @$"ALTER TABLE {"Student"} ADD COLUMN {"Kategorie"} INTEGER;");
+                                Execute(cmd, "ALTER TABLE Student ADD COLUMN Notiz TEXT;");
+                                Execute(cmd, "ALTER TABLE Student ADD COLUMN Kategorie INTEGER;");
                                 Execute(cmd, "CREATE TABLE \"Annahmestelle\" (\"Betriebsnummer\" TEXT, \"Bezeichnung\" TEXT, PRIMARY KEY(\"Betriebsnummer\") )");
                                 goto case 2;
                             case 2:
@@ -129,7 +129,7 @@ namespace Norbemex.Smv
 
                         // The version is written inside the transaction. Without Commit, disposing
                         // the transaction discards all steps together.
-                        SetVersion(cmd, 8);
+                        SetVersion(cmd, AKTUELLE_VERSION);
 
                         transaction.Commit();
                     }
