@@ -86,8 +86,7 @@ namespace Norbemex.Smv.Verfahren
             if (!reader.LocalName.Equals(nodeName))
                 reader.ReadToFollowing(nodeName, namespaceUri);
 
-            var tmp = reader.ReadElementContentAsDateTime();
-            return tmp;
+            return reader.ReadElementContentAsDateTime();
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace Norbemex.Smv.Verfahren
                     meldung.MeldegrundWert = reader.ReadElementContentAsString();
                     // Exact ordinal match: "1" means insured, and any other text, including "0" or
                     // " 1", means uninsured.
-                    meldung.Status = meldung.MeldegrundWert.Equals("1") ? eStatus.MeldungVersichert : eStatus.MeldungNichtVersichert;
-                    student.IstVersichert = meldung.MeldegrundWert.Equals("1");
+                    meldung.Status = meldung.MeldegrundWert.Equals(Constant.MELDEGRUND_ISTVERSICHERT) ? eStatus.MeldungVersichert : eStatus.MeldungNichtVersichert;
+                    student.IstVersichert = meldung.MeldegrundWert.Equals(Constant.MELDEGRUND_ISTVERSICHERT);
                     break;
                 case Xml_KV_Meldegrund11:
                     meldung.Meldegrund = eMeldegrund.Krankenkassenwechsel;
@@ -41,7 +41,7 @@ namespace Norbemex.Smv.Verfahren
                     // Unparsable text is kept unchanged.
                     if (DateTime.TryParse(datum, out DateTime sdatum))
                     {
-                        meldung.MeldegrundWert = sdatum.ToString("dd.MM.yyyy");
+                        meldung.MeldegrundWert = sdatum.ToString(Constant.DATUM_DE);
                     }
                     else
                     {

@@ -50,9 +50,9 @@ namespace Norbemex.Smv.Verfahren
         internal SendungKrankenkasse ReadSendungsHeader(XmlReader reader)
         {
             var sendung = new SendungKrankenkasse();
-            sendung.VersionKvToHs = ReadAttribute(reader, "KVTOHS", "Versionsnummer", NS_KVTOHS);
+            sendung.VersionKvToHs = ReadAttribute(reader, Xml_KVTOHS_Sendung, XmlVersionsnummer, NS_KVTOHS);
           
-            sendung.VersionSendungHeader = ReadAttribute(reader, "SendungsHeaderKVTOHS", "Versionsnummer", NS_KVTOHS);
+            sendung.VersionSendungHeader = ReadAttribute(reader, Xml_KVTOHS_SendungHeader, XmlVersionsnummer, NS_KVTOHS);
             sendung.Dav = ReadNode(reader, "Absendernummer", NS_KVTOHS);
             sendung.Hochschulnummer = ReadNode(reader, "Empfaengernummer", NS_KVTOHS);
             sendung.Zeitpunkt = ReadNodeAsDate(reader, "Datum_Erstellung", NS_KVTOHS);
@@ -101,7 +101,7 @@ namespace Norbemex.Smv.Verfahren
         {
             // Versionsnummer precedes Kommunikationsdaten, so it is read before the record exists
             // and is set afterwards.
-            string version = ReadNode(reader, "Versionsnummer", NS_KV);
+            string version = ReadNode(reader, XmlVersionsnummer, NS_KV);
 
             MeldungKrankenkasse meldung = ReadKommunikationsdaten(reader);
 
@@ -135,7 +135,7 @@ namespace Norbemex.Smv.Verfahren
         {
             Verarbeitungsergebnis ergebnis = new Verarbeitungsergebnis();
             
-            ergebnis.Version = ReadAttribute(reader, "Verarbeitungsergebnis", "Versionsnummer", NS_KVTOHS);
+            ergebnis.Version = ReadAttribute(reader, Xml_KVTOHS_Ergebnis, XmlVersionsnummer, NS_KVTOHS);
             ergebnis.ResponseId = ReadNode(reader, "Response_ID", NS_KVTOHS);
 
             // Step on only when the reader is not already on one of the two branch elements, since

@@ -55,14 +55,14 @@ namespace Norbemex.Smv.Verfahren
         {
             using var reader = XmlReader.Create(datei);
             reader.MoveToContent();
-            return reader.LocalName.Equals("KVTOHS");
+            return reader.LocalName.Equals(Xml_KVTOHS_Sendung);
         }
 
         public static string? GetVersion(string datei)
         {
             using var reader = XmlReader.Create(datei);
             reader.MoveToContent();
-            return reader.GetAttribute("Versionsnummer");
+            return reader.GetAttribute(XmlVersionsnummer);
         }
 
         /// <summary>

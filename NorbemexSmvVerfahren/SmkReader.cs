@@ -54,7 +54,7 @@ namespace Norbemex.Smv.Verfahren
         {
             using var reader = XmlReader.Create(datei);
             reader.MoveToContent();
-            return reader.GetAttribute("Versionsnummer");
+            return reader.GetAttribute(XmlVersionsnummer);
         }
     }
 }

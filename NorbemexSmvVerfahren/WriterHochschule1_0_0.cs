@@ -34,13 +34,13 @@ namespace Norbemex.Smv.Verfahren
         internal void WriteRoot(XmlWriter writer, SendungHochschule sendung)
         {
             //gib nur die minimale Anzahl an Namespaces aus
-            writer.WriteStartElement("ns1", "HSTOKV", NS_HSTOKV);
+            writer.WriteStartElement("ns1", Xml_HSTOKV_Sendung, NS_HSTOKV);
             // Declaring these prefixes once on the root lets every descendant in those namespaces
             // reuse them instead of repeating xmlns declarations.
             writer.WriteAttributeString("xmlns", "xsi", null, NS_XSI);
             writer.WriteAttributeString("xmlns", "HS", null, NS_HS);
             writer.WriteAttributeString("xmlns", "tns", null, NS_BASIS);
-            writer.WriteAttributeString("Versionsnummer", VERSION_HSTOKV);
+            writer.WriteAttributeString(XmlVersionsnummer, VERSION_HSTOKV);
             // schemaLocation pairs the header namespace with its schema file name, separated by a
             // space.
             writer.WriteAttributeString("xsi", "schemaLocation", null, NS_XSD);
@@ -60,7 +60,7 @@ namespace Norbemex.Smv.Verfahren
             writer.WriteStartElement("SendungHeaderHSTOKV", NS_HSTOKV);
             // Root and header versions are attributes, while the report version is an element. The
             // readers read them the same way.
-            writer.WriteAttributeString("Versionsnummer", VERSION_SENDUNG_HEADER);
+            writer.WriteAttributeString(XmlVersionsnummer, VERSION_SENDUNG_HEADER);
             writer.WriteStartElement("Vorlaufsatz", NS_HSTOKV);
             WriteElementIfNotNull(writer, "Absendernummer", NS_HSTOKV, sendung.Hochschulnummer);
             WriteElementIfNotNull(writer, "Empfaengernummer", NS_HSTOKV, sendung.Dav);
@@ -90,7 +90,7 @@ namespace Norbemex.Smv.Verfahren
             // Children follow the order Versionsnummer, Kommunikationsdaten, Angaben_Student,
             // Meldegrund. The forward-only reader takes them in this order.
             writer.WriteStartElement("Meldung_Hochschulen", NS_HS);
-            WriteElementIfNotNull(writer, "Versionsnummer", NS_HS, VERSION_MELDUNG);
+            WriteElementIfNotNull(writer, XmlVersionsnummer, NS_HS, VERSION_MELDUNG);
 
             WriteKommunikationsdaten(writer, meldung);
 

@@ -56,9 +56,9 @@ namespace Norbemex.Smv.Verfahren
         internal SendungHochschule ReadSendungsHeader(XmlReader reader)
         {
             var sendung = new SendungHochschule();
-            sendung.VersionHsToKv = ReadAttribute(reader, "HSTOKV", "Versionsnummer", NS_HSTOKV);
+            sendung.VersionHsToKv = ReadAttribute(reader, Xml_HSTOKV_Sendung, XmlVersionsnummer, NS_HSTOKV);
 
-            sendung.VersionSendungHeader = ReadAttribute(reader, "SendungHeaderHSTOKV", "Versionsnummer", NS_HSTOKV);
+            sendung.VersionSendungHeader = ReadAttribute(reader, Xml_HSTOKV_SendungHeader, XmlVersionsnummer, NS_HSTOKV);
             sendung.Hochschulnummer = ReadNode(reader, "Absendernummer", NS_HSTOKV);
             sendung.Dav = ReadNode(reader, "Empfaengernummer", NS_HSTOKV);
             sendung.Zeitpunkt = ReadNodeAsDate(reader, "Datum_Erstellung", NS_HSTOKV);
@@ -91,7 +91,7 @@ namespace Norbemex.Smv.Verfahren
         {
             // Versionsnummer precedes Kommunikationsdaten, so it is read before the record that
             // holds it exists and is set afterwards.
-            string version = ReadNode(reader, "Versionsnummer", NS_HS);
+            string version = ReadNode(reader, XmlVersionsnummer, NS_HS);
 
             MeldungHochschule meldung = ReadKommunikationsdaten(reader);
 

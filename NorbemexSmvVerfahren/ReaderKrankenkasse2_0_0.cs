@@ -37,10 +37,10 @@ namespace Norbemex.Smv.Verfahren
             this.datei = datei;
             using (XmlReader reader = XmlReader.Create(datei))
             {
-                SendungKrankenkasse result1 = this.ReadSendungsHeader(reader);
-                this.ReadBody(result1, reader);
+                SendungKrankenkasse sendung = this.ReadSendungsHeader(reader);
+                this.ReadBody(sendung, reader);
 
-                return result1;
+                return sendung;
             }
         }
 
