@@ -133,7 +133,7 @@ public class DatenbankTests
                 return s;
             }
             context.Students.AddRange(Student("alt", 7), Student("neu", 1), Student("aktiv", null));
-            context.Krankenkasses.Add(new Krankenkasse { Betriebsnummer = "12345678" });
+            context.Krankenkassen.Add(new Krankenkasse { Betriebsnummer = "12345678" });
             context.Annahmestellen.Add(new Annahmestelle { Betriebsnummer = "87654321", Bezeichnung = "DAV" });
             context.RoutingKasseDavs.Add(new UI.EF.RoutingKasseDav { Kasse = "12345678", Dav = "87654321", GueltigAb = new DateTime(2020, 1, 1) });
             context.Transfers.Add(new Transfer { Verfahren = "TSMV", Nummer = 5 });
@@ -162,7 +162,7 @@ public class DatenbankTests
         Assert.True(eSMVContext.IstLeer());
         using (var context = new eSMVContext())
         {
-            Assert.Equal((0, 0, 1, 1, 1), (context.MeldungenKrankenkassen.Count(), context.Transfers.Count(), context.Krankenkasses.Count(), context.Annahmestellen.Count(), context.RoutingKasseDavs.Count()));
+            Assert.Equal((0, 0, 1, 1, 1), (context.MeldungenKrankenkassen.Count(), context.Transfers.Count(), context.Krankenkassen.Count(), context.Annahmestellen.Count(), context.RoutingKasseDavs.Count()));
         }
     }
 }

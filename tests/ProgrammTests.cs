@@ -82,7 +82,7 @@ public class ProgrammTests
     private static void Routing(string kasse, string dav)
     {
         using var context = new eSMVContext();
-        context.Krankenkasses.Add(new Krankenkasse { Betriebsnummer = kasse, Bezeichnung = "Kasse " + kasse });
+        context.Krankenkassen.Add(new Krankenkasse { Betriebsnummer = kasse, Bezeichnung = "Kasse " + kasse });
         context.RoutingKasseDavs.Add(new UI.EF.RoutingKasseDav { Kasse = kasse, Dav = dav, GueltigAb = new DateTime(2020, 1, 1) });
         context.SaveChanges();
     }

@@ -93,7 +93,7 @@ public class StammdatenTests
         DatenbankTests.NeueDatenbank();
         using (var context = new eSMVContext())
         {
-            context.Krankenkasses.Add(new Krankenkasse { Betriebsnummer = "99999999" });
+            context.Krankenkassen.Add(new Krankenkasse { Betriebsnummer = "99999999" });
             context.Annahmestellen.Add(new Annahmestelle { Betriebsnummer = "99999999", Bezeichnung = "alt" });
             context.RoutingKasseDavs.Add(new UI.EF.RoutingKasseDav { Kasse = "99999999", Dav = "99999999", GueltigAb = new DateTime(2020, 1, 1) });
             context.SaveChanges();
@@ -104,7 +104,7 @@ public class StammdatenTests
         eSMVContext.ImportRoutingKasseDav(new StammdatenImport().GetStammdatenLokal(zip));
 
         using var kontext = new eSMVContext();
-        var kassen = kontext.Krankenkasses.OrderBy(k => k.Betriebsnummer).ToList();
+        var kassen = kontext.Krankenkassen.OrderBy(k => k.Betriebsnummer).ToList();
         Assert.Equal(["10000001 Kasse Eins", "10000002 Kasse Zwei", "10000003 Ohne DFUE"], kassen.Select(k => k.ToString()));
         Assert.Equal([new DateTime(2020, 1, 1), null, null], kassen.Select(k => k.GueltigAb));
         Assert.Equal("10000001", kassen[1].NachfolgeBetriebsnummer);

@@ -16,7 +16,7 @@ public class KrankenkasseRepository
     {
         using var context = new eSMVContext();
 
-        return context.Krankenkasses.AsNoTracking()
+        return context.Krankenkassen.AsNoTracking()
                                     .OrderBy(x => x.Bezeichnung)
                                     .ThenBy(x => x.Betriebsnummer)
                                     .ToArray();

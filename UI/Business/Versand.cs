@@ -319,10 +319,10 @@ namespace UI.Business
             using var context = new eSMVContext();
             foreach (var meldung in meldungen)
             {
-                var kasse = context.Krankenkasses.FirstOrDefault(x => x.Betriebsnummer.Equals(meldung.Krankenkasse));
+                var kasse = context.Krankenkassen.FirstOrDefault(x => x.Betriebsnummer.Equals(meldung.Krankenkasse));
                 while (kasse?.NachfolgeBetriebsnummer != null)
                 {
-                    kasse = context.Krankenkasses.FirstOrDefault(x => x.Betriebsnummer.Equals(kasse.NachfolgeBetriebsnummer)
+                    kasse = context.Krankenkassen.FirstOrDefault(x => x.Betriebsnummer.Equals(kasse.NachfolgeBetriebsnummer)
                                 && (x.GueltigAb == null || DateTime.Today >= x.GueltigAb.Value.Date));
                 }
                 if (kasse != null)

@@ -289,8 +289,8 @@ public class ViewModelTest : ViewModelBase
     /// </summary>
     private string RandomKrankenkasse(eSMVContext context)
     {
-        var count = context.Krankenkasses.Count();
-        var kasse = context.Krankenkasses.Skip(random.Next(0, count)).First();
+        var count = context.Krankenkassen.Count();
+        var kasse = context.Krankenkassen.Skip(random.Next(0, count)).First();
         return kasse.Betriebsnummer;
     }
 

@@ -110,14 +110,14 @@ namespace UI.EF
             if (Meldegrund == eMeldegrund.BeginnStudium)
             {
                 meldung += $"{(int)eMeldegrund.BeginnStudium} " +
-                           $"- Einschreibung" +
+                           "- Einschreibung" +
                            $" zum {DatumSemester:dd.MM.yyyy}" +
                            $" am {DatumTag:dd.MM.yyyy}";
             }
             else if (Meldegrund == eMeldegrund.EndeStudium)
             {
                 meldung += $"{(int)eMeldegrund.EndeStudium} " +
-                           $"- Exmatrikulation" +
+                           "- Exmatrikulation" +
                            $" zum {DatumSemester:dd.MM.yyyy}" +
                            $" am {DatumTag:dd.MM.yyyy}";
             }
@@ -138,18 +138,18 @@ namespace UI.EF
         /// Copies the student's personal data as it is at this moment, so later edits to the
         /// student do not change the report.
         /// </summary>
-        public MeldungHochschule(DateTime zeitpunkt, MeldeAuswahl meldegrund, Student student) : this()
+        public MeldungHochschule(DateTime zeitpunkt, MeldeAuswahl meldeAuswahl, Student student) : this()
         {
             Zeitpunkt = zeitpunkt;
             StudentId = student.Id;
-            Meldegrund = meldegrund.Grund;
+            Meldegrund = meldeAuswahl.Grund;
             Krankenkasse = student.Krankenkasse;
             // When taking over is selected, the student's semester start date wins. If that date
             // is null, the date chosen in the selection is used.
-            DatumSemester = meldegrund.IstUebernehmenAusgewaehlt ? student.DatumBeginnSemester ?? meldegrund.DatumSemester : meldegrund.DatumSemester;
+            DatumSemester = meldeAuswahl.IstUebernehmenAusgewaehlt ? student.DatumBeginnSemester ?? meldeAuswahl.DatumSemester : meldeAuswahl.DatumSemester;
             // The same rule applies to the day: the enrolment date wins when present, otherwise
             // the selection's date is used.
-            DatumTag = meldegrund.IstUebernehmenAusgewaehlt ? student.DatumEinschreibung ?? meldegrund.DatumTag : meldegrund.DatumTag;
+            DatumTag = meldeAuswahl.IstUebernehmenAusgewaehlt ? student.DatumEinschreibung ?? meldeAuswahl.DatumTag : meldeAuswahl.DatumTag;
             Nachname = student.Nachname;
             Vorname = student.Vorname;
             Vorsatzwort = student.Vorsatzwort;
@@ -165,7 +165,7 @@ namespace UI.EF
         }
 
         /// <summary>
-        /// The parameterless constructor gives the copy a new DatensatzId and Status Offen. Storno
+        /// The parameterless constructor gives the copy a new DatensatzId and Status Erstellt. Storno
         /// and correction flags, references, Sendung and AbsendernummerDienstleister are not
         /// carried over.
         /// </summary>
@@ -285,7 +285,7 @@ namespace UI.EF
             {
                 // Only the exact string "1" means insurance is present. Null or any other value
                 // gives "liegt nicht vor".
-                if (MeldegrundWert is not null and "1")
+                if (MeldegrundWert is Norbemex.Smv.Constant.MELDEGRUND_ISTVERSICHERT)
                 {
                     meldung += $"{(int)eMeldegrund.Versicherungsstatus} - Versicherung liegt vor";
                 }
@@ -298,7 +298,7 @@ namespace UI.EF
             {
                 // MeldegrundWert is inserted exactly as received; it is not parsed as a date.
                 meldung += $"{(int)eMeldegrund.Krankenkassenwechsel} " +
-                           $"- Krankenkassenwechsel" +
+                           "- Krankenkassenwechsel" +
                            $" zum {MeldegrundWert}";
             }
             else if (Meldegrund == eMeldegrund.ZahlungsverzugLiegtVor)

@@ -32,7 +32,7 @@ namespace UI.EF
             connectionstring = connectionString;
         }
 
-        public virtual DbSet<Krankenkasse> Krankenkasses { get; set; }
+        public virtual DbSet<Krankenkasse> Krankenkassen { get; set; }
         public virtual DbSet<Annahmestelle> Annahmestellen { get; set; }
         public virtual DbSet<SendungHochschule> SendungenHochschule { get; set; }
         public virtual DbSet<SendungKrankenkasse> SendungenKrankenkasse { get; set; }
@@ -418,7 +418,7 @@ namespace UI.EF
                             comm.Parameters["@bez"].Value = einzugsstelle.Adressdaten.Kurzbezeichnung;
                             // Stored as yyyy-MM-dd text, or NULL when the source flags the date as
                             // not specified.
-                            comm.Parameters["@gueltigAb"].Value = einzugsstelle.GueltigAbSpecified ? einzugsstelle.GueltigAb.ToString("yyyy-MM-dd") : System.DBNull.Value;
+                            comm.Parameters["@gueltigAb"].Value = einzugsstelle.GueltigAbSpecified ? einzugsstelle.GueltigAb.ToString(Constant.DATUM) : System.DBNull.Value;
                             comm.Parameters["@nachfolger"].Value = einzugsstelle.NachfolgeBetriebsNummer;
                             _ = comm.ExecuteNonQuery();
                         }

@@ -31,7 +31,7 @@ namespace UI.EF
         /// Uses the same padding as Routing.Format, e.g. 42 gives "000042"; null gives "".
         /// </summary>
         [NotMapped]
-        public string DateifolgenummerAsString => Dateifolgenummer.HasValue ? Dateifolgenummer.Value.ToString("000000") : "";
+        public string DateifolgenummerAsString => Dateifolgenummer.HasValue ? Dateifolgenummer.Value.ToString(Routing.Format) : "";
 
         /// <summary>
         /// The parts are joined without separators; a null part becomes empty.

@@ -31,7 +31,7 @@ namespace UI.EF
             }
 
             // Pads to three digits, e.g. 7 becomes "007".
-            return ((long)Nummer!).ToString(Format);
+            return Nummer.Value.ToString(Format);
         }
 
         public string? Verfahren { get; set; }
