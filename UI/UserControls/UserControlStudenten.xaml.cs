@@ -25,11 +25,7 @@ namespace UI.UserControls
 		public static readonly DependencyProperty AuswahlMeldungProperty =
 			DependencyProperty.Register(nameof(AuswahlMeldung), typeof(Meldung), typeof(UserControlStudenten), new PropertyMetadata(null));
 
-		/// <summary>
-		/// The field name has an umlaut, but nameof registers the property as CommandLoeschen, so
-		/// bindings must use that name.
-		/// </summary>
-		public static readonly DependencyProperty CommandLöschenProperty =
+		public static readonly DependencyProperty CommandLoeschenProperty =
 			DependencyProperty.Register(nameof(CommandLoeschen), typeof(DelegateCommand), typeof(UserControlStudenten), new PropertyMetadata(null));
 
 		public UserControlStudenten()
@@ -86,8 +82,8 @@ namespace UI.UserControls
 
 		public DelegateCommand CommandLoeschen
 		{
-			get => (DelegateCommand)GetValue(CommandLöschenProperty);
-			set => SetValue(CommandLöschenProperty, value);
+			get => (DelegateCommand)GetValue(CommandLoeschenProperty);
+			set => SetValue(CommandLoeschenProperty, value);
 		}
 
 		/// <summary>
